@@ -1,0 +1,11 @@
+namespace PlannerAddIn
+{
+   public class GroupBy
+    {
+        public string DisplayName { get; set; }
+
+        public string PropertyName { get; set; }
+
+        public bool IsGrouped { get; set; }
+    }
+}
