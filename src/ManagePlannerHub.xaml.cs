@@ -33,7 +33,7 @@ namespace PlannerAddIn
             try
             {
                 log.Info(selectedPlan.PlanId);
-                IEnumerable<UserDetails> members = await Task.Run<IEnumerable<UserDetails>>(() => EWSRestAPIHelper.GetGroupUsers(selectedPlan.GroupId));
+                IEnumerable<UserDetails> members = await Task.Run<IEnumerable<UserDetails>>(() => TaskApi.GetProjectUsers(selectedPlan.PlanId));
                 if (members.Count() >= 0)
                 {
                     AllMembers.Clear();
@@ -58,7 +58,7 @@ namespace PlannerAddIn
             {
                 ShowProgressBar(true);
                 var selectedPlan = sbtnPlans?.ItemsSource != null ? sbtnPlans.SelectedItem as Plan : null;
-                List<Plan> p = await Task.Run(PlannerApi.GetPlans);
+                List<Plan> p = await Task.Run(() => TaskApi.GetAllPlans(true));
                 if (p.Count > 0)
                 {
                     AllPlans = new ObservableCollection<Plan>(p);
@@ -162,41 +162,5 @@ namespace PlannerAddIn
             }
 
         }
-
-        #region Auto delete
-
-        private async void AutoDeleteEmptyTree(object sender1, EventArgs e1, List<TaskWrapper> selectedTasks)
-        {
-            try
-            {
-                var selectedPlan = sbtnPlans.SelectedItem as Plan;
-                var allTasks = await Task.Run(() => TaskApi.GetAllTasks(selectedPlan.PlanId));
-                foreach (var task in allTasks)
-                {
-                    if (task != null && !string.IsNullOrEmpty(task.description))
-                    {
-                        string pattern = @"\[";
-                        Regex rgx = new Regex(pattern, RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
-                        var filteredList = rgx.Split(task.description);
-                        if (filteredList.Length > 1)
-                        {
-                            Task.Delay(new Random().Next(200, 1200)).Wait();
-                            PlannerApi.DeleteTaskEx(task);
-
-                        }
-                    }
-
-                }
-            }
-            catch (Exception ex)
-            {
-                log.Error(ex);
-                MessageBox.Show(ex.Message);
-            }
-
-        }
-
-
-        #endregion
     }
 }

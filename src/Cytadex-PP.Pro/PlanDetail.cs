@@ -33,6 +33,14 @@ namespace PlannerAddIn
             set { _users = value; }
         }
 
+        private ProjectDetails _categories;
+
+        public ProjectDetails Categories
+        {
+            get { return _categories; }
+            set { _categories = value; }
+        }
+
 
     }
 }

@@ -20,9 +20,7 @@ using CsvHelper.Excel;
 using Microsoft.VisualBasic;
 using System.Net.Http;
 using Newtonsoft.Json;
-using PlannerAddIn.Attributes;
 using System.Collections.ObjectModel;
-using PlannerAddIn.Helper;
 using Color = System.Windows.Media.Color;
 
 namespace PlannerAddIn
@@ -41,7 +39,7 @@ namespace PlannerAddIn
                 }
                 var selectedItems = await Task.Run(() =>
                     {
-                        return treeLinkedTasks.SelectedItems.Cast<PlannerAddIn.Consent.TaskWrapper>().ToList();
+                        return Dispatcher.Invoke(() => GetCheckedSelectedTasks());
                     }
                 );
                 foreach (var task in selectedTasks)
@@ -112,7 +110,7 @@ namespace PlannerAddIn
 
             if (AllPlanDetails.Count == 0)
             {
-                var plans = await Task.Run(() => TaskApi.GetAllPlans(ApplicationVariables.AllGroups));
+                var plans = await Task.Run(() => TaskApi.GetAllPlans());
 
                 if (plans.Count > 0)
                 {
@@ -157,7 +155,7 @@ namespace PlannerAddIn
                                     resolvedTaskWrapper = Resolve(selectedPlan, task);
 
                                     resolvedTaskWrapper.treeId = treeLinkSetting.TreeId;
-                                    if (!ProductSetting.ShowCompletedTasks && resolvedTaskWrapper.percentComplete.Equals("3", StringComparison.OrdinalIgnoreCase))
+                                    if (!ProductSetting.ShowCompletedTasks && Status.Completed.ToString().Equals(resolvedTaskWrapper.percentComplete, StringComparison.OrdinalIgnoreCase))
                                     {
                                         continue;
                                     }
@@ -184,47 +182,6 @@ namespace PlannerAddIn
                                MessageBoxImage.Asterisk);
             }
             LoadTasksWithoutSubtasks(selectedPlan);
-        }
-
-        private async void LoadTasksWithoutSubtasks(PlannerAddIn.Consent.Plan selectedPlan)
-        {
-            var allLinkSetting = await Task.Run(() =>
-            {
-                return LinkSetting.Load(selectedPlan.PlanId);
-            });
-
-            await Task.Run(() =>
-            {
-                Dispatcher.Invoke(() =>
-                {
-                    foreach (var task in AllTasks)
-                    {
-                        if (allLinkSetting == null || !allLinkSetting.Any(t => t.NewTaskId == task.id || t.ParentTaskId == task.id))
-                        {
-                            if (!ProductSetting.ShowCompletedTasks && task.percentComplete.HasValue)
-                            {
-                                if (task.percentComplete.Value == 3)
-                                {
-                                    continue;
-                                }
-                            }
-
-                            var resolvedTaskWrapper = new ResolvedTaskWrapper();
-
-                            resolvedTaskWrapper = Resolve(selectedPlan, task);
-
-                            resolvedTaskWrapper.isLinkedTask = false;
-
-                            AllRecursiveSubTasks.Add(resolvedTaskWrapper);
-
-                            AllSubTasks.Add(resolvedTaskWrapper);
-                        }
-                    }
-                    treeLinkedTasks.ItemsSource = AllRecursiveSubTasks;
-                    var myPlans = CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource);
-                    myPlans.Filter = InitializeFilter;
-                });
-            });
         }
 
     }

@@ -68,7 +68,7 @@ public partial class UcAddTask : UserControl
   {
     get
     {
-      return this._allCategories.Where(category => category.Status).Select(item => Convert.ToInt32(item.Id)).ToList();
+      return this._allCategories.Where(category => category.Status).Select(item => this._allCategories.IndexOf(item)).ToList();
     }
   }
 
@@ -428,10 +428,10 @@ public partial class UcAddTask : UserControl
       taskWrapper.bucketId = selectedBucket.id;
       switch (this.cmbAllProgress.SelectedItem.ToString())
       {
-        case "Not Started":
+        case "NotStarted":
           taskWrapper.percentComplete = new int?(1);
           break;
-        case "In-Progress":
+        case "InProgress":
           taskWrapper.percentComplete = new int?(2);
           break;
         case "Completed":

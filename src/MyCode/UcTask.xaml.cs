@@ -228,9 +228,22 @@ namespace PlannerAddIn
             if (result == MessageBoxResult.No) return;
 
             e.Cancel = true;
-            var tw = await Task<TaskWrapper>.Run(() => btnSave_Click(sender, new RoutedEventArgs()));
+            var tw = await Dispatcher.InvokeAsync(() => { btnSave_Click(sender, new RoutedEventArgs()); return CurrentTw; });
             if (tw != null)
                 ((Window)sender).Close();
+        }
+
+        private bool ConfirmSaveCondition()
+        {
+            var currentTw = GetUiValue();
+            return OutlookItemExtension.IsDiffFromNew(CurrentTw, currentTw) ||
+                (CurrentTdw != null && OutlookItemExtension.IsChecklistChanged(CurrentTdw.Checklist, _ckList.ToList())) ||
+                (CurrentTdw != null && !OutlookItemExtension.IsEqual(tbDescription.Text, CurrentTdw.Notes));
+        }
+
+        private void btnSave_Click(object sender, RoutedEventArgs e)
+        {
+            Save();
         }
 
         private void InitializeOldTask()
@@ -345,6 +358,7 @@ namespace PlannerAddIn
             InitializePlan();
             InitializeAssignedOrCreatedBy(tw.assignedBy, tw.createdBy, tw.assignedTo);
             InitializeTaskDetails(tw);
+            LoadTaskRelatedData(tw);
         }
 
         private async void InitializePlan()
@@ -356,7 +370,7 @@ namespace PlannerAddIn
 
                 _allPlans.Clear();
                 ddbtnPlans.ItemsSource = null;
-                foreach (Task<Plan> plan in TaskApi.GetAllPlans(CurrentTw,false))
+                foreach (Task<Plan> plan in TaskApi.GetAllPlans(false).Select(pl => Task.FromResult(pl)))
                 {
                     try
                     {
@@ -441,7 +455,8 @@ namespace PlannerAddIn
             {
                 _allBuckets.Clear();
                 ddbtnBuckets.ItemsSource = null;
-                foreach (Task<BucketWrapper> task in TaskApi.GetAllBuckets(currentPlanId, false))
+                ddbtnBuckets.Items.Clear();
+                foreach (Task<BucketWrapper> task in TaskApi.GetBuckets(currentPlanId).Buckets.Select(bk => Task.FromResult(bk)))
                 {
                     try
                     {
@@ -480,29 +495,25 @@ namespace PlannerAddIn
         {
             try
             {
-                var all = TaskApi.CachedUserDetailsNew.GetAwaiter().GetResult();
+                var all = _allMembers.Where(u => !string.IsNullOrEmpty(u.ObjectID)).GroupBy(u => u.ObjectID).ToDictionary(g => g.Key, g => g.First());
 
                 if (!string.IsNullOrEmpty(assignedTo) &&
                     all.ContainsKey(assignedTo))
                 {
-                    tbSelectedAssignee.Text = all[assignedTo].DisplayText;
+                    tbSelectedAssignee.Text = all[assignedTo].DisplayName;
                     tbSelectedAssignee.Tag = assignedTo;
                 }
                 else if (!string.IsNullOrEmpty(assignedTo))
                 {
                     try
                     {
-                        HttpRequestMessage request2 = new HttpRequestMessage(HttpMethod.Get, ProductSetting.GraphUserPrefix + assignedTo);
-                        request2.Headers.Authorization = TaskApi.CachedApiResult.CreateAuthorizationHeader();
-                        var response2 = await TaskApi.httpClient.SendAsync(request2);
-                        string responseString2 = await response2.Content.ReadAsStringAsync();
-                        var result = JsonConvert.DeserializeObject<Models.MsGraphUserResult>(responseString2);
+                        var result = (await Task.Run(() => TaskApi.GetUserDetails(new List<string> { assignedTo })))?.FirstOrDefault();
 
                         if (result != null)
                         {
                             tbSelectedAssignee.Text = result.DisplayName;
                             tbSelectedAssignee.Tag = assignedTo;
-                            TaskApi.AddUserDetailsNew(assignedTo, result.DisplayName, result.Mail ?? result.UserPrincipalName);
+                            _allMembers.Add(result);
                         }
                         else
                         {
@@ -525,42 +536,34 @@ namespace PlannerAddIn
                     all.ContainsKey(assignedBy))
                 {
                     lbCreatedby.Text = Constants.BoldAssignedBy;
-                    lbCreatedbyValue.Text = all[assignedBy].DisplayText;
+                    lbCreatedbyValue.Text = all[assignedBy].DisplayName;
                 }
                 else if (!string.IsNullOrEmpty(createdBy) &&
                     all.ContainsKey(createdBy))
                 {
                     lbCreatedby.Text = Constants.BoldCreatedBy;
-                    lbCreatedbyValue.Text = all[createdBy].DisplayText;
+                    lbCreatedbyValue.Text = all[createdBy].DisplayName;
                 }
                 else if (!string.IsNullOrEmpty(assignedBy))
                 {
-                    HttpRequestMessage requestAssigner = new HttpRequestMessage(HttpMethod.Get,ProductSetting.GraphUserPrefix + assignedBy);
-                    requestAssigner.Headers.Authorization = TaskApi.CachedApiResult.CreateAuthorizationHeader();
-                    var responseAssigner = await TaskApi.httpClient.SendAsync(requestAssigner);
-                    string responseStringAssigner = await responseAssigner.Content.ReadAsStringAsync();
-                    var resultAssigner = JsonConvert.DeserializeObject<Models.MsGraphUserResult>(responseStringAssigner);
+                    var resultAssigner = (await Task.Run(() => TaskApi.GetUserDetails(new List<string> { assignedBy })))?.FirstOrDefault();
 
                     if (resultAssigner != null)
                     {
                         lbCreatedby.Text = Constants.BoldAssignedBy;
                         lbCreatedbyValue.Text = resultAssigner.DisplayName;
-                        TaskApi.AddUserDetailsNew(resultAssigner.AzureObjectId, resultAssigner.DisplayName, resultAssigner.Mail ?? resultAssigner.UserPrincipalName);
+                        _allMembers.Add(resultAssigner);
                     }
                 }
                 else if (!string.IsNullOrEmpty(createdBy))
                 {
-                    HttpRequestMessage requestCreator = new HttpRequestMessage(HttpMethod.Get, ProductSetting.GraphUserPrefix + createdBy);
-                    requestCreator.Headers.Authorization = TaskApi.CachedApiResult.CreateAuthorizationHeader();
-                    var responseCreator = await TaskApi.httpClient.SendAsync(requestCreator);
-                    string responseStringCreator = await responseCreator.Content.ReadAsStringAsync();
-                    var resultCreator = JsonConvert.DeserializeObject<Models.MsGraphUserResult>(responseStringCreator);
+                    var resultCreator = (await Task.Run(() => TaskApi.GetUserDetails(new List<string> { createdBy })))?.FirstOrDefault();
 
                     if (resultCreator != null)
                     {
                         lbCreatedby.Text = Constants.BoldCreatedBy;
                         lbCreatedbyValue.Text = resultCreator.DisplayName;
-                        TaskApi.AddUserDetailsNew(resultCreator.AzureObjectId, resultCreator.DisplayName, resultCreator.Mail ?? resultCreator.UserPrincipalName);
+                        _allMembers.Add(resultCreator);
                     }
                 }
             }
@@ -574,7 +577,7 @@ namespace PlannerAddIn
         {
             try
             {
-                CurrentTdw = await TaskApi.GetTaskDetailsAsync(tw.id, tw.etag);
+                CurrentTdw = (await Task.Run(() => TaskApi.GetTaskDetails(new List<string> { tw.id })))?.FirstOrDefault();
                 if (CurrentTdw == null) return;
 
                 ShowProgressBar(false);
@@ -605,6 +608,11 @@ namespace PlannerAddIn
                 MessageBox.Show(Constants.AnErrorOccurredWhileGettingTaskDetails + ex.Message);
                 Log.Error(ex);
             }
+        }
+
+        private bool IsGuid(string value)
+        {
+            return Guid.TryParse(value, out _);
         }
     }
 }

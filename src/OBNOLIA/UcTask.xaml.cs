@@ -10,7 +10,6 @@ using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Threading;
 using Microsoft.Office.Interop.Outlook;
-using Microsoft.Office.Tools.Outlook;
 using PlannerAddIn.Consent;
 using Application = Microsoft.Office.Interop.Outlook.Application;
 using Exception = System.Exception;
@@ -32,8 +31,7 @@ namespace PlannerAddIn
                 return;
             }
             PlanSharePointDetails result = await Task.Run(() =>
-                JsonManager.DeserializeData<PlanSharePointDetails>(
-                    TaskApi.GetPlanSharepointDetails(selectedPlan.Id)));
+                    TaskApi.GetSharePointDetailForPlan(selectedPlan.PlanId));
             if (result == null || result.SharePointDetail == null ||
                 string.IsNullOrEmpty(result.SharePointDetail.SharepointSiteWorkLoadUrl)
                 )

@@ -14,9 +14,7 @@ using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using PlannerAddIn.Rest;
 using PlannerAddIn.Consent;
-using PlannerAddIn.Blls;
 using PlannerAddIn.BE;
 
 namespace PlannerAddIn
@@ -70,7 +68,7 @@ namespace PlannerAddIn
 
         private async void btnAssignITem_Click(Plan selectedPlan)
         {
-            List<LinkSetting> allLinkSetting = await Task.Run(() => DBRepository.Instance.GetAllLinkSettings());
+            List<LinkSetting> allLinkSetting = await Task.Run(() => LinkSetting.Load(selectedPlan.PlanId));
 
             await Task.Run(() =>
             {

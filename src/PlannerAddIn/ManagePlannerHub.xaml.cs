@@ -8,28 +8,23 @@ using log4net;
 using System.Windows.Markup;
 using System.Data;
 using Microsoft.Graph;
-using PlannerAddIn.Ribbon;
-using PlannerAddIn.Helpers;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using WF = System.Windows.Forms;
 using System.Collections.ObjectModel;
 using MahApps.Metro.Controls;
-using Microsoft.Office.Tools.Ribbon;
 using SD = System.Drawing;
 using System.Windows.Media;
 using System.Dynamic;
 using System.ComponentModel;
 using System.Windows.Input;
 using System.Windows.Documents;
-using PlannerAddIn.Excel;
 using System.Reflection;
 using CsvHelper;
 using System.Linq;
 using CsvHelper.Configuration;
 using ExcelDataReader;
 using OL = Microsoft.Office.Interop.Outlook;
-using PlannerAddIn.Commands;
 
 #pragma warning disable IDE1006 // Naming Styles
 #pragma warning disable IDE0008 // Use explicit type
@@ -43,7 +38,6 @@ namespace PlannerAddIn
 	/// </summary>
 	public partial class ManagePlannerHub : MetroWindow
     {
-		static ILog log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
 		public static ObservableCollection<TaskWrapper> AllTasks = new ObservableCollection<TaskWrapper>();
 		private void ckSelectTask_Checked(object sender, RoutedEventArgs e)
 		{
@@ -51,7 +45,7 @@ namespace PlannerAddIn
 			if (btnSelect == null)
 				return;
 
-			ResolvedTaskWrapper foundItem = AllResolvedTasks.Where(a => a.TaskWrapper.id == btnSelect.Tag.ToString()).FirstOrDefault();
+			ResolvedTaskWrapper foundItem = AllResolvedTasks.Where(a => a.id == btnSelect.Tag.ToString()).FirstOrDefault();
 			if (Convert.ToBoolean(btnSelect.IsChecked))
 			{
 				if (foundItem != null)
@@ -62,6 +56,13 @@ namespace PlannerAddIn
 				if (foundItem != null)
 					dgTasks.SelectedItems.Remove(foundItem);
 			}
+		}
+		private void dgTasks_SelectionChanged(object sender, SelectionChangedEventArgs e)
+		{
+			foreach (var item in e.AddedItems.OfType<ResolvedTaskWrapper>())
+				item.IsSelected = true;
+			foreach (var item in e.RemovedItems.OfType<ResolvedTaskWrapper>())
+				item.IsSelected = false;
 		}
 		private void ExecuteSearch(object x) { if (x is string) { if (toggleSubTask.IsChecked == true) System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource).Refresh(); else System.Windows.Data.CollectionViewSource.GetDefaultView(dgTasks.ItemsSource).Refresh(); } else if (x is TextBox) { tbSearch.Clear(); if (toggleSubTask.IsChecked == true) System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource).Refresh(); else System.Windows.Data.CollectionViewSource.GetDefaultView(dgTasks.ItemsSource).Refresh(); } }
 		private void gridTreeLinkTaskSort_MouseDown(object sender, MouseButtonEventArgs e)

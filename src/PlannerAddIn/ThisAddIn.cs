@@ -12,7 +12,6 @@ using log4net;
 using Microsoft.VisualStudio.Tools.Applications.Runtime;
 using PlannerAddIn.BE;
 using PlannerAddIn.Consent;
-using PlannerAddIn.Model;
 
 using Outlook = Microsoft.Office.Interop.Outlook;
 
@@ -24,6 +23,17 @@ namespace PlannerAddIn
     {
 
         private Outlook.Explorer ActiveExplorer { get; set; }
+        private Outlook.Items _taskItems;
+        private Outlook.Items _appointmentItems;
+        private readonly Dictionary<string, DateTime> _taskLastModifiedTime = new Dictionary<string, DateTime>();
+        private readonly Dictionary<string, DateTime> _appointmentLastModifiedTime = new Dictionary<string, DateTime>();
+
+        internal Outlook.Account MappedOutlookAccount { get; set; }
+
+        internal string GetResourceText(string key)
+        {
+            return Properties.Resources.ResourceManager.GetString(key);
+        }
 
         internal void UpdateTaskLastModifiedTime(string id, DateTime modifiedTime)
         {
@@ -243,6 +253,37 @@ namespace PlannerAddIn
                 {
                     Log.Info(@"Item unchanged:" + wi.Subject);
                 }
+            }
+            catch (Exception e)
+            {
+                Log.Error(e);
+            }
+        }
+
+        private void ThisAddIn_Startup(object sender, System.EventArgs e)
+        {
+            AddIn = this;
+            PlannerRibbon.Initialize(this, Application);
+            SetMappedOutlookAccount();
+            InitializeEvents();
+            InitializeAddIn();
+        }
+
+        internal void InitializeEvents()
+        {
+            try
+            {
+                if (_taskItems != null) _taskItems.ItemChange -= Item_Change;
+                if (_appointmentItems != null) _appointmentItems.ItemChange -= AppointmentItem_Change;
+                if (ActiveExplorer != null) ActiveExplorer.FolderSwitch -= ExplorersOnTaskFolder;
+                ActiveExplorer = Application.ActiveExplorer();
+                if (ActiveExplorer != null) ActiveExplorer.FolderSwitch += ExplorersOnTaskFolder;
+                if (MappedOutlookAccount == null) return;
+                var store = MappedOutlookAccount.DeliveryStore;
+                _taskItems = store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderTasks).Items;
+                _taskItems.ItemChange += Item_Change;
+                _appointmentItems = store.GetDefaultFolder(Outlook.OlDefaultFolders.olFolderCalendar).Items;
+                _appointmentItems.ItemChange += AppointmentItem_Change;
             }
             catch (Exception e)
             {

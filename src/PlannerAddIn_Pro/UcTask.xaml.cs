@@ -11,11 +11,15 @@ namespace PlannerAddIn
 {
     public partial class UcTask : UserControl
     {
+        private const string WARNING = "Warning";
+        private const string INFO = "Information";
+        private const string NO_COMPLETE_DATA = "Please enter a comment.";
+
         private async void LoadTaskRelatedData(TaskWrapper tw)
         {
             try
             {
-                var data = await System.Threading.Tasks.Task.Run(() => TaskApi.GetTaskDetails(tw.id));
+                var data = await System.Threading.Tasks.Task.Run(() => TaskApi.GetTaskDetails(new System.Collections.Generic.List<string> { tw.id }));
                 if (data == null)
                 {
                     return;

@@ -31,6 +31,8 @@ namespace PlannerAddIn
     /// </summary>
     public partial class UcTask : UserControl, IComponentConnector, IStyleConnector
     {
+        private List<TaskWrapper> _allPlanTasks;
+
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void PostMailForUpdates(TaskWrapper tw)
         {
@@ -481,7 +483,7 @@ namespace PlannerAddIn
                 LoadSubTasks(false);
                 return;
             }
-            LoadWebSettings();
+            BtnSharePoint_Click(sender, e);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -559,6 +561,45 @@ namespace PlannerAddIn
 
                 MessageBox.Show(Base64Decode("VW5hdXRob3JpemVk"), Base64Decode("V2FybmluZw=="), MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private async void LoadSubTasks(bool force)
+        {
+            try
+            {
+                Plan selectedPlan = ddbtnPlans.SelectedItem as Plan;
+                if (selectedPlan == null || CurrentTw == null)
+                {
+                    return;
+                }
+                if (force || _allPlanTasks == null)
+                {
+                    _allPlanTasks = await System.Threading.Tasks.Task.Run(() => TaskApi.GetAllTasks(selectedPlan.PlanId));
+                }
+                _treeLinkSetting = await System.Threading.Tasks.Task.Run(() => TreeLinkSetting.GetTreeForThisTask(selectedPlan.PlanId, CurrentTw.id));
+                _allSubTaskDetails.Clear();
+                if (_treeLinkSetting?.TaskLink != null)
+                {
+                    SubTaskDetails tree = new SubTaskDetails();
+                    AddRecursiveChildTasks(_allPlanTasks, new List<TaskLinkSetting> { _treeLinkSetting.TaskLink }, tree);
+                    foreach (SubTaskDetails item in tree.ChildTasks)
+                    {
+                        _allSubTaskDetails.Add(item);
+                    }
+                }
+            }
+            catch (Exception exc)
+            {
+                Log.Error(exc);
+            }
+            ShowProgressBar(false);
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        private string Base64Decode(string value)
+        {
+            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -17,7 +17,7 @@ namespace PlannerAddIn
         {
             log.Info("");
             ShowProgressBar(true);
-            var allplans = await System.Threading.Tasks.Task.Run(() => TaskApi.GetAssignedPlans());
+            var allplans = await System.Threading.Tasks.Task.Run(() => TaskApi.GetAllPlans());
             if (allplans.Count > 0)
             {
                 this.AllPlans = new ObservableCollection<Plan>(allplans);
@@ -55,7 +55,7 @@ namespace PlannerAddIn
                     dgTasks.ItemsSource = null;
                     var loadedTasks = new List<TaskWrapper>();
 
-                    var currentTasks = await System.Threading.Tasks.Task.Run(() => TaskApi.GetTaskWrappersByPlanID(selectedPlan.PlanId));
+                    var currentTasks = await System.Threading.Tasks.Task.Run(() => TaskApi.GetTasks(selectedPlan.PlanId));
                     if (currentTasks != null)
                     {
                         if (currentTasks.Items != null && currentTasks.Items.Count > 0)
@@ -72,12 +72,12 @@ namespace PlannerAddIn
                     {
                         this.AllTaskDetails = await System.Threading.Tasks.Task.Run(() =>
                         {
-                            var tasks = TaskApi.GetListOfTaskDetails(allIds);
+                            var tasks = TaskApi.GetTaskDetails(allIds);
                             var td = new ObservableCollection<TaskDetails>(tasks);
                             return td;
                         });
                     }
-                    AllCategories = await System.Threading.Tasks.Task.Run(() => TaskApi.GetCategories(selectedPlan.PlanId));
+                    AllCategories = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(selectedPlan.PlanId));
 
                     ResolveTaskWrapper(selectedPlan);
                 }
@@ -98,10 +98,11 @@ namespace PlannerAddIn
             try
             {
                 log.Info(selectedPlan.PlanId);
+                await Task.Delay(1500);
                 AllResolvedTasks.Clear();
                 if (AllPlanDetails.Count == 0)
                 {
-                    var allplans = await Task.Run(() => TaskApi.GetAssignedPlans());
+                    var allplans = await Task.Run(() => TaskApi.GetAllPlans());
                     if (allplans.Count > 0)
                     {
                         foreach (var pln in allplans)
@@ -122,10 +123,12 @@ namespace PlannerAddIn
 
                 if(AllPlanDetails.ContainsKey(selectedPlan.PlanId))
                 {
-                    foreach (var tw in AllTasks)
+                    for (int i = 0; i < AllTasks.Count; i++)
                     {
+                        var tw = AllTasks[i];
                         var rtw = await Task.Run(() => Resolve(selectedPlan, tw));
-                        if (dgTasks.Items.Contains(tw))
+                        rtw.iteration = i;
+                        if (dgTasks.ItemsSource != AllTasks || dgTasks.Items.Contains(tw))
                         {
                             AllResolvedTasks.Add(rtw);
                         }

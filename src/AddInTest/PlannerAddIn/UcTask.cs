@@ -31,8 +31,6 @@ namespace PlannerAddIn
 {
     public partial class UcTask
     {
-        private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
-
         #region Edit Subtask
 
         private void ShowEditSubTask(string id)
@@ -46,7 +44,7 @@ namespace PlannerAddIn
                 {
                     var uc = new UcTask();
                     uc.btnSave.Visibility = Visibility.Visible;
-                    var win = tw.title.GetWindow(500, 800, CanResize: true);
+                    var win = Common.GetWindow(tw.title, 500, 800, true, Brushes.White, false, false);
                     win.Resources = uc.Resources;
                     win.Content = uc;
                     uc.InitilaizeUsingTw(tw);
@@ -91,7 +89,7 @@ namespace PlannerAddIn
             }
             catch (Exception ex)
             {
-                Log.Error(ex.GetLogString());
+                Log.Error(ex);
             }
         }
 
@@ -116,7 +114,7 @@ namespace PlannerAddIn
 
                     if (!Directory.Exists(AttachedEmailFolderPath)) Directory.CreateDirectory(AttachedEmailFolderPath);
 
-                    var msgFilename = string.Format("{0}.{1}", mailItem.Subject.MakeValidFileName(), "msg");
+                    var msgFilename = string.Format("{0}.{1}", Validators.GetFileNameValid(mailItem.Subject, false), "msg");
 
                     var MsgFileName = Path.Combine(AttachedEmailFolderPath, msgFilename);
 
@@ -178,7 +176,7 @@ namespace PlannerAddIn
 
                         using (var writer = new StringWriter())
                         {
-                            var serializer = new FastXmlSerializer();
+                            var serializer = new System.Xml.Serialization.XmlSerializer(typeof(EmailRedirectInfo));
 
                             serializer.Serialize(writer, upmInfo);
 
@@ -221,8 +219,7 @@ namespace PlannerAddIn
 
                     #region Pushing Mail to OneDrive
 
-                    await Addin.IntegrationLocal.LocalFileProvider
-                        .UploadFileToAppFolderAsync(groupId, taskId, "Email", MsgFileName)
+                    await System.Threading.Tasks.Task.Run(() => TaskApi.UploadTaskAttachment(MsgFileName, taskId, groupId))
                         .ConfigureAwait(true);
 
                     File.Delete(MsgFileName);
@@ -231,7 +228,7 @@ namespace PlannerAddIn
 
                     #region Attaching to Tasks
 
-                    await TaskApi.AddStringAsTaskDescription(taskId, (string)lbComments.Tag, AttachmentForAll);
+                    UpdateCurrentT(await System.Threading.Tasks.Task.Run(() => TaskApi.UpdateTaskDetails(CurrentTdw, new TaskDetails { Id = CurrentTdw.Id, Notes = (string)lbComments.Tag + Environment.NewLine + AttachmentForAll }, CurrentTw)));
 
                     #endregion
 
@@ -242,7 +239,7 @@ namespace PlannerAddIn
             }
             catch (Exception ex)
             {
-                Log.Error(ex.GetLogString());
+                Log.Error(ex);
             }
             finally
             {
@@ -253,6 +250,23 @@ namespace PlannerAddIn
         private void UserControl_DragEnter(object sender, DragEventArgs e)
         {
             e.Effects = DragDropEffects.Copy;
+        }
+
+        private void LoadAttachedMail()
+        {
+            if (CurrentTdw == null) return;
+            tbDescription.Text = CurrentTdw.Notes;
+            _allAttachments.Clear();
+            foreach (var attach in CurrentTdw.Attachments)
+            {
+                _allAttachments.Add(new TaskAttachment { Id = attach.Id, Name = attach.Name, Address = attach.Url });
+            }
+        }
+
+        private async Task HideMessageAsync()
+        {
+            ShowProgressBar(false);
+            lbMessageAttachments.Visibility = Visibility.Collapsed;
         }
         #endregion
 

@@ -16,7 +16,6 @@ using Microsoft.Win32;
 using Newtonsoft.Json;
 using PlannerAddIn.Consent;
 using PlannerAddIn.BE;
-using PlannerAddIn.StringHelper;
 using Attachment = PlannerAddIn.Consent.Attachment;
 using ListView = System.Windows.Controls.ListView;
 using Panel = System.Windows.Controls.Panel;
@@ -32,8 +31,6 @@ namespace PlannerAddIn
         private ObservableCollection<Plan> AllPlans = new ObservableCollection<Plan>();
 
         private ObservableCollection<UserDetails> AllMembers = new ObservableCollection<UserDetails>();
-
-        internal static ObservableCollection<TaskWrapper> AllTasks;
 
         private ObservableCollection<TaskDetails> AllTaskDetails = new ObservableCollection<TaskDetails>();
 
@@ -148,15 +145,15 @@ namespace PlannerAddIn
             gridMain.Visibility = Visibility.Collapsed;
             progressBar.Visibility = Visibility.Visible;
 
-            AllCategories = AllPlanDetails[selectedPlan.PlanId].Categories;
+            AllCategories = AllPlanDetails[selectedPlan.PlanId].Categories ?? (AllPlanDetails[selectedPlan.PlanId].Categories = TaskApi.GetProjectDetails(selectedPlan.PlanId));
 
             AllResolvedTasks.Clear();
             AllTaskDetails.Clear();
 
             AllTasks.Clear();
-            AllTasks = TaskApi.GetPlannerTasks(selectedPlan.PlanId);
+            AllTasks = new ObservableCollection<TaskWrapper>(TaskApi.GetAllTasks(selectedPlan.PlanId));
 
-            AllTaskDetails = TaskApi.GetAllPlannerTaskDetail(AllTasks);
+            AllTaskDetails = new ObservableCollection<TaskDetails>(TaskApi.GetTaskDetails(AllTasks.Select(t => t.id).ToList()));
 
             //Update Categories
             if (AllCategories != null
@@ -214,13 +211,13 @@ namespace PlannerAddIn
                 if (AllTasks != null && AllTasks.Count > 0)
                 {
                     Plan thisPlan = AllPlans.FirstOrDefault(p => p.PlanId == selectedPlan.PlanId);
-                    PlannerAddIn.Consent.Bucket thisBucket = thisPlan.Buckets.FirstOrDefault(b => b.Name == lvFilters.SelectedItem.ToString());
+                    BucketWrapper thisBucket = thisPlan?.Buckets?.FirstOrDefault(b => b.name == lvFilters.SelectedItem?.ToString());
 
                     dgTasks.SelectionChanged -= dgTasks_SelectionChanged;
 
                     if (thisBucket != null)
                     {
-                        dgTasks.ItemsSource = AllResolvedTasks.Where(a => a.bucketId == thisBucket.Name);
+                        dgTasks.ItemsSource = AllResolvedTasks.Where(a => a.bucketId == thisBucket.name);
                     }
                     else
                     {
@@ -232,22 +229,7 @@ namespace PlannerAddIn
                 }
             }
 
-            treeLinkedTasks.Items.Clear();
-        }
-
-        private async void ResolveTaskWrapper(Plan selectedPlan)
-        {
-            await System.Threading.Tasks.Task.Delay(1500);
-
-            ResolvedTaskWrapper rtw;
-
-            for (int i = 0; i < AllTasks.Count; i++)
-            {
-                rtw = Resolve(selectedPlan, AllTasks[i]);
-                rtw.iteration = i;
-
-                AllResolvedTasks.Add(rtw);
-            }
+            AllRecursiveSubTasks.Clear();
         }
 
         private ResolvedTaskWrapper Resolve(Plan selectedPlan, TaskWrapper tw)

@@ -15,7 +15,7 @@ using System.Windows.Markup;
 
 namespace PlannerAddIn.UI
 {
-    public class SelectObject : MetroWindow, IComponentConnector
+    public partial class SelectObject : MetroWindow, IComponentConnector
     {
         private object selectedObject;
         private DateTime? startDate;
@@ -24,12 +24,6 @@ namespace PlannerAddIn.UI
         private ObservableCollection<BucketWrapper> _allBuckets;
         private ObservableCollection<UserDetails> _allMembers;
         private ObservableCollection<TaskCategory> _allCategories;
-        internal ListView lvObjects;
-        internal ListBox lvCategories;
-        internal DatePicker dtpStartDate;
-        internal DatePicker dtpDueDate;
-        internal Button btnOk;
-        private bool _contentLoaded;
 
         public object SelectedObject
         {
@@ -130,17 +124,17 @@ namespace PlannerAddIn.UI
                 return;
             lvObjects.Items.Add(new SelectionObject
             {
-                Id = Status.NotStarted.ToString(),
+                Id = "1",
                 Name = Status.NotStarted.ToString()
             });
             lvObjects.Items.Add(new SelectionObject
             {
-                Id = Status.InProgress.ToString(),
+                Id = "2",
                 Name = Status.InProgress.ToString()
             });
             lvObjects.Items.Add(new SelectionObject
             {
-                Id = Status.Completed.ToString(),
+                Id = "3",
                 Name = Status.Completed.ToString()
             });
         }
@@ -172,7 +166,7 @@ namespace PlannerAddIn.UI
             }
             else if (_allCategories != null && _allCategories.Count > 0)
             {
-                Categories = _allCategories.Where(a => a.Status == true).Select(b => Convert.ToInt32(b.Id)).ToList();
+                Categories = _allCategories.Where(a => a.Status == true).Select(b => _allCategories.IndexOf(b)).ToList();
                 DialogResult = new bool?(true);
             }
             else
@@ -187,47 +181,6 @@ namespace PlannerAddIn.UI
                 if (dtpDueDate.SelectedDate.HasValue)
                     DueDate = new DateTime?(dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime());
                 DialogResult = new bool?(true);
-            }
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        public void InitializeComponent()
-        {
-            if (_contentLoaded)
-                return;
-            _contentLoaded = true;
-            Application.LoadComponent(this, new Uri("/PlannerAddIn;component/ui/selectobject.xaml", UriKind.Relative));
-        }
-
-        [MethodImpl(MethodImplOptions.NoInlining)]
-        [EditorBrowsable(EditorBrowsableState.Never)]
-        [DebuggerNonUserCode]
-        [GeneratedCode("PresentationBuildTasks", "4.0.0.0")]
-        void IComponentConnector.Connect(int connectionId, object target)
-        {
-            switch (connectionId)
-            {
-                case 1:
-                    lvObjects = (ListView)target;
-                    break;
-                case 2:
-                    lvCategories = (ListBox)target;
-                    break;
-                case 3:
-                    dtpStartDate = (DatePicker)target;
-                    break;
-                case 4:
-                    dtpDueDate = (DatePicker)target;
-                    break;
-                case 5:
-                    btnOk = (Button)target;
-                    btnOk.Click += new RoutedEventHandler(btnOk_Click);
-                    break;
-                default:
-                    _contentLoaded = true;
-                    break;
             }
         }
     }

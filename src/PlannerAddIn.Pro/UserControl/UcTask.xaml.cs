@@ -12,10 +12,7 @@ using System.Windows.Markup;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using PlannerAddIn.BE;
-using PlannerAddIn.CacheLayer;
 using PlannerAddIn.Consent;
-using PlannerAddIn.MVVM;
-using PlannerAddIn.UserControl;
 using OL = Microsoft.Office.Interop.Outlook;
 
 namespace PlannerAddIn
@@ -48,7 +45,7 @@ namespace PlannerAddIn
                         {
                             _controller.SetIndeterminate();
                             await Task.Delay(1000);
-                            await Task.Run(() => SaveTask(currentTw));
+                            await Dispatcher.InvokeAsync(Save);
                             _controller.SetTitle("");
                             _controller.SetMessage(UIConstants.SaveSucccessful);
                             await Task.Delay(500);
@@ -189,12 +186,12 @@ namespace PlannerAddIn
                     var taskDetail = taskDetails.FirstOrDefault();
                     tbDescription.Text = taskDetail.Notes;
                     CurrentTdw = taskDetail;
-                    _ckList = new List<ChecklistItem>();
+                    _ckList.Clear();
                     if (taskDetail.Checklist != null && taskDetail.Checklist.Any())
                     {
-                        foreach (TaskChecklist ctasks in taskDetail.Checklist)
+                        foreach (Checklist ctasks in taskDetail.Checklist.Values)
                         {
-                            _ckList.Add(new ChecklistItem() { Title = ctasks.Title, IsChecked = ctasks.IsChecked });
+                            _ckList.Add(new TaskChecklist() { Id = ctasks.Id, Name = ctasks.Title, Status = ctasks.Completed, OrderHint = ctasks.OrderHint });
                         }
                     }
                     spInProgress.Visibility = Visibility.Visible;

@@ -388,7 +388,7 @@ namespace PlannerAddIn.Consent
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-        public static void SetTaskItemUsingWrapper(TaskItem ti, TaskWrapper tw)
+        public static void SetTaskItemUsingWrapper(this TaskItem ti, TaskWrapper tw)
         {
             Log.Info(string.Empty);
             bool setDueDateTime = true;

@@ -8,7 +8,6 @@ using System.Windows;
 using System.Windows.Controls;
 using PlannerAddIn.Consent;
 using PlannerAddIn.UI;
-using PlannerAddIn.Utility;
 using System.IO;
 using System.Text.RegularExpressions;
 using System.Net.Http;
@@ -197,7 +196,7 @@ namespace PlannerAddIn
                                         if (Application.Current != null)
                                         {
                                             Application.Current.Dispatcher.BeginInvoke(
-                                                   new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).RefreshAPI(this, null)));
+                                                   new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
                                         }
 
                                         return;
@@ -219,7 +218,7 @@ namespace PlannerAddIn
                                                 if (Application.Current != null)
                                                 {
                                                     Application.Current.Dispatcher.BeginInvoke(
-                                                           new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).RefreshAPI(this, null)));
+                                                           new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
                                                 }
                                             };
                                             return;
@@ -237,7 +236,7 @@ namespace PlannerAddIn
                                         if (Application.Current != null)
                                         {
                                             Application.Current.Dispatcher.BeginInvoke(
-                                                   new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).RefreshAPI(this, null)));
+                                                   new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
                                         }
                                     };
                                     return;
@@ -249,7 +248,7 @@ namespace PlannerAddIn
                 if (Application.Current != null)
                 {
                     Application.Current.Dispatcher.BeginInvoke(
-                              new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).RefreshAPI(this, null)));
+                              new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
                 }
             }
             else
@@ -257,7 +256,7 @@ namespace PlannerAddIn
                 if (Application.Current != null)
                 {
                     Application.Current.Dispatcher.BeginInvoke(
-                           new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).RefreshAPI(this, null)));
+                           new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
                 }
             }
 
@@ -278,7 +277,7 @@ namespace PlannerAddIn
 
                 if (rtw.childTasks.Count > 0)
                 {
-                    isChildTaskExists = IsActiveChildTaskExists(allTasks, rtw.childTasks.ToList());
+                    if (IsActiveChildTaskExists(allTasks, rtw.childTasks.ToList())) return true;
                 }
             }
 
@@ -518,7 +517,7 @@ namespace PlannerAddIn
                         };
                         AllSubTasks.Add(parent);
                         List<TaskWrapper> allTasks = await Task.Factory.StartNew(() => AllTasks.Where(t => t.BucketId.StartsWith(searchString)).ToList());
-                        var childTasks = TaskApi.GetTaskLinks(bucket.Name);
+                        var childTasks = TreeLinkSetting.Load(selectedPlan.PlanId)?.Where(t => t.TreeId == bucket.Name).Select(t => t.TaskLink).ToList();
 
                         if (allTasks != null)
                         {
@@ -556,6 +555,44 @@ namespace PlannerAddIn
         {
             log.Info("");
 
+            var allLinkSetting = await Task.Run(() =>
+            {
+                return LinkSetting.Load(selectedPlan.PlanId);
+            });
+
+            await Task.Run(() =>
+            {
+                Dispatcher.Invoke(() =>
+                {
+                    foreach (var task in AllTasks)
+                    {
+                        if (allLinkSetting == null || !allLinkSetting.Any(t => t.NewTaskId == task.id || t.ParentTaskId == task.id))
+                        {
+                            if (!ProductSetting.ShowCompletedTasks && task.percentComplete.HasValue)
+                            {
+                                if (task.percentComplete.Value == 3)
+                                {
+                                    continue;
+                                }
+                            }
+
+                            var resolvedTaskWrapper = new ResolvedTaskWrapper();
+
+                            resolvedTaskWrapper = Resolve(selectedPlan, task);
+
+                            resolvedTaskWrapper.isLinkedTask = false;
+
+                            AllRecursiveSubTasks.Add(resolvedTaskWrapper);
+
+                            AllSubTasks.Add(resolvedTaskWrapper);
+                        }
+                    }
+                    treeLinkedTasks.ItemsSource = AllRecursiveSubTasks;
+                    var myPlans = System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource);
+                    myPlans.Filter = InitializeFilter;
+                });
+            });
+
             AllTasks = new ObservableCollection<TaskWrapper>();
             if (selectedPlan == null)
             {
@@ -572,7 +609,7 @@ namespace PlannerAddIn
 
             try
             {
-                List<TaskWrapper> allTasks = TaskApi.GetAllSpecificTasks(planDetails.Groups.Select(g => g.GroupId).ToList());
+                List<TaskWrapper> allTasks = TaskApi.GetAllTasks(selectedPlan.PlanId);
                 IEnumerable<IEnumerable<TaskWrapper>> groupedBuckets = allTasks.GroupBy(t => t.BucketId).Select(g => g.ToList());
 
                 foreach (IEnumerable<TaskWrapper> bucketTasks in groupedBuckets)
@@ -637,7 +674,7 @@ namespace PlannerAddIn
                                 AllTasks.Add(task);
                             }
 
-                            ResolvedTaskWrapper resolvedTask = Resolve(selectedPlan, parent);
+                            ResolvedTaskWrapper resolvedTask = parent;
                             AllResolvedTasks.Add(resolvedTask);
                         }
                         catch (Exception ex)
@@ -695,6 +732,29 @@ namespace PlannerAddIn
                         AddRecursiveChildTasks(selectedPlan, allTasks, child.ChildTasks, treeId, ResolvedTaskWrapper);
                 }
             }
+        }
+
+        [MethodImpl(MethodImplOptions.NoInlining)]
+        ObservableCollection<TaskCategory> GetCategories(TaskWrapper tw, ProjectDetails planDetails)
+        {
+            var categories = new ObservableCollection<TaskCategory>();
+            var colors = new[] { System.Windows.Media.Color.FromRgb(240, 0, 255), System.Windows.Media.Color.FromRgb(255, 72, 0), System.Windows.Media.Color.FromRgb(255, 162, 0), System.Windows.Media.Color.FromRgb(182, 223, 3), System.Windows.Media.Color.FromRgb(1, 171, 153), System.Windows.Media.Color.FromRgb(0, 222, 255) };
+
+            for (int i = 0; planDetails?.Categories != null && i < planDetails.Categories.Count && i < colors.Length; i++)
+            {
+                var category = new TaskCategory
+                {
+                    Id = "category" + (i + 1),
+                    Map = "c" + (i + 1),
+                    Name = planDetails.Categories[i],
+                    Status = (!string.IsNullOrEmpty(planDetails.Categories[i]) && (tw.appliedCategories?.Contains(i) ?? false)),
+                    BgColor = new System.Windows.Media.SolidColorBrush(colors[i])
+                };
+                category.BgColor.Freeze();
+                categories.Add(category);
+            }
+
+            return categories;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

@@ -6,6 +6,7 @@ using System.Net;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using MahApps.Metro.Controls;
 using MahApps.Metro.Controls.Dialogs;
 using Microsoft.Office.Interop.Outlook;
@@ -40,17 +41,17 @@ namespace PlannerAddIn
         {
             if (tbPosts.Visibility == Visibility.Collapsed)
             {
-                await LoadPosts(true, conversationThreadId);
+                LoadPostData(taskId, conversationThreadId, planId);
             }
         }
 
         private async void LoadAssignees(string planId)
         {
-            PlanDetails details = await TaskApi.GetPlanDetails(planId);
-            if (details != null && details.sharedWith != null)
+            ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(planId));
+            if (details != null && details.SharedWith != null)
             {
-                string[] keys = details.sharedWith.Keys.ToArray();
-                var lookup = await TaskApi.GetGraphUsers(keys);
+                string[] keys = details.SharedWith.ToArray();
+                var lookup = (await System.Threading.Tasks.Task.Run(() => TaskApi.GetUserDetails(keys.ToList())))?.Where(u => !string.IsNullOrEmpty(u.ObjectID)).GroupBy(u => u.ObjectID).ToDictionary(g => g.Key, g => g.First());
                 if (lookup == null || lookup.Count == 0)
                     return;
                 foreach (string ch in keys)
@@ -59,7 +60,7 @@ namespace PlannerAddIn
                     {
                         MenuItem mi = new MenuItem
                         {
-                            Header = lookup[ch].displayName,
+                            Header = lookup[ch].DisplayName,
                             Tag = ch
                         };
                         mi.Click += MiAssignee_Click;
@@ -85,10 +86,10 @@ namespace PlannerAddIn
         private async void InitializeCategories(string currentPlanId)
         {
             miCategories.Items.Clear();
-            PlanDetails details = await TaskApi.GetPlanDetails(currentPlanId);
-            if (details != null && details.categoryDescriptions != null)
+            ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(currentPlanId));
+            if (details != null && details.Categories != null)
             {
-                foreach (var ch in details.categoryDescriptions)
+                foreach (var ch in details.Categories.Select((name, i) => new KeyValuePair<string, string>((i + 1).ToString(), name)))
                 {
                     MenuItem mi = new MenuItem
                     {
@@ -135,6 +136,12 @@ namespace PlannerAddIn
                     miCategories.Items.Add(mi);
                 }
             }
+        }
+
+        private Brush GetCategoryColor(string key)
+        {
+            string[] borders = { "BorderOrange", "BorderBrown", "BorderYellow", "BorderGreen", "BorderTeal", "BorderBlue", "BorderPink", "BorderLightOrange", "BorderLightGreen", "BorderLightTeal", "BorderLightBlue", "BorderLightPink", "BorderMaroon", "BorderPurple", "BorderSteel", "BorderGraphite" };
+            return int.TryParse(key, out int index) && index >= 1 && index <= borders.Length ? (Brush)this.Resources[borders[index - 1]] : (Brush)this.Resources["BorderOrange"];
         }
 
         private void SetControlVisibility(bool isVisible)
@@ -204,8 +211,9 @@ namespace PlannerAddIn
                 _allPlans = TaskApi.GetAllPlans(true);
                 if (_allPlans.Any())
                 {
+                    ddbtnPlans.Items.Clear();
                     ddbtnPlans.ItemsSource = _allPlans;
-                    ddbtnPlans.DisplayMemberPath = "PlanName";
+                    ddbtnPlans.DisplayMemberPath = Constants.Title;
                     Consent.Plan plan = _allPlans.FirstOrDefault(sp => sp.PlanId == CurrentTw.planId && !string.IsNullOrEmpty(sp.GroupId));
                     if (plan != null)
                         ddbtnPlans.SelectedItem = plan;
@@ -260,51 +268,8 @@ namespace PlannerAddIn
                     }
                 }
                 string taskId = CurrentTw.id;
-                IConversationThread thread;
-                if (CurrentTask == null)
-                {
-                    thread = TaskApi.PostDetachedTaskConversation(taskId, tbPost.Text, CurrentTw.planId, CurrentTw.conversationThreadId);
-                }
-                else
-                {
-                    thread = CurrentTask.PostTaskConversation(taskId, tbPost.Text, CurrentTw.conversationThreadId);
-                    if (thread == null) //Reply Failed!
-                    {
-                        if (CurrentTask.ConversationTopic != WebUtility.UrlEncode(CurrentTw.title))
-                        {
-                            thread = CurrentTask.PostTaskConversation(taskId, tbPost.Text, CurrentTw.conversationThreadId, true);
-                        }
-                    }
-                }
-
-                if (thread != null)
-                {
-                    string mId = thread.Messages?[0]?.Id;
-                    if (mId != null)
-                    {
-                        var info = new PLANNER_REFERENCE
-                        {
-                            PlanId = CurrentTw.planId,
-                            taskId = taskId,
-                            threadId = thread.Id,
-                            postId = mId
-                        };
-
-                        await TaskApi.UpdatePostAsync(thread.Id, mId, info);
-                        await TaskApi.UpdatePostAsync(thread.Id, mId, info, false);
-                        if (CurrentTask != null)
-                        {
-                            IMessage message = thread.Messages?.FirstOrDefault(m => m.Id == mId);
-                            CurrentTask.AddTaskReference(message);
-                            CurrentTask.Save();
-                            await LoadPosts(true, CurrentTw.conversationThreadId);
-                        }
-                    }
-                }
-                else
-                {
-                    MessageBox.Show("Unable to create!", "Error", MessageBoxButton.OK, MessageBoxImage.Asterisk);
-                }
+                PostMail(tbPost.Text);
+                LoadPostData(taskId, CurrentTw.conversationThreadId, CurrentTw.planId);
             }
             catch (Exception ex)
             {
@@ -428,7 +393,7 @@ namespace PlannerAddIn
             try
             {
                 if (att.Address.Equals(ld.Address, StringComparison.OrdinalIgnoreCase)
-                    && att.Name.Equals(ld.Name, StringComparison.OrdinalIgnoreCase))
+                    && att.Name.Equals(ld.DisplayText, StringComparison.OrdinalIgnoreCase))
                     return;
                 Consent.Attachment newAtt = new Consent.Attachment
                 {

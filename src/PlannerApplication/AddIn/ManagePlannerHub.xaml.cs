@@ -215,7 +215,7 @@ private void MetroWindow_ManagePlannerHub_Loaded(object sender, RoutedEventArgs 
 
                 ckShowCompletedTasks.IsChecked = ProductSetting.ShowCompletedTasks;
 
-                LoadPlans();
+                LoadPlansOnClick();
 
                 SetGroupByValues();
 
@@ -238,7 +238,7 @@ private void sbtnPlans_SelectionChanged(object sender, SelectionChangedEventArgs
             {
                 LoadPlanImage(plan);
 
-                LoadMembers(plan);
+                RefreshMembers(plan);
                 
                 InitializeTask(plan);
             }
@@ -446,7 +446,7 @@ private void btnAddNewTask_Click(object sender, RoutedEventArgs e)
 
             UcAddTask ucAddTask = new UcAddTask(selectedPlan != null ? selectedPlan.PlanId : string.Empty, ThisAddIn.AddIn.MappedOutlookAccount);
 
-            var metroWindow = Common.GetWindow("Create Task", 500, 600, true, Brushes.White, false);
+            var metroWindow = Common.GetWindow("Create Task", 500, 600, true, Brushes.White, false, false);
             metroWindow.Content = ucAddTask;
             metroWindow.Resources = ucAddTask.Resources;
             metroWindow.Show();
@@ -469,7 +469,7 @@ private void btnEditTask_Click(object sender, RoutedEventArgs e)
             if (btnTask != null && AllTasks.Count > 0)
             {
                 log.Info(btnTask.Tag.ToString());
-                var taskW = AllTasks.Where(m => m.taskId == btnTask.Tag.ToString()).FirstOrDefault();
+                var taskW = AllTasks.Where(m => m.id == btnTask.Tag.ToString()).FirstOrDefault();
 
                 _ucTask = new UcTask();
                 _ucTask.btnSave.Visibility = Visibility.Visible;
@@ -507,7 +507,7 @@ private void TaskWrapper_Changed(TaskWrapper updatedTw)
             if (plan == null)
                 return;
 
-            var filteredP = AllTasks.Where(m => m.taskId == updatedTw.taskId).FirstOrDefault();
+            var filteredP = AllTasks.Where(m => m.id == updatedTw.id).FirstOrDefault();
             if (filteredP != null)
             {
                 var index = AllTasks.IndexOf(filteredP);
@@ -520,7 +520,7 @@ private void TaskWrapper_Changed(TaskWrapper updatedTw)
             }
 
             //ResolvedTaskW updation --only if already created
-            var twr1 = AllResolvedTasks.FirstOrDefault(m => m.taskId == updatedTw.taskId);
+            var twr1 = AllResolvedTasks.FirstOrDefault(m => m.id == updatedTw.id);
 
             var resoledTaskW1 = Resolve(plan, updatedTw);
             if (twr1 != null)

@@ -21,7 +21,6 @@ using LogManager = log4net.LogManager;
 using log4net;
 using System.Reflection;
 using Microsoft.VisualBasic.FileIO;
-using static PlannerAddIn.Common.Constants;
 
 namespace PlannerAddIn.BE
 {

@@ -307,7 +307,7 @@ namespace PlannerAddIn.BE
             return date != new DateTime(4501, 1, 1);
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsEqual(string item1, string item2)
+        internal static bool IsEqual(this string item1, string item2)
         {
             bool ret = false;
             if (string.IsNullOrEmpty(item1) && string.IsNullOrEmpty(item2))
@@ -503,7 +503,7 @@ namespace PlannerAddIn.BE
             }
         }
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static bool IsChecklistChanged(Dictionary<string, Checklist> cklist, List<TaskChecklist> newCklist)
+        internal static bool IsChecklistChanged(this Dictionary<string, Checklist> cklist, List<TaskChecklist> newCklist)
         {
             bool isDiff = false;
             List<TaskChecklist> taskCklist = new List<TaskChecklist>();

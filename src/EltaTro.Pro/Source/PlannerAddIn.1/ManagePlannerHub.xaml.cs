@@ -16,7 +16,6 @@ using PlannerAddIn.Consent;
 using System.Configuration;
 using System.Diagnostics;
 using System.Data;
-using PlannerAddIn.AppConstant;
 using System.Collections.ObjectModel;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -309,7 +308,7 @@ namespace PlannerAddIn
                 LinkSetting setting = new LinkSetting();
                 setting.ParentTaskId = subtask.id;
                 setting.TreeId = subtask.treeId;
-                var taskUserControl = new UcAddTask(setting: setting, planId: SelectedPlan.PlanId);
+                var taskUserControl = new UcAddTask(linkSetting: setting, selectedPlanId: SelectedPlan.PlanId);
                 MetroWindow w = Common.GetWindow("Add Subtask To Task: " + subtask.title, 450, 600, true, Brushes.White, false, false);
                 w.Content = taskUserControl;
                 w.Resources = taskUserControl.Resources;
@@ -468,7 +467,7 @@ namespace PlannerAddIn
             Item.IsExpanded = false;
             foreach (var item in Item.Items)
             {
-                DependencyObject obj = treeLinkedTasks.ItemContainerGenerator.ContainerFromItem(item);
+                DependencyObject obj = Item.ItemContainerGenerator.ContainerFromItem(item);
                 if (obj != null)
                 {
                     TreeViewItem tvitem = (TreeViewItem)obj;
@@ -494,13 +493,13 @@ namespace PlannerAddIn
             for (int i = 0; i < 1; i++)
             {
                 // Start THE PROGRESSBAR
-                ShowHideProgBar(Visibility.Visible);
+                ShowProgressBar(true);
                 await Task.Delay(50);
                 log.Info("START: Attach Mail to Task");
-                AttachMaiToTask.iCalenderAttachOutlookMailTask_Click(SelectedPlan.PlanId);
+                btnAssignITem_Click2(sender, e);
 
                 // Stop the progressbar
-                ShowHideProgBar(Visibility.Collapsed);
+                ShowProgressBar(false);
                 log.Info("END: Attach Mail to Task");
                 _treeLinkedTasksSortAdorner = null;
                 Refresh();

@@ -91,6 +91,32 @@ namespace PlannerAddIn
 
         public System.Collections.ObjectModel.ObservableCollection<TaskCategory> categories { get; set; } = new System.Collections.ObjectModel.ObservableCollection<TaskCategory>();
         public System.Collections.ObjectModel.ObservableCollection<ResolvedTaskWrapper> childTasks { get; set; } = new System.Collections.ObjectModel.ObservableCollection<ResolvedTaskWrapper>();
+        [Newtonsoft.Json.JsonIgnore]
+        public System.Collections.ObjectModel.ObservableCollection<TaskCategory> Categories { get { return categories; } set { categories = value; } }
+        [Newtonsoft.Json.JsonIgnore]
+        public string BucketId { get { return bucketId; } set { bucketId = value; } }
+        public string taskId { get; set; }
+        public PlannerAddIn.Consent.TaskWrapper TaskWrapper { get; set; }
+        public bool IsSelected { get; set; }
+        public string tree { get; set; }
+        public ResolvedTaskWrapper parentTask { get; set; }
+        public bool isParentDeleted { get; set; }
+        public System.Collections.Generic.List<PlannerAddIn.Consent.TaskWrapper> tasks { get; set; }
+        public PlannerAddIn.Consent.PriorityCategory PriorityCategory { get; set; }
+        public int Priority { get; set; }
+        public string bucketPath { get; set; }
+        public System.Collections.Generic.List<Group> Buckets { get; set; }
+        public bool IsMail { get; set; }
+        public int type { get; set; }
+        public string ChildIds { get; set; }
+        public PlannerAddIn.Consent.ProgressCategory ProgressCategory { get; set; }
+        public int Progress { get; set; }
+        public string ProgressCell { get; set; }
+        public string assignee { get; set; }
+        public int IsArchived { get; set; }
+        public string status { get; set; }
+        public DateTime? date { get; set; }
+        public int iteration { get; set; }
         private FontWeight _fontWght = FontWeights.Normal;
         public FontWeight fontWght { get { return _fontWght; } set { _fontWght = value; } }
 

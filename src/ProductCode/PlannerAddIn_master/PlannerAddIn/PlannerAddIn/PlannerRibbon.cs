@@ -34,6 +34,7 @@ namespace PlannerAddIn
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod()?.DeclaringType);
         private static IRibbonUI _ribbon;
         private static Application _application;
+        private static ThisAddIn _addIn;
 
 
         private static bool IsSyncInProgress = false;

@@ -167,6 +167,7 @@ namespace PlannerAddIn.Consent
             _neverTryAgain = false;
             var signin = new Signin(true);
             signin.ShowDialog();
+            WebSetting = signin.WebSetting;
             SetWebSettingIfNull();
         }
 
@@ -253,7 +254,7 @@ namespace PlannerAddIn.Consent
             {
                 var bucketswrapper = Get<BucketsWrapper>(WebSetting.CookieCollection, WebSetting.UrlPrefix + "api/plannerBuckets/plans/" + planId);
                 var buckets = bucketswrapper?.Buckets?.OrderByDescending(a => a.orderHint).ToList();
-                return new BucketsWrapper { Buckets = buckets, Success = bucketswrapper.Success };
+                return new BucketsWrapper { Buckets = buckets, Success = bucketswrapper.Success, Groups = bucketswrapper.Groups };
             }
             catch (Exception ex)
             {

@@ -1,0 +1,6 @@
+namespace PlannerAddIn.BE
+{
+    public class Collaboration
+    {
+    }
+}

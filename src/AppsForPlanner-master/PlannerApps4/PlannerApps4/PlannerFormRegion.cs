@@ -1,0 +1,47 @@
+namespace PlannerAddIn
+{
+    using System;
+    using System.Windows.Forms;
+    using System.Windows.Forms.Integration;
+
+    using Microsoft.Office.Tools.Outlook;
+
+    /// <summary>
+    ///     Form region of an item synced from Planner: its Planner task.
+    /// </summary>
+    internal class PlannerFormRegion : FormRegionBase
+    {
+        #region Fields
+
+        private readonly UcTask view;
+
+        #endregion
+
+        #region Constructors and Destructors
+
+        /// <summary>
+        /// Initializes a new instance of the <see cref="PlannerFormRegion"/> class.
+        /// </summary>
+        /// <param name="formRegion">
+        /// The Outlook form region.
+        /// </param>
+        public PlannerFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            : base(Globals.Factory, formRegion)
+        {
+            this.view = new UcTask();
+            this.Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = this.view });
+            this.FormRegionShowing += this.PlannerFormRegion_FormRegionShowing;
+        }
+
+        #endregion
+
+        #region Methods
+
+        private void PlannerFormRegion_FormRegionShowing(object sender, EventArgs e)
+        {
+            this.view.Initilaize(this.OutlookItem);
+        }
+
+        #endregion
+    }
+}
