@@ -1,4 +1,3 @@
-using Newtonsoft.Json;
 using System.Collections.Generic;
 using System.Net;
 
@@ -9,21 +8,11 @@ namespace PlannerAddIn.Consent
     /// </summary>
     public class Plan
     {
-        public string Id { get; set; }
         public string PlanId { get; set; }
         public string GroupId { get; set; }
         public string DisplayName { get; set; }
         public List<BucketWrapper> Buckets { get; set; }
         public List<UserDetails> RosterMembers { get; set; }
-    }
-
-    /// <summary>
-    /// Model representing the details of a plan - https://docs.microsoft.com/en-us/graph/api/resources/plannerplandetails?view=graph-rest-1.0
-    /// </summary>
-    public class PlanDetails
-    {
-        public Dictionary<string, bool> sharedWith { get; set; }
-        public Dictionary<string, string> categoryDescriptions { get; set; }
     }
 
     public class BucketWrapper
@@ -82,14 +71,6 @@ namespace PlannerAddIn.Consent
         public string Email { get; set; }
         public string DisplayName { get; set; }
         public bool? AddRecipients { get; set; }
-    }
-
-    public static class JsonManager
-    {
-        public static T DeserializeData<T>(string data)
-        {
-            return JsonConvert.DeserializeObject<T>(data);
-        }
     }
 }
 

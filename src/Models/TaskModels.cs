@@ -10,7 +10,6 @@ namespace PlannerAddIn.Consent
     public class TaskWrapper
     {
         public string id { get; set; }
-        public string taskId { get; set; }
         public string title { get; set; }
         public string planId { get; set; }
         public string bucketId { get; set; }
@@ -34,17 +33,13 @@ namespace PlannerAddIn.Consent
         /// </summary>
         public List<int> appliedCategories { get; set; }
         public string conversationThreadId { get; set; }
-        public string description { get; set; }
-        [JsonIgnore]
-        public string Description { get { return description; } set { description = value; } }
+        public string Description { get; set; }
         public bool? hasDescription { get; set; }
         public string orderHint { get; set; }
         public string previewType { get; set; }
         public string status { get; set; }
         public int resolved { get; set; }
         public string Etag { get; set; }
-        [JsonIgnore]
-        public string etag { get { return Etag; } set { Etag = value; } }
         public object CreatedInService { get; set; }
         public object CurrentUserRights { get; set; }
         public object OnTimeline { get; set; }
@@ -162,27 +157,5 @@ namespace PlannerAddIn.Consent
     {
         File,
         Folder
-    }
-
-    /// <summary>
-    /// Reference to a planner task written into a group conversation post
-    /// </summary>
-    public class PLANNER_REFERENCE
-    {
-        public string PlanId { get; set; }
-        public string taskId { get; set; }
-        public string threadId { get; set; }
-        public string postId { get; set; }
-    }
-
-    public interface IConversationThread
-    {
-        string Id { get; }
-        IList<IMessage> Messages { get; }
-    }
-
-    public interface IMessage
-    {
-        string Id { get; }
     }
 }

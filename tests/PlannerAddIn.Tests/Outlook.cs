@@ -1,4 +1,7 @@
 using Microsoft.Office.Interop.Outlook;
+using Xunit;
+
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
 
 namespace PlannerAddIn.Tests
 {
@@ -6,9 +9,18 @@ namespace PlannerAddIn.Tests
     {
         internal static TaskItem NewTask()
         {
+            return (TaskItem)NewItem(OlDefaultFolders.olFolderTasks, OlItemType.olTaskItem);
+        }
+
+        internal static AppointmentItem NewAppointment()
+        {
+            return (AppointmentItem)NewItem(OlDefaultFolders.olFolderCalendar, OlItemType.olAppointmentItem);
+        }
+
+        private static object NewItem(OlDefaultFolders folder, OlItemType type)
+        {
             var app = new Application("anna@example.com");
-            var folder = app.Session.Accounts[1].DeliveryStore.GetDefaultFolder(OlDefaultFolders.olFolderTasks);
-            return (TaskItem)folder.Items.Add(OlItemType.olTaskItem);
+            return app.Session.Accounts[1].DeliveryStore.GetDefaultFolder(folder).Items.Add(type);
         }
     }
 }

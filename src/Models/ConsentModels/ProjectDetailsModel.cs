@@ -28,10 +28,5 @@ namespace PlannerAddIn.Consent
 
         public List<String> Categories { get; set; }
 
-        /// <summary>
-        /// Plans of the groups the project spans
-        /// </summary>
-        public List<Plan> Groups { get; set; }
-
     }
 }

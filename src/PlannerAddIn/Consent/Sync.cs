@@ -361,6 +361,10 @@ namespace PlannerAddIn.Consent
             {
                 appointment.SetCategories(string.Join(",", tw.appliedCategories.Select(x => "Category" + (x + 1))));
             }
+            else
+            {
+                appointment.SetCategories(string.Empty);
+            }
 
             // Do Not Remind for completed tasks
             if (tw.percentComplete.HasValue && tw.percentComplete.Value == 3)
@@ -432,10 +436,10 @@ namespace PlannerAddIn.Consent
 
             //set ReminderTime and ReminderSet
             if ((ProductSetting.SyncToTaskReminder) && setDueDateTime &&
-                DateTime.TryParseExact(ProductSetting.ReminderTime, "H:mm", CultureInfo.InvariantCulture,
+                DateTime.TryParseExact(ProductSetting.ReminderTime.Replace("midnight", "am").Replace("noon", "pm"), "h:mm tt", CultureInfo.InvariantCulture,
                     DateTimeStyles.None, out DateTime result))
             {
-                if (ProductSetting.RemindWithStartOrDueDate.Equals("StartDate",
+                if (ProductSetting.RemindWithStartOrDueDate.Equals("start",
                     StringComparison.OrdinalIgnoreCase))
                 {
                     if (tw.startDateTime != null)
@@ -445,7 +449,7 @@ namespace PlannerAddIn.Consent
                         ti.ReminderSet = true;
                     }
                 }
-                else if (ProductSetting.RemindWithStartOrDueDate.Equals("DueDate",
+                else if (ProductSetting.RemindWithStartOrDueDate.Equals("end",
                     StringComparison.OrdinalIgnoreCase))
                 {
                     if (tw.dueDateTime != null)

@@ -95,8 +95,6 @@ namespace PlannerAddIn
         public System.Collections.ObjectModel.ObservableCollection<TaskCategory> Categories { get { return categories; } set { categories = value; } }
         [Newtonsoft.Json.JsonIgnore]
         public string BucketId { get { return bucketId; } set { bucketId = value; } }
-        public string taskId { get; set; }
-        public PlannerAddIn.Consent.TaskWrapper TaskWrapper { get; set; }
         public bool IsSelected { get; set; }
         public string tree { get; set; }
         public ResolvedTaskWrapper parentTask { get; set; }

@@ -119,7 +119,7 @@ namespace PlannerAddIn
             {
                 if (item is MailItem mailItem)
                 {
-                    if (!mailItem.MessageClass.Equals("IPM.Task", StringComparison.OrdinalIgnoreCase))
+                    if (!mailItem.MessageClass.Equals(Resources.mail_messageclass, StringComparison.OrdinalIgnoreCase))
                     {
                         mailItems.Add(mailItem);
                     }
@@ -213,7 +213,7 @@ namespace PlannerAddIn
             {
                 if (item is TaskItem taskItem)
                 {
-                    if (!taskItem.MessageClass.Equals("IPM.Note", StringComparison.OrdinalIgnoreCase))
+                    if (!taskItem.MessageClass.Equals(MessageClassString.TaskMessageClass, StringComparison.OrdinalIgnoreCase))
                     {
                         outlookTasks.Add(taskItem);
                     }
@@ -414,13 +414,13 @@ namespace PlannerAddIn
             var remind = ProductSetting.RemindNDaysBefore;
             switch (remind.ToString())
             {
-                case "11":
+                case "15":
                     return 11;
-                case "12":
+                case "30":
                     return 12;
-                case "13":
+                case "60":
                     return 13;
-                case "14":
+                case "90":
                     return 14;
             }
             return ProductSetting.RemindNDaysBefore;
@@ -454,7 +454,7 @@ namespace PlannerAddIn
                     return "id10AM";
                 case "11:00 am":
                     return "id11AM";
-                case "12:10 noon":
+                case "12:00 noon":
                     return "id12PM";
                 case "1:00 pm":
                     return "id1PM";
@@ -580,7 +580,7 @@ namespace PlannerAddIn
                     ProductSetting.ReminderTime = "11:00 am";
                     break;
                 case "id12PM":
-                    ProductSetting.ReminderTime = "12:10 noon";
+                    ProductSetting.ReminderTime = "12:00 noon";
                     break;
                 case "id1PM":
                     ProductSetting.ReminderTime = "1:00 pm";
