@@ -556,7 +556,7 @@ namespace PlannerAddIn.UI
                         }
                         if (ti != null)
                         {
-                            ti.MessageClass = @"IPM.Task.";
+                            ti.MessageClass = MessageClassString.TaskMessageClass;
                             Sync.SetTaskItemUsingWrapper(ti, newWrapper.CurrentItem);
                             ti.Save();
                         }
@@ -568,7 +568,7 @@ namespace PlannerAddIn.UI
                                 AttachMailAsAttachmentInTask(mi, newWrapper.CurrentItem.id, p.GroupId);
                             }
 
-                            mi.MessageClass = @"IPM.TaskPlann.";
+                            mi.MessageClass = Properties.Resources.mail_messageclass;
                             Dictionary<string, List<string>> newUdf = mi.GetListString(PlannerAddIn.BE.ProductSetting.UserDefinedField_Id);
                             if (newUdf.Count == 0 || !newUdf.ContainsKey(newWrapper.CurrentItem.planId))
                             {
@@ -585,7 +585,7 @@ namespace PlannerAddIn.UI
                                 TaskItem newTi = this.OutlookAccount.DeliveryStore.GetDefaultFolder(OlDefaultFolders.olFolderTasks).Items.Add(OlItemType.olTaskItem) as TaskItem;
                                 if (newTi != null)
                                 {
-                                    newTi.MessageClass = @"IPM.Task.";
+                                    newTi.MessageClass = MessageClassString.TaskMessageClass;
                                     Sync.SetTaskItemUsingWrapper(newTi, newWrapper.CurrentItem);
                                     newTi.Save();
                                 }

@@ -133,7 +133,7 @@ namespace PlannerAddIn
             {
                 if (_rowsSorted != null) return _rowsSorted;
                 _rowsSorted = CollectionViewSource.GetDefaultView(_allPosts);
-                _rowsSorted.SortDescriptions.Add(new SortDescription("CreatedDateTime", ListSortDirection.Descending));
+                _rowsSorted.SortDescriptions.Add(new SortDescription("LastModifiedTime", ListSortDirection.Descending));
                 return _rowsSorted;
             }
         }

@@ -1,10 +1,7 @@
 // Stand-in for CsvHelper.Excel (not served): ExcelParser/ExcelSerializer read and write the first worksheet of an
-// Excel workbook with ClosedXML. The add-in's file dialogs also offer .csv names, so a file that is not a workbook
-// is read, and a name without a workbook extension is written, as comma separated text.
+// Excel workbook with ClosedXML.
 using System;
-using System.IO;
 using System.Linq;
-using System.Text;
 using ClosedXML.Excel;
 using CsvHelper.Configuration;
 
@@ -14,21 +11,13 @@ namespace CsvHelper.Excel
     {
         private readonly XLWorkbook _workbook;
         private readonly IXLRange _range;
-        private readonly CsvParser _textParser;
         private int _row;
 
         public ExcelParser(string path, CsvConfiguration configuration = null)
         {
             Configuration = configuration ?? new CsvConfiguration();
-            if (IsWorkbook(path))
-            {
-                _workbook = new XLWorkbook(path);
-                _range = _workbook.Worksheet(1).RangeUsed();
-            }
-            else
-            {
-                _textParser = new CsvParser(new StreamReader(path, Encoding.UTF8, true), Configuration);
-            }
+            _workbook = new XLWorkbook(path);
+            _range = _workbook.Worksheet(1).RangeUsed();
         }
 
         public CsvConfiguration Configuration { get; }
@@ -36,8 +25,6 @@ namespace CsvHelper.Excel
         /// <summary>The next row of the used range (every row as wide as the range), or null after the last one.</summary>
         public string[] Read()
         {
-            if (_textParser != null)
-                return _textParser.Read();
             if (_range == null || _row >= _range.RowCount())
                 return null;
             _row++;
@@ -48,29 +35,15 @@ namespace CsvHelper.Excel
 
         public void Dispose()
         {
-            _workbook?.Dispose();
-            _textParser?.Dispose();
-        }
-
-        // An xlsx workbook is a zip package: it starts with "PK\x03\x04".
-        private static bool IsWorkbook(string path)
-        {
-            using (var stream = File.OpenRead(path))
-            {
-                var signature = new byte[4];
-                return stream.Read(signature, 0, 4) == 4 && signature[0] == 0x50 && signature[1] == 0x4B && signature[2] == 3 && signature[3] == 4;
-            }
+            _workbook.Dispose();
         }
     }
 
     public class ExcelSerializer : ICsvSerializer
     {
-        private static readonly string[] WorkbookExtensions = { ".xlsx", ".xlsm", ".xltx", ".xltm" };
-
         private readonly string _path;
         private readonly XLWorkbook _workbook;
         private readonly IXLWorksheet _worksheet;
-        private readonly CsvSerializer _textSerializer;
         private int _row;
 
         /// <summary>Writes to a new worksheet "Export", saved to the path when disposed.</summary>
@@ -78,26 +51,14 @@ namespace CsvHelper.Excel
         {
             _path = path;
             Configuration = configuration ?? new CsvConfiguration();
-            if (WorkbookExtensions.Contains(Path.GetExtension(path), StringComparer.OrdinalIgnoreCase))
-            {
-                _workbook = new XLWorkbook();
-                _worksheet = _workbook.Worksheets.Add("Export");
-            }
-            else
-            {
-                _textSerializer = new CsvSerializer(new StreamWriter(path, false, new UTF8Encoding(true)), Configuration);
-            }
+            _workbook = new XLWorkbook();
+            _worksheet = _workbook.Worksheets.Add("Export");
         }
 
         public CsvConfiguration Configuration { get; }
 
         public void Write(string[] record)
         {
-            if (_textSerializer != null)
-            {
-                _textSerializer.Write(record);
-                return;
-            }
             _row++;
             for (int i = 0; i < record.Length; i++)
             {
@@ -111,12 +72,8 @@ namespace CsvHelper.Excel
 
         public void Dispose()
         {
-            if (_workbook != null)
-            {
-                _workbook.SaveAs(_path);
-                _workbook.Dispose();
-            }
-            _textSerializer?.Dispose();
+            _workbook.SaveAs(_path);
+            _workbook.Dispose();
         }
     }
 }
