@@ -78,6 +78,11 @@ namespace PlannerAddIn.UI
                 // Writes all of the data in the rows of the ReportData structure to the file previously opened.
                 foreach (DataRow dr in reportData.Rows)
                 {
+                    if (backgroundWorker1.CancellationPending)
+                    {
+                        e.Cancel = true;
+                        break;
+                    }
                     for (int x = 0; x < reportData.Columns.Count; x++)
                     {
                         fileWriter.WriteField(dr[x]);
@@ -89,12 +94,22 @@ namespace PlannerAddIn.UI
 
         private void BackgroundWorker1_RunWorkerCompleted(object sender, RunWorkerCompletedEventArgs e)
         {
-            if (e.Cancelled == false)
+            if (e.Error != null)
+            {
+                Log.Error(e.Error);
+                Close();
+                MessageBox.Show("Export failed: " + e.Error.Message, "Alert", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
+            else if (e.Cancelled == false)
             {
 
                 // Closes the form and shows a message box.
                 Close();
                 MessageBox.Show("CSV File was successfully exported.", "Information", MessageBoxButton.OK, MessageBoxImage.Information);
+            }
+            else
+            {
+                System.IO.File.Delete(filePath);
             }
         }
 

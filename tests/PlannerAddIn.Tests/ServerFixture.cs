@@ -20,26 +20,24 @@ namespace PlannerAddIn.Tests
     }
 
     /// <summary>
-    /// Runs stubs/PlannerServer on a free loopback port, points the SiteUrl and LicenseUrl settings at it
+    /// Runs stubs/PlannerServer at the address of the SiteUrl setting (LicenseUrl names the same server)
     /// and signs in the way the Signin window does.
     /// </summary>
     public sealed class ServerFixture : IDisposable
     {
         readonly Process _server;
-        readonly Configuration _config = ConfigurationManager.OpenExeConfiguration(ConfigurationUserLevel.None);
-        readonly string _siteUrl, _licenseUrl;
 
-        public string Url { get; }
+        public string Url { get; } = ConfigurationManager.AppSettings["SiteUrl"];
         public WebSetting WebSetting { get; }
 
         public ServerFixture()
         {
             var root = Path.GetFullPath(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "../../../../.."));
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            var port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            Url = "http://127.0.0.1:" + port + "/";
+            var port = new Uri(Url).Port;
+            if (Answers(port))
+            {
+                throw new InvalidOperationException("Port " + port + " of the SiteUrl setting is already in use.");
+            }
 
             var output = new StringBuilder();
             _server = new Process
@@ -53,23 +51,24 @@ namespace PlannerAddIn.Tests
             _server.Start();
             _server.BeginOutputReadLine();
             _server.BeginErrorReadLine();
-            for (var waited = 0; !Answers(port); waited += 200)
+            try
             {
-                if (_server.HasExited || waited > 60000)
+                for (var waited = 0; !Answers(port); waited += 200)
                 {
-                    Dispose();
-                    lock (output) throw new InvalidOperationException("PlannerServer did not start: " + output);
+                    if (_server.HasExited || waited > 60000)
+                    {
+                        lock (output) throw new InvalidOperationException("PlannerServer did not start: " + output);
+                    }
+                    Thread.Sleep(200);
                 }
-                Thread.Sleep(200);
+                WebSetting = SignIn("anna@example.com");
+                TaskApi.WebSetting = WebSetting;
             }
-
-            _siteUrl = SetAppSetting("SiteUrl", Url);
-            _licenseUrl = SetAppSetting("LicenseUrl", Url + "api/license/");
-            _config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-
-            WebSetting = SignIn("anna@example.com");
-            TaskApi.WebSetting = WebSetting;
+            catch
+            {
+                Dispose();
+                throw;
+            }
         }
 
         /// <summary>Signs in at the SiteUrl setting as Signin.btnSignin_Click does.</summary>
@@ -121,22 +120,6 @@ namespace PlannerAddIn.Tests
                 _server.WaitForExit(10000);
             }
             _server.Dispose();
-            if (_siteUrl == null)
-            {
-                return;
-            }
-            SetAppSetting("SiteUrl", _siteUrl);
-            SetAppSetting("LicenseUrl", _licenseUrl);
-            _config.Save();
-            ConfigurationManager.RefreshSection("appSettings");
-        }
-
-        string SetAppSetting(string key, string value)
-        {
-            var setting = _config.AppSettings.Settings[key];
-            var old = setting.Value;
-            setting.Value = value;
-            return old;
         }
 
         static bool Answers(int port)

@@ -169,6 +169,10 @@ namespace PlannerAddIn.UI
                 Categories = _allCategories.Where(a => a.Status == true).Select(b => _allCategories.IndexOf(b)).ToList();
                 DialogResult = new bool?(true);
             }
+            else if (lvObjects.HasItems)
+            {
+                MessageBox.Show("Select an item from the list", "Planner", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+            }
             else
             {
                 if (!dtpStartDate.SelectedDate.HasValue && !dtpDueDate.SelectedDate.HasValue)

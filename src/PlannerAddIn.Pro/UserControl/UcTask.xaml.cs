@@ -133,7 +133,7 @@ namespace PlannerAddIn
                 {
                     _allBuckets = new ObservableCollection<BucketWrapper>(buckets.Buckets);
                     ddbtnBuckets.ItemsSource = buckets.Buckets;
-                    ddbtnBuckets.DisplayMemberPath = UIConstants.DisplayName;
+                    ddbtnBuckets.DisplayMemberPath = Constants.Name;
                     var matchingBucket = buckets.Buckets.FirstOrDefault(a => a.id.Equals(currentBucketId));
                     ddbtnBuckets.SelectedItem = matchingBucket ?? buckets.Buckets.FirstOrDefault();
                 }

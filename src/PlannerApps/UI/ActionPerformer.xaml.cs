@@ -55,7 +55,7 @@ namespace PlannerAddIn.UI
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
             _taskwrapper = actionObjects;
-            _isDelete = true;
+            _isDelete = isDelete;
             lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
         }
 
@@ -209,7 +209,7 @@ namespace PlannerAddIn.UI
 
         private void LoadDataGrid(List<Dictionary<string, object>> actionResults)
         {
-            if (actionResults != null)
+            if (actionResults != null && actionResults.Count > 0)
             {
                 var singleDict = actionResults[0];
                 dgvReports.Columns.Clear();
@@ -343,8 +343,12 @@ namespace PlannerAddIn.UI
 
         private void btnExport_Click(object sender, RoutedEventArgs e)
         {
+            if (dgvReports.ItemsSource == null)
+            {
+                return;
+            }
             var saveFileDialog = new SaveFileDialog();
-            saveFileDialog.Filter = "XLSX|*.xlsx|Csv|*.csv";
+            saveFileDialog.Filter = "XLSX|*.xlsx";
             if (saveFileDialog.ShowDialog() == true)
             {
                 Export(saveFileDialog.FileName);

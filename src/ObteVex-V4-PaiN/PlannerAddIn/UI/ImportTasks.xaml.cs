@@ -90,7 +90,7 @@ namespace PlannerAddIn.UI
             {
                 var txtboxLoc = tbBrowse;
                 var dlg = new Microsoft.Win32.OpenFileDialog();
-                dlg.Filter = "CSV Files (*.csv)|*.csv";
+                dlg.Filter = "Excel sheet (.xlsx)|*.xlsx";
                 dlg.Multiselect = false;
                 if (dlg.ShowDialog().Value)
                 {
@@ -98,7 +98,7 @@ namespace PlannerAddIn.UI
                     {
                         foreach (DataGridColumn columns in dgvReports.Columns)
                         {
-                            (((columns as DataGridTextColumn).Header as StackPanel).Children[1] as ComboBox).SelectedValue = "NONE";
+                            (((columns as DataGridTextColumn).Header as StackPanel).Children[1] as ComboBox).SelectedValue = "NONE".ToLower();
                         }
                     }
                     txtboxLoc.Text = string.Join(",", dlg.FileNames);
@@ -184,7 +184,7 @@ namespace PlannerAddIn.UI
                 cmb.BorderThickness = new Thickness(1);
                 cmb.SelectionChanged += ComboBox_SelectionChanged;
                 cmb.DisplayMemberPath = "Value";
-                cmb.SelectedValuePath = "Key";
+                cmb.SelectedValuePath = "Value";
                 cmb.SelectedItem = columns.IndexOf(item);
                 cmb.ItemsSource = comboBoxItemSource;
                 cmb.Margin = new Thickness(0, 5, 0, 0);
