@@ -46,6 +46,8 @@ namespace PlannerAddIn
 				return;
 
 			ResolvedTaskWrapper foundItem = AllResolvedTasks.Where(a => a.id == btnSelect.Tag.ToString()).FirstOrDefault();
+			if (foundItem != null)
+				foundItem.IsSelected = Convert.ToBoolean(btnSelect.IsChecked);
 			if (Convert.ToBoolean(btnSelect.IsChecked))
 			{
 				if (foundItem != null)
@@ -59,10 +61,8 @@ namespace PlannerAddIn
 		}
 		private void dgTasks_SelectionChanged(object sender, SelectionChangedEventArgs e)
 		{
-			foreach (var item in e.AddedItems.OfType<ResolvedTaskWrapper>())
-				item.IsSelected = true;
-			foreach (var item in e.RemovedItems.OfType<ResolvedTaskWrapper>())
-				item.IsSelected = false;
+			foreach (var item in e.AddedItems.OfType<ResolvedTaskWrapper>().Concat(e.RemovedItems.OfType<ResolvedTaskWrapper>()))
+				item.IsSelected = item.isLinkedTask;
 		}
 		private void ExecuteSearch(object x) { if (x is string) { if (toggleSubTask.IsChecked == true) System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource).Refresh(); else System.Windows.Data.CollectionViewSource.GetDefaultView(dgTasks.ItemsSource).Refresh(); } else if (x is TextBox) { tbSearch.Clear(); if (toggleSubTask.IsChecked == true) System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource).Refresh(); else System.Windows.Data.CollectionViewSource.GetDefaultView(dgTasks.ItemsSource).Refresh(); } }
 		private void gridTreeLinkTaskSort_MouseDown(object sender, MouseButtonEventArgs e)

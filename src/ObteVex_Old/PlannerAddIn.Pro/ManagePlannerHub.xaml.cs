@@ -279,7 +279,7 @@ namespace PlannerAddIn
             rtw.id = tw.id;
             rtw.startDateTime = tw.startDateTime;
             rtw.title = tw.title;
-            rtw.planId = (selectedPlan != null ? selectedPlan.DisplayName : tw.id);
+            rtw.planId = (selectedPlan != null ? selectedPlan.PlanId : tw.planId);
 
             if (tw.startDateTime != null)
                 rtw.startDateTime = tw.startDateTime.Value.ToLocalTime();

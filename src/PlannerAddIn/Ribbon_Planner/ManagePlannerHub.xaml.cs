@@ -161,6 +161,7 @@ namespace PlannerAddIn
                     var actionWindow = new ActionPerformer(selectedTasks, true);
                     actionWindow.Show();
                     actionWindow.Closed += (s, args) => AutoDeleteEmptyTree(s, args, selectedTasks);
+                    actionWindow.Closed += Action_Closed;
                 }
             }
             else
@@ -590,10 +591,10 @@ namespace PlannerAddIn
                     treeLinkedTasks.ItemsSource = AllRecursiveSubTasks;
                     var myPlans = System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource);
                     myPlans.Filter = InitializeFilter;
+                    ShowProgressBar(false);
                 });
             });
 
-            AllTasks = new ObservableCollection<TaskWrapper>();
             if (selectedPlan == null)
             {
                 log.Error($"Failed to load Tasks, Selected planId: {selectedPlan}");
@@ -695,7 +696,7 @@ namespace PlannerAddIn
                 if (toggleButton != null)
                 {
                     toggleButton.Visibility = Visibility.Visible;
-                    toggleButton.IsChecked = false;
+                    toggleButton.IsChecked = true;
                 }
             }
             catch (Exception ex)

@@ -292,7 +292,7 @@ private void InitializeSubtasks(Plan selectedPlan)
                 AllRecursiveSubTasks.Clear();
                 AllSubTasks.Clear();
 
-                LoadSubTasks(selectedPlan);
+                LoadTasksWithSubtasks(selectedPlan);
 
                 btnImport.Visibility = Visibility.Visible;
                 btnExport.Visibility = Visibility.Visible;
@@ -545,7 +545,7 @@ get
                 return btnSearchCmd ?? (btnSearchCmd = new CommandHandler
                 {
                     CanExecuteDelegate = x => true,
-                    ExecuteDelegate = x => btnAddNewTask_Click(x, null)
+                    ExecuteDelegate = x => ExecuteSearch(x)
                 });
             }
         }

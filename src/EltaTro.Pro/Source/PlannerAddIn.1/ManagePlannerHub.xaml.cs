@@ -527,7 +527,7 @@ namespace PlannerAddIn
                 {
                     ResolvedTaskWrapper rtw = item as ResolvedTaskWrapper;
                     if (rtw != null)
-                        rtw.isLinkedTask = true;
+                        rtw.IsSelected = rtw.isLinkedTask = true;
                 }
             }
             else
@@ -536,7 +536,7 @@ namespace PlannerAddIn
                 {
                     ResolvedTaskWrapper rtw = item as ResolvedTaskWrapper;
                     if (rtw != null)
-                        rtw.isLinkedTask = false;
+                        rtw.IsSelected = rtw.isLinkedTask = false;
                 }
                 dgTasks.UnselectAll();
             }
@@ -551,14 +551,14 @@ namespace PlannerAddIn
             {
                 foreach (var item in AllSubTasks)
                 {
-                    item.isLinkedTask = true;
+                    item.IsSelected = item.isLinkedTask = true;
                 }
             }
             else
             {
                 foreach (var item in AllSubTasks)
                 {
-                    item.isLinkedTask = false;
+                    item.IsSelected = item.isLinkedTask = false;
                 }
             }
         }
