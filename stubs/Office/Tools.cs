@@ -2,7 +2,9 @@
 // Outlook add-in derives from, the Factory handed to it, its CustomTaskPaneCollection, and the form-region collection base.
 // The host gives the add-in an IServiceProvider; GetHostItem<T> asks it for the host item's type (the Outlook Application),
 // and DataHost is the ICachedDataProvider it offers (none for an add-in without cached data).
-// A form region (FormRegionBase) is a WinForms UserControl shown in an inspector; it raises FormRegionShowing when it is loaded there.
+// At Initialize the add-in is asked for its form-region collection manager (FormRegions.cs), which is handed to Outlook as the
+// add-in's FormRegionStartup. A form region (FormRegionBase) is a WinForms UserControl shown in an inspector; that manager raises
+// its FormRegionShowing when it shows it there.
 using System;
 using System.Collections.Generic;
 using System.Collections.ObjectModel;
@@ -78,6 +80,17 @@ namespace Microsoft.Office.Tools.Outlook
         protected virtual void Initialize()
         {
             DataHost = _serviceProvider.GetService(typeof(ICachedDataProvider)) as ICachedDataProvider;
+            var formRegions = CreateFormRegionCollectionManager();
+            if (formRegions != null)
+            {
+                GetHostItem<Microsoft.Office.Interop.Outlook.Application>(typeof(Microsoft.Office.Interop.Outlook.Application), null)
+                    .FormRegionStartups.Add(formRegions);
+            }
+        }
+
+        protected virtual FormRegionCollectionManager CreateFormRegionCollectionManager()
+        {
+            return null;
         }
 
         protected abstract void InitializeDataBindings();
@@ -125,10 +138,9 @@ namespace Microsoft.Office.Tools.Outlook
 
         public object OutlookItem => OutlookFormRegion.Item;
 
-        protected override void OnLoad(EventArgs e)
+        internal void OnFormRegionShowing()
         {
             FormRegionShowing?.Invoke(this, EventArgs.Empty);
-            base.OnLoad(e);
         }
     }
 

@@ -696,7 +696,6 @@ namespace PlannerAddIn
                 if (toggleButton != null)
                 {
                     toggleButton.Visibility = Visibility.Visible;
-                    toggleButton.IsChecked = true;
                 }
             }
             catch (Exception ex)

@@ -240,7 +240,7 @@ private void sbtnPlans_SelectionChanged(object sender, SelectionChangedEventArgs
 
                 RefreshMembers(plan);
                 
-                InitializeTask(plan);
+                if (toggleSubTask.IsChecked == true) InitializeSubtasks(plan); else InitializeTask(plan);
             }
         }
 
@@ -430,7 +430,7 @@ private void Refresh()
             if (sbtnPlans.SelectedItem != null)
             {
                 var plan = sbtnPlans.SelectedItem as Plan;
-                InitializeTask(plan);
+                if (toggleSubTask.IsChecked == true) InitializeSubtasks(plan); else InitializeTask(plan);
             }
         }
         #endregion

@@ -1,5 +1,6 @@
 // Stands in for Outlook's Application, NameSpace (session), accounts, stores and categories (Microsoft.Office.Interop.Outlook),
-// kept in memory: each account has its own store, and each store keeps its own default folders.
+// kept in memory: each account has its own store, and each store keeps its own default folders. When an item is first shown in
+// its inspector, the add-ins' form-region startups are asked to show their form regions there.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -11,6 +12,7 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly Explorer _explorer;
         private Inspector _inspector;
+        private readonly List<Inspector> _displayed = new List<Inspector>();
 
         public Application(params string[] smtpAddresses)
         {
@@ -47,9 +49,17 @@ namespace Microsoft.Office.Interop.Outlook
             return Session.Accounts[1].DeliveryStore.GetDefaultFolder(folderType).Items.Add(ItemType);
         }
 
+        internal List<FormRegionStartup> FormRegionStartups { get; } = new List<FormRegionStartup>();
+
         internal void Display(Inspector inspector)
         {
+            var opening = _inspector != inspector && !_displayed.Contains(inspector);
             _inspector = inspector;
+            if (opening)
+            {
+                _displayed.Add(inspector);
+                FormRegionStartups.ForEach(s => s.BeforeFormRegionShow(new FormRegion(inspector)));
+            }
         }
     }
 

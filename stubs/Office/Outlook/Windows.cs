@@ -1,5 +1,6 @@
 // Stands in for Outlook's windows (Microsoft.Office.Interop.Outlook): the Explorer with its current folder, selection and
-// FolderSwitch event, the Inspector that shows one item and hands out its Word editor, and a FormRegion shown in an inspector.
+// FolderSwitch event, the Inspector that shows one item and hands out its Word editor, a FormRegion shown in an inspector, and
+// the FormRegionStartup through which an add-in's form regions are shown when Outlook opens an inspector.
 using System.Collections;
 using System.Collections.Generic;
 using Word = Microsoft.Office.Interop.Word;
@@ -90,5 +91,10 @@ namespace Microsoft.Office.Interop.Outlook
         public Inspector Inspector { get; }
 
         public object Item => Inspector.CurrentItem;
+    }
+
+    public interface FormRegionStartup
+    {
+        void BeforeFormRegionShow(FormRegion FormRegion);
     }
 }
