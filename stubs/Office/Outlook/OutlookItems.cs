@@ -51,6 +51,11 @@ namespace Microsoft.Office.Interop.Outlook
         {
             Folder.Items.Remove(this);
         }
+
+        public void Display(object Modal = null)
+        {
+            Folder.Application.Display(GetInspector);
+        }
     }
 
     public class TaskItem : OutlookItem
@@ -178,11 +183,6 @@ namespace Microsoft.Office.Interop.Outlook
             Folder = account.DeliveryStore.GetDefaultFolder(OlDefaultFolders.olFolderSentMail);
             Save();
             PropertyAccessor.Values[PropertyAccessor.InternetMessageId] = "<" + EntryID + "@" + account.SmtpAddress.Split('@')[1] + ">";
-        }
-
-        public void Display(object Modal = null)
-        {
-            Folder.Application.Display(GetInspector);
         }
     }
 

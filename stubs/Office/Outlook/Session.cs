@@ -12,7 +12,7 @@ namespace Microsoft.Office.Interop.Outlook
     {
         private readonly Explorer _explorer;
         private Inspector _inspector;
-        private readonly List<Inspector> _displayed = new List<Inspector>();
+        private readonly HashSet<Inspector> _displayed = new HashSet<Inspector>();
 
         public Application(params string[] smtpAddresses)
         {
@@ -53,11 +53,9 @@ namespace Microsoft.Office.Interop.Outlook
 
         internal void Display(Inspector inspector)
         {
-            var opening = _inspector != inspector && !_displayed.Contains(inspector);
             _inspector = inspector;
-            if (opening)
+            if (_displayed.Add(inspector))
             {
-                _displayed.Add(inspector);
                 FormRegionStartups.ForEach(s => s.BeforeFormRegionShow(new FormRegion(inspector)));
             }
         }

@@ -43,5 +43,19 @@ namespace PlannerAddIn
         }
 
         #endregion
+
+        #region Form Region Factory
+
+        [FormRegionMessageClass("IPM.Note.Planner")]
+        [FormRegionName("PlannerAddIn.MailForm")]
+        public class MailFormFactory : IFormRegionFactory
+        {
+            public IFormRegion CreateFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            {
+                return new MailForm(formRegion);
+            }
+        }
+
+        #endregion
     }
 }

@@ -43,5 +43,19 @@ namespace PlannerAddIn
         }
 
         #endregion
+
+        #region Form Region Factory
+
+        [FormRegionMessageClass(MessageClassString.AppointmentMessageClass)]
+        [FormRegionName("PlannerAddIn.PlannerFormRegion")]
+        public class PlannerFormRegionFactory : IFormRegionFactory
+        {
+            public IFormRegion CreateFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            {
+                return new PlannerFormRegion(formRegion);
+            }
+        }
+
+        #endregion
     }
 }

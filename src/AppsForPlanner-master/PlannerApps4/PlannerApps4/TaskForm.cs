@@ -43,5 +43,19 @@ namespace PlannerAddIn
         }
 
         #endregion
+
+        #region Form Region Factory
+
+        [FormRegionMessageClass(MessageClassString.TaskMessageClass)]
+        [FormRegionName("PlannerAddIn.TaskForm")]
+        public class TaskFormFactory : IFormRegionFactory
+        {
+            public IFormRegion CreateFormRegion(Microsoft.Office.Interop.Outlook.FormRegion formRegion)
+            {
+                return new TaskForm(formRegion);
+            }
+        }
+
+        #endregion
     }
 }

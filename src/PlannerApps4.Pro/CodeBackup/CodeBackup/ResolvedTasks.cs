@@ -95,7 +95,8 @@ namespace PlannerAddIn
         public System.Collections.ObjectModel.ObservableCollection<TaskCategory> Categories { get { return categories; } set { categories = value; } }
         [Newtonsoft.Json.JsonIgnore]
         public string BucketId { get { return bucketId; } set { bucketId = value; } }
-        public bool IsSelected { get; set; }
+        private bool _isSelected;
+        public bool IsSelected { get { return _isSelected; } set { if (_isSelected == value) return; _isSelected = value; NotifyPropertyChanged(nameof(IsSelected)); } }
         public string tree { get; set; }
         public ResolvedTaskWrapper parentTask { get; set; }
         public bool isParentDeleted { get; set; }
