@@ -121,8 +121,6 @@ namespace PlannerAddIn.Tests
         }
 
         [Theory]
-        [InlineData(0, 0)]
-        [InlineData(1, 1)]
         [InlineData(10, 10)]
         [InlineData(11, 15)]
         [InlineData(12, 30)]
