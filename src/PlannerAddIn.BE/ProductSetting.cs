@@ -19,7 +19,6 @@ namespace PlannerAddIn.BE
 
         public const string NoPlannerConfigMessage = "This item is not linked to a Planner task.";
         public const string OfflineMessage = "You are offline or not signed in. Showing the task as last synchronized.";
-        public const string GraphUserPrefix = "https://graph.microsoft.com/v1.0/users/";
 
         static ProductSetting()
         {

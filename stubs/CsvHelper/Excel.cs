@@ -51,6 +51,7 @@ namespace CsvHelper.Excel
         {
             _path = path;
             Configuration = configuration ?? new CsvConfiguration();
+            Configuration.QuoteNoFields = true;
             _workbook = new XLWorkbook();
             _worksheet = _workbook.Worksheets.Add("Export");
         }

@@ -20,16 +20,12 @@ namespace Microsoft.Office.Tools
         {
         }
 
-        internal int InitializingDepth { get; private set; }
-
         public void BeginInit()
         {
-            InitializingDepth++;
         }
 
         public void EndInit()
         {
-            InitializingDepth--;
         }
     }
 }
@@ -60,16 +56,12 @@ namespace Microsoft.Office.Tools.Outlook
 
         protected ICachedDataProvider DataHost { get; private set; }
 
-        internal int InitializingDepth { get; private set; }
-
         public void BeginInit()
         {
-            InitializingDepth++;
         }
 
         public void EndInit()
         {
-            InitializingDepth--;
         }
 
         protected T GetHostItem<T>(Type primaryType, string primaryCookie)

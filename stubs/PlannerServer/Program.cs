@@ -342,8 +342,7 @@ app.MapGet("/api/me", (HttpContext ctx) =>
         {
             ["Id"] = u.Email,
             ["LastReadTime"] = s.Started,
-            ["Version"] = 1,
-            ["Data"] = new JsonObject { ["GroupByPivotBoard"] = "Categories", ["HadPlan"] = store.GroupsOf(u).Any().ToString().ToLowerInvariant(), ["HasVisitedBefore"] = "true", ["PrimaryEmail"] = u.Email },
+            ["Data"] = new JsonObject { ["HadPlan"] = store.GroupsOf(u).Any().ToString().ToLowerInvariant(), ["PrimaryEmail"] = u.Email },
             ["SecondaryEmails"] = new JsonArray()
         });
     }

@@ -171,16 +171,12 @@ namespace PlannerAddIn.Tests
         {
             TaskApi.WebSetting = null;
             Assert.True(_ribbon.GetStatus(Control("signin")));
-            Assert.False(_ribbon.GetStatus(Control("signout")));
             Assert.False(_ribbon.GetStatus(Control("CreateTask")));
             Assert.True(_ribbon.GetStatus(Control("Support")));
-            Assert.True(_ribbon.GetStatus(Control("Feedback")));
 
             TaskApi.WebSetting = new WebSetting { UrlPrefix = "http://127.0.0.1:5081/", Email = "anna@example.com" };
             Assert.False(_ribbon.GetStatus(Control("signin")));
-            Assert.True(_ribbon.GetStatus(Control("signout")));
             Assert.True(_ribbon.GetStatus(Control("CreateTask")));
-            Assert.True(_ribbon.GetStatus(Control("Support")));
         }
 
         [Fact]

@@ -43,7 +43,7 @@ namespace PlannerAddIn.Tests
             _server = new Process
             {
                 StartInfo = new ProcessStartInfo("dotnet",
-                    $"\"{Path.Combine(root, "stubs/PlannerServer/bin/Debug/net10.0/PlannerServer.dll")}\" --urls {Url.TrimEnd('/')} \"{Path.Combine(root, "stubs/PlannerServer/seed.json")}\"")
+                    $"\"{Path.Combine(root, "stubs/PlannerServer/bin/Debug/net10.0/PlannerServer.dll")}\" --urls {Url.TrimEnd('/')} \"{Path.Combine(root, "tests/PlannerAddIn.Tests/seed.json")}\"")
                 { UseShellExecute = false, RedirectStandardOutput = true, RedirectStandardError = true }
             };
             _server.OutputDataReceived += (s, e) => { lock (output) output.AppendLine(e.Data); };

@@ -78,8 +78,6 @@ namespace Microsoft.Office.Interop.Outlook
 
         public bool ReminderSet { get; set; }
 
-        public string ConversationTopic => Subject;
-
         public int PercentComplete
         {
             get => _percentComplete;
@@ -92,16 +90,7 @@ namespace Microsoft.Office.Interop.Outlook
             }
         }
 
-        public OlTaskStatus Status
-        {
-            get => _status;
-            set
-            {
-                _status = value;
-                if (value == OlTaskStatus.olTaskComplete) _percentComplete = 100;
-                else if (value == OlTaskStatus.olTaskNotStarted) _percentComplete = 0;
-            }
-        }
+        public OlTaskStatus Status => _status;
     }
 
     public class AppointmentItem : OutlookItem

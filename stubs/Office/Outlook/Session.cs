@@ -31,11 +31,6 @@ namespace Microsoft.Office.Interop.Outlook
             return _explorer;
         }
 
-        public Inspector ActiveInspector()
-        {
-            return _inspector;
-        }
-
         public object ActiveWindow()
         {
             return (object)_inspector ?? _explorer;
