@@ -1,6 +1,6 @@
 // Does Outlook's part for the add-in: creates Outlook with one account, loads the add-in the way VSTO does,
 // loads its ribbon and calls the ribbon callback named on the command line.
-// Usage: OutlookHost.exe <smtp> <Callback> [args...]   e.g.  OutlookHost.exe anna@example.com SetReminderTime id9AM
+// Usage: OutlookHost.exe <smtp> <Callback> [args...]   e.g.  OutlookHost.exe anna@example.com GetStatus
 using System;
 using System.ComponentModel.Design;
 using System.Linq;

@@ -191,7 +191,17 @@ namespace PlannerAddIn.BE
         {
             Log.Info(emailId);
             
-            var license = Registry.GetValue(RegistryPath, ProtectedStrings.Get(21852), "") as string;
+            string license;
+            try
+            {
+                license = Registry.GetValue(RegistryPath, ProtectedStrings.Get(21852), "") as string;
+            }
+            catch (Exception ex)
+            {
+                // No licence can be read (the hidden strings' stand-in names no registry key): refused.
+                Log.Error(ex);
+                return false;
+            }
             var result = ValidateLicense(license, emailId);
 
             if (result != LicenseStatus.Valid)

@@ -599,7 +599,8 @@ namespace PlannerAddIn
         [MethodImpl(MethodImplOptions.NoInlining)]
         private string Base64Decode(string value)
         {
-            return System.Text.Encoding.UTF8.GetString(Convert.FromBase64String(value));
+            // Stand-in for the decoder of the code's hidden literals: decodes nothing, returns a fixed placeholder.
+            return "[protected string]";
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]

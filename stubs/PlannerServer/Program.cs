@@ -1,7 +1,6 @@
 // Stand-in for the product's own web back end that the add-in's REST client (Consent/Api.cs, Consent/TaskApi.cs) calls:
 // the Planner service under WebSetting.UrlPrefix ("api/..."), the sign-in used by the Signin window, the SharePoint
-// REST file calls of TaskApi.UploadSettingFile/GetSettingFile, and the licence service of ProductSetting.RegisterUser
-// (which always refuses). Data lives in memory, seeded from the JSON file given as first non-option argument.
+// REST file calls of TaskApi.UploadSettingFile/GetSettingFile. Data lives in memory, seeded from the JSON file given as first non-option argument.
 // Run: dotnet run --project stubs/PlannerServer -- --urls http://127.0.0.1:5080 stubs/PlannerServer/seed.json
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -388,9 +387,6 @@ app.MapGet("/api/plannertasks/{taskId}/conversation/posts", (HttpContext ctx, st
         return Value(new JsonArray((store.Posts.GetValueOrDefault(thread) ?? []).Select(p => p.DeepClone()).ToArray()));
     }
 });
-
-// ---- licence service: refuses every e-mail ----
-app.MapGet("/api/license/{email}", (string email) => Results.StatusCode(StatusCodes.Status403Forbidden));
 
 // ---- SharePoint site of each group: REST file calls and document downloads ----
 app.MapMethods("/sites/{groupId}/{**rest}", ["GET", "POST"], async (HttpContext ctx, string groupId) =>

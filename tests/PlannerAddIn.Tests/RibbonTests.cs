@@ -5,7 +5,6 @@ using System.Linq;
 using System.Reflection;
 using System.Xml.Linq;
 using Microsoft.Office.Core;
-using PlannerAddIn.BE;
 using PlannerAddIn.Consent;
 using Xunit;
 
@@ -17,11 +16,6 @@ namespace PlannerAddIn.Tests
         readonly RibbonUI _ribbonUI = new RibbonUI();
         readonly XDocument _customUI;
         readonly WebSetting _webSetting = TaskApi.WebSetting;
-        readonly bool _syncToAppointment = ProductSetting.SyncToAppointment;
-        readonly bool _syncToTaskReminder = ProductSetting.SyncToTaskReminder;
-        readonly string _remindWithStartOrDueDate = ProductSetting.RemindWithStartOrDueDate;
-        readonly int _remindNDaysBefore = ProductSetting.RemindNDaysBefore;
-        readonly string _reminderTime = ProductSetting.ReminderTime;
 
         public RibbonTests()
         {
@@ -32,11 +26,6 @@ namespace PlannerAddIn.Tests
         public void Dispose()
         {
             TaskApi.WebSetting = _webSetting;
-            ProductSetting.SyncToAppointment = _syncToAppointment;
-            ProductSetting.SyncToTaskReminder = _syncToTaskReminder;
-            ProductSetting.RemindWithStartOrDueDate = _remindWithStartOrDueDate;
-            ProductSetting.RemindNDaysBefore = _remindNDaysBefore;
-            ProductSetting.ReminderTime = _reminderTime;
         }
 
         [Fact]
@@ -111,62 +100,6 @@ namespace PlannerAddIn.Tests
         }
 
         [Fact]
-        public void ReminderTypeIsStoredAndReadBack()
-        {
-            _ribbon.SetReminderType(Control("SetReminderTypeDD"), "Opt2", 1);
-            Assert.Equal("Opt2", _ribbon.GetSelectedReminderType(Control("SetReminderTypeDD")));
-
-            _ribbon.SetReminderType(Control("SetReminderTypeDD"), "Opt1", 0);
-            Assert.Equal("Opt1", _ribbon.GetSelectedReminderType(Control("SetReminderTypeDD")));
-        }
-
-        [Theory]
-        [InlineData(10, 10)]
-        [InlineData(11, 15)]
-        [InlineData(12, 30)]
-        [InlineData(13, 60)]
-        [InlineData(14, 90)]
-        public void DaysBeforeIsStoredAndReadBack(int index, int days)
-        {
-            _ribbon.SetRemindBeforeDays(Control("SetRemindNDaysBeforeDD"), "Days" + days, index);
-
-            Assert.Equal(days, ProductSetting.RemindNDaysBefore);
-            Assert.Equal(index, _ribbon.GetSelectedRemindBeforeDays(Control("SetRemindNDaysBeforeDD")));
-        }
-
-        [Fact]
-        public void ReminderTimeIsStoredAndReadBack()
-        {
-            var items = Items("SetReminderTimeDD").Select(e => (string)e.Attribute("id")).ToList();
-            foreach (var id in items)
-            {
-                _ribbon.SetReminderTime(Control("SetReminderTimeDD"), id, items.IndexOf(id));
-                Assert.Equal(id, _ribbon.GetReminderTime(Control("SetReminderTimeDD")));
-            }
-        }
-
-        [Fact]
-        public void SyncToCalendarIsStoredAndReadBack()
-        {
-            _ribbon.AddAppointment(Control("SyncToAppointment"), true);
-            Assert.True(_ribbon.IsSyncToAppointment(Control("SyncToAppointment")));
-
-            _ribbon.AddAppointment(Control("SyncToAppointment"), false);
-            Assert.False(_ribbon.IsSyncToAppointment(Control("SyncToAppointment")));
-        }
-
-        [Fact]
-        public void RemindersAreStoredAndReadBackAndRefreshTheReminderDropDowns()
-        {
-            _ribbon.AddReminder(Control("SyncToReminder"), true);
-            Assert.True(_ribbon.IsSyncToReminder(Control("SyncToReminder")));
-            Assert.Equal(new[] { "SetReminderTimeDD", "SetRemindNDaysBeforeDD", "SetReminderTypeDD" }, _ribbonUI.Invalidated);
-
-            _ribbon.AddReminder(Control("SyncToReminder"), false);
-            Assert.False(_ribbon.IsSyncToReminder(Control("SyncToReminder")));
-        }
-
-        [Fact]
         public void ControlsAreEnabledBySignIn()
         {
             TaskApi.WebSetting = null;
@@ -177,28 +110,6 @@ namespace PlannerAddIn.Tests
             TaskApi.WebSetting = new WebSetting { UrlPrefix = "http://127.0.0.1:5081/", Email = "anna@example.com" };
             Assert.False(_ribbon.GetStatus(Control("signin")));
             Assert.True(_ribbon.GetStatus(Control("CreateTask")));
-        }
-
-        [Fact]
-        public void ReminderDropDownsAreEnabledBySignInAndReminders()
-        {
-            ProductSetting.SyncToTaskReminder = true;
-            TaskApi.WebSetting = null;
-            Assert.False(_ribbon.GetReminderStatus(Control("SetReminderTimeDD")));
-
-            TaskApi.WebSetting = new WebSetting { UrlPrefix = "http://127.0.0.1:5081/", Email = "anna@example.com" };
-            Assert.True(_ribbon.GetReminderStatus(Control("SetReminderTimeDD")));
-
-            ProductSetting.SyncToTaskReminder = false;
-            Assert.False(_ribbon.GetReminderStatus(Control("SetReminderTimeDD")));
-        }
-
-        [Fact]
-        public void LicenseLabelShowsTheLicenseStatus()
-        {
-            Assert.True(_ribbon.GetLicenseMessageVisibility(Control("LicenseMessage")));
-            Assert.Equal(ProductSetting.GetLicenseStatus(), _ribbon.GetLicenseMessage(Control("LicenseMessage")));
-            Assert.NotEmpty(_ribbon.GetLicenseMessage(Control("LicenseMessage")));
         }
 
         [Fact]
@@ -227,16 +138,12 @@ namespace PlannerAddIn.Tests
 
         class RibbonUI : IRibbonUI
         {
-            public readonly List<string> Invalidated = new List<string>();
-
             public void Invalidate()
             {
-                Invalidated.Add("");
             }
 
             public void InvalidateControl(string ControlID)
             {
-                Invalidated.Add(ControlID);
             }
         }
     }

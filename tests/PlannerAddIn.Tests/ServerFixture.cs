@@ -12,6 +12,8 @@ using Newtonsoft.Json.Linq;
 using PlannerAddIn.Consent;
 using Xunit;
 
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace PlannerAddIn.Tests
 {
     [CollectionDefinition("PlannerServer")]
@@ -20,7 +22,7 @@ namespace PlannerAddIn.Tests
     }
 
     /// <summary>
-    /// Runs stubs/PlannerServer at the address of the SiteUrl setting (LicenseUrl names the same server)
+    /// Runs stubs/PlannerServer at the address of the SiteUrl setting
     /// and signs in the way the Signin window does.
     /// </summary>
     public sealed class ServerFixture : IDisposable

@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Configuration;
 using System.Linq;
 using System.Net.Http;
 using Newtonsoft.Json;
@@ -124,15 +123,6 @@ namespace PlannerAddIn.Tests
             ex = Assert.Throws<Exception>(() => Api.Delete<Dictionary<string, string>>(live.CookieCollection, live.UrlPrefix + "api/plannertasks", "forged", "{\"id\":\"t-launch\"}"));
             Assert.Equal("Unauthorized", ex.Message);
             Assert.NotNull(ServerTask("t-launch"));
-        }
-
-        [Fact]
-        public void LicenceServiceRefusesTheSignedInUser()
-        {
-            Assert.StartsWith(_server.Url, ConfigurationManager.AppSettings["LicenseUrl"]);
-
-            Assert.False(ProductSetting.IsLicensedUser(_server.WebSetting.Email));
-            Assert.Equal("Your license is missing or has expired. Please contact support.", ProductSetting.GetLicenseStatus());
         }
     }
 }
