@@ -120,7 +120,7 @@ namespace PlannerAddIn
             }
             set { }
         }
-        private List<int> PlannerCategories => _allCategories.Where(x => x.IsChecked).Select(x => x.PresetCategoryId).ToList();
+        private List<int> PlannerCategories => _allCategories.Where(x => x.IsChecked).Select(x => _allCategories.IndexOf(x)).ToList();
 
         private List<Plan> _allPlans = new List<Plan>();
         private readonly ObservableCollection<TaskChecklist> _ckList = new ObservableCollection<TaskChecklist>();
@@ -383,6 +383,7 @@ namespace PlannerAddIn
                             if (p.PlanId == currentPlanId)
                             {
                                 ddbtnPlans.SelectedItem = p;
+                                p.RosterMembers = p.RosterMembers ?? TaskApi.GetProjectUsers(p.PlanId)?.ToList();
                                 if (p.RosterMembers != null)
                                 {
                                     _allMembers.Clear();
@@ -586,7 +587,7 @@ namespace PlannerAddIn
                 {
                     foreach (var item in _allCategories)
                     {
-                        item.IsChecked = CurrentTdw.categories.Contains(item.PresetCategoryId);
+                        item.IsChecked = CurrentTw.appliedCategories?.Contains(_allCategories.IndexOf(item)) ?? false;
                     }
 
                     lvCategories.Visibility = Visibility.Visible;

@@ -14,10 +14,13 @@ namespace PlannerAddIn.UI
 
             switch (value.ToString())
             {
+                case "1":
                 case "Not started":
                     return Status.NotStarted;
+                case "2":
                 case "In progress":
                     return Status.InProgress;
+                case "3":
                 case "Completed":
                     return Status.Completed;
                 default:
@@ -28,18 +31,20 @@ namespace PlannerAddIn.UI
         public object ConvertBack(object value, Type targetType, object parameter, CultureInfo culture)
         {
             if (value == null)
-                return Status.NotStarted;
+                return 1;
 
             switch (value.ToString())
             {
+                case "NotStarted":
                 case "Not started":
-                    return "Not started";
+                    return 1;
+                case "InProgress":
                 case "In progress":
-                    return "In progress";
+                    return 2;
                 case "Completed":
-                    return "Completed";
+                    return 3;
                 default:
-                    return "Not started";
+                    return 1;
             }
         }
     }

@@ -108,7 +108,7 @@ app.MapGet("/api/plannerplans/{planId}", (HttpContext ctx, string planId) =>
         if (store.PlanGroup(s.User, planId) is not { } g) return Results.NotFound();
         var site = BaseUrl(ctx) + "sites/" + g.Id + "/";
         var o = g.ToJson();
-        o["SharedWith"] = new JsonArray(g.Members.Select(m => (JsonNode)JsonValue.Create(store.Users[m].Email)!).ToArray());
+        o["SharedWith"] = new JsonArray(g.Members.Select(m => (JsonNode)JsonValue.Create(m)!).ToArray());
         o["LastReadTime"] = DateTime.UtcNow.ToString("o");
         o["Version"] = g.PlanVersion;
         o["Categories"] = new JsonArray(g.Categories.Select(c => (JsonNode)JsonValue.Create(c)!).ToArray());
@@ -270,13 +270,16 @@ app.MapPut("/api/plannertasks/details", async (HttpContext ctx) =>
         else if (body.ContainsKey("updatedAttachment") || body.ContainsKey("oldAttachmentUrl"))
         {
             var attachments = details["Attachments"]!.AsArray();
-            var old = Str(body, "oldAttachmentUrl");
+            // without an old address, an attachment of the same address is updated in place
+            var old = Str(body, "oldAttachmentUrl") ?? Str(body["updatedAttachment"] as JsonObject, "Url");
+            var at = attachments.ToList().FindIndex(a => Str(a as JsonObject, "Url") == old);
+            var replaced = at < 0 ? null : attachments[at] as JsonObject;
             if (old != null) foreach (var a in attachments.Where(a => Str(a as JsonObject, "Url") == old).ToList()) attachments.Remove(a);
             if (body["updatedAttachment"] is JsonObject att)
             {
                 att = att.DeepClone().AsObject();
-                if (Str(att, "Id") == null) att["Id"] = NewId();
-                attachments.Add(att);
+                if (Str(att, "Id") == null) att["Id"] = Str(replaced, "Id") ?? NewId();
+                attachments.Insert(at < 0 ? attachments.Count : at, att);
             }
         }
         else return Results.BadRequest();
@@ -561,7 +564,7 @@ class Store
         }
         if (task["percentComplete"]?.ToString() == "3") task["completedDateTime"] ??= now;
         Tasks[id] = task;
-        Details[id] = new JsonObject { ["Id"] = id, ["Notes"] = "", ["Checklist"] = new JsonObject(), ["Attachments"] = new JsonArray() };
+        Details[id] = new JsonObject { ["Id"] = id, ["planId"] = task["planId"]?.DeepClone(), ["Notes"] = "", ["Checklist"] = new JsonObject(), ["Attachments"] = new JsonArray() };
     }
 
     static string S(JsonObject o, string name) => o[name]!.GetValue<string>();

@@ -58,6 +58,7 @@ namespace PlannerAddIn.Tests
         {
             var task = NewTask("Write the brief");
             var original = Assert.Single(TaskApi.GetTaskDetails(new List<string> { task.id }));
+            Assert.Equal(PlanId, original.planId);
             Assert.Equal("", original.Notes);
             Assert.Empty(original.Checklist);
 
@@ -75,6 +76,19 @@ namespace PlannerAddIn.Tests
             Assert.Equal("c1", item.Key);
             Assert.Equal("Outline", item.Value.Title);
             Assert.True(item.Value.Completed);
+        }
+
+        [Fact]
+        public void EditingOnlyALinksTextUpdatesThatAttachment()
+        {
+            var task = NewTask("Collect quotes");
+            var details = Assert.Single(TaskApi.GetTaskDetails(new List<string> { task.id }));
+            TaskApi.UpdateTaskDetailsAttachment(details, new Attachment { Name = "Quote", Url = "https://example.com/quote.pdf", Type = "documentation" });
+
+            TaskApi.UpdateEditedTaskDetailsAttachments(details, new Attachment { Name = "Signed quote", Url = "https://example.com/quote.pdf", Type = "documentation" });
+
+            var attachment = Assert.Single(Assert.Single(TaskApi.GetTaskDetails(new List<string> { task.id })).Attachments);
+            Assert.Equal("Signed quote", attachment.Name);
         }
 
         [Fact]

@@ -220,7 +220,7 @@ namespace PlannerAddIn
                     {
                         linkedTasks.Remove(selectTabItem.Tag.ToString());
                         _mailItem.SetString(ProductSetting.UserDefinedField_Id, "");
-                        _mailItem.MessageClass = Properties.Resources.mail_messageclass;
+                        _mailItem.MessageClass = "IPM.Note";
                         lbMessage.Visibility = Visibility.Visible;
                         lbMessage.Content = "Sorry, this mail has not linked any plans/tasks yet.";
                     }
@@ -306,7 +306,7 @@ namespace PlannerAddIn
         {
             if (MessageBox.Show("Are you sure to remove all links from mail?", "Confirmation", MessageBoxButton.YesNo, MessageBoxImage.Question) == MessageBoxResult.Yes)
             {
-                _mailItem.MessageClass = Properties.Resources.mail_messageclass;
+                _mailItem.MessageClass = "IPM.Note";
                 _mailItem.SetString(ProductSetting.UserDefinedField_Id, "");
                 _mailItem.Save();
                 MessageBox.Show("All tasks was unlinked", "Info", MessageBoxButton.OK, MessageBoxImage.Information);

@@ -161,7 +161,6 @@ namespace PlannerAddIn
                     var actionWindow = new ActionPerformer(selectedTasks, true);
                     actionWindow.Show();
                     actionWindow.Closed += (s, args) => AutoDeleteEmptyTree(s, args, selectedTasks);
-                    actionWindow.Closed += Action_Closed;
                 }
             }
             else
@@ -173,15 +172,36 @@ namespace PlannerAddIn
         [MethodImpl(MethodImplOptions.NoInlining)]
         private async void AutoDeleteEmptyTree(object sender, EventArgs e, List<TaskWrapper> selectedTasks)
         {
+            var selectedPlan = sbtnPlans.SelectedItem as Plan;
+            try
+            {
+                // The deleted tasks leave the plan's link settings and sub-task trees
+                await Task.Run(() =>
+                {
+                    if (selectedPlan == null)
+                        return;
+                    var remaining = TaskApi.GetAllTasks(selectedPlan.PlanId).Select(t => t.id);
+                    foreach (var id in selectedTasks.Select(t => t.id).Except(remaining))
+                    {
+                        var link = LinkSetting.Get(selectedPlan.PlanId, id);
+                        if (link != null)
+                            TreeLinkSetting.DeleteTreeLinkSetting(selectedPlan.PlanId, link.TreeId, link.ParentTaskId, id);
+                    }
+                });
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+            }
             var resolvedTasks = new List<ResolvedTaskWrapper>();
             resolvedTasks.AddRange(AllResolvedTasks);
             resolvedTasks.AddRange(AllSubTasks);
             if (resolvedTasks != null && resolvedTasks.Count > 0)
             {
-                selectedTasks = selectedTasks.GroupBy(m => new { m.tree }).Select(m => new TaskWrapper { HashtagInDescription = m.Key.tree, tree = m.Key.tree }).ToList();
+                selectedTasks = selectedTasks.GroupBy(m => resolvedTasks.FirstOrDefault(r => r.id == m.id)?.treeId).Select(m => new TaskWrapper { id = m.First().id, HashtagInDescription = m.Key, tree = m.Key }).ToList();
                 foreach (var taskGroup in selectedTasks)
                 {
-                    var tasks = resolvedTasks.Where(a => taskGroup.tree == a.tree).ToList();
+                    var tasks = resolvedTasks.Where(a => taskGroup.tree == a.treeId).ToList();
                     if (tasks.Count > 0)
                     {
                         if (tasks.Any(a => a.id == taskGroup.id))
@@ -194,10 +214,10 @@ namespace PlannerAddIn
                                     {
                                         //empty tree no child no parent
                                         log.Info("empty tree no child no parent");
-                                        if (Application.Current != null)
+                                        if (IsLoaded)
                                         {
-                                            Application.Current.Dispatcher.BeginInvoke(
-                                                   new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
+                                            Dispatcher.BeginInvoke(
+                                                   new Action(() => btnRefresh_Click(this, null)));
                                         }
 
                                         return;
@@ -216,10 +236,10 @@ namespace PlannerAddIn
                                             actionWindow.Show();
                                             actionWindow.Closed += delegate
                                             {
-                                                if (Application.Current != null)
+                                                if (IsLoaded)
                                                 {
-                                                    Application.Current.Dispatcher.BeginInvoke(
-                                                           new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
+                                                    Dispatcher.BeginInvoke(
+                                                           new Action(() => btnRefresh_Click(this, null)));
                                                 }
                                             };
                                             return;
@@ -234,10 +254,10 @@ namespace PlannerAddIn
                                     actionWindow.Show();
                                     actionWindow.Closed += delegate
                                     {
-                                        if (Application.Current != null)
+                                        if (IsLoaded)
                                         {
-                                            Application.Current.Dispatcher.BeginInvoke(
-                                                   new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
+                                            Dispatcher.BeginInvoke(
+                                                   new Action(() => btnRefresh_Click(this, null)));
                                         }
                                     };
                                     return;
@@ -246,18 +266,18 @@ namespace PlannerAddIn
                         }
                     }
                 }
-                if (Application.Current != null)
+                if (IsLoaded)
                 {
-                    Application.Current.Dispatcher.BeginInvoke(
-                              new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
+                    Dispatcher.BeginInvoke(
+                              new Action(() => btnRefresh_Click(this, null)));
                 }
             }
             else
             {
-                if (Application.Current != null)
+                if (IsLoaded)
                 {
-                    Application.Current.Dispatcher.BeginInvoke(
-                           new Action(() => ((ManagePlannerHub)Application.Current.MainWindow).btnRefresh_Click(this, null)));
+                    Dispatcher.BeginInvoke(
+                           new Action(() => btnRefresh_Click(this, null)));
                 }
             }
 

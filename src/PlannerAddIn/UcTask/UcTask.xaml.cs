@@ -501,7 +501,7 @@ namespace PlannerAddIn
         private void btnViewNativePlannerTask_Click(object sender, RoutedEventArgs e)
         {
             if (TaskApi.WebSetting != null && !string.IsNullOrEmpty(TaskApi.WebSetting.UrlPrefix) && CurrentTw != null)
-                Process.Start(String.Format("{0}/webui/plantaskboard?planId={1}", TaskApi.WebSetting.UrlPrefix, CurrentTw.id));
+                Process.Start(String.Format("{0}/webui/plantaskboard?planId={1}", TaskApi.WebSetting.UrlPrefix, CurrentTw.planId));
         }
 
         #endregion
@@ -569,7 +569,8 @@ namespace PlannerAddIn
                 }
             }
 
-            tw.appliedCategories = PlannerCategories;
+            if (_allCategories.Count > 0 && lvCategories.Visibility == Visibility.Visible)
+                tw.appliedCategories = PlannerCategories;
             return tw;
         }
 

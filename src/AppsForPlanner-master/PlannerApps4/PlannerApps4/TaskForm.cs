@@ -29,6 +29,7 @@ namespace PlannerAddIn
             : base(Globals.Factory, formRegion)
         {
             this.view = new UcTask();
+            this.view.btnSave.Visibility = System.Windows.Visibility.Visible;
             this.Controls.Add(new ElementHost { Dock = DockStyle.Fill, Child = this.view });
             this.FormRegionShowing += this.TaskForm_FormRegionShowing;
         }

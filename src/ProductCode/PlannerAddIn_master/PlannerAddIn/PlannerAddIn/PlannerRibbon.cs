@@ -281,7 +281,7 @@ namespace PlannerAddIn
                                 System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
                             if (result == DialogResult.Yes)
                             {
-                                description = htmlString.Substring(256);
+                                description = htmlString.Substring(255);
                             }
                             htmlString = htmlString.Substring(0, 255);
                         }
