@@ -4,11 +4,9 @@ namespace PlannerAddIn.BE
 {
     internal static class ProtectedStrings
     {
-        const string Placeholder = "[protected string]";
-
         internal static string Get(int id)
         {
-            return Placeholder;
+            return "[protected string]";
         }
     }
 }
