@@ -47,6 +47,7 @@ namespace PlannerAddIn
 
         private async void LoadAssignees(string planId)
         {
+            miAssignees.Items.Clear();
             ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(planId));
             if (details != null && details.SharedWith != null)
             {
