@@ -11,7 +11,7 @@ namespace PlannerAddIn.BE
     public class LinkSetting
     {
         private static readonly ILog Log = LogManager.GetLogger(System.Reflection.MethodBase.GetCurrentMethod().DeclaringType);
-        private static readonly object myLock = new object();
+        internal static readonly object myLock = new object();
         public String NewTaskId;
         public String ParentTaskId;
         public String TreeId;
@@ -94,6 +94,7 @@ namespace PlannerAddIn.BE
             catch (Exception e)
             {
                 Log.Error(e);
+                throw;
             }
         }
 
@@ -103,21 +104,25 @@ namespace PlannerAddIn.BE
             try
             {
                 Log.Info(allTaskIds);
-                var allLinkSettings = LinkSetting.Load(planId);
-                if (allLinkSettings == null)
+                lock (myLock)
                 {
-                    return;
-                }
+                    var allLinkSettings = LinkSetting.Load(planId);
+                    if (allLinkSettings == null)
+                    {
+                        return;
+                    }
 
-                foreach (string id in allTaskIds)
-                {
-                    allLinkSettings.RemoveAll(a => a.NewTaskId == id || a.ParentTaskId == id);
+                    foreach (string id in allTaskIds)
+                    {
+                        allLinkSettings.RemoveAll(a => a.NewTaskId == id || a.ParentTaskId == id);
+                    }
+                    TaskApi.UploadSettingFile(planId, JsonConvert.SerializeObject(allLinkSettings), "LinkSettings.txt");
                 }
-                TaskApi.UploadSettingFile(planId, JsonConvert.SerializeObject(allLinkSettings), "LinkSettings.txt");
             }
             catch (Exception e)
             {
                 Log.Error(e);
+                throw;
             }
         }
     }

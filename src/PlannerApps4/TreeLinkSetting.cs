@@ -12,7 +12,7 @@ namespace PlannerAddIn.BE
 
         public TaskLinkSetting TaskLink;
 
-        private static readonly object myLock = new object();
+        private static readonly object myLock = LinkSetting.myLock;
 
         public TreeLinkSetting()
         {
@@ -112,6 +112,9 @@ namespace PlannerAddIn.BE
                                 parentTaskLink.ChildTasks.Remove(childToRemove);
                                 LinkSetting link = LinkSetting.Get(planId, childToRemove.TaskId);
                                 if (link != null) { idsTasksTodelete.Add(link.NewTaskId); }
+                                var subTree = new List<TaskLinkSetting>(childToRemove.ChildTasks);
+                                for (int i = 0; i < subTree.Count; i++) { subTree.AddRange(subTree[i].ChildTasks); }
+                                idsTasksTodelete.AddRange(subTree.Select(a => a.TaskId));
                             }
                         }
                     }

@@ -1,7 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Net;
 using System.Net.Http;
+using System.Net.Sockets;
+using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using PlannerAddIn.BE;
@@ -137,6 +140,33 @@ namespace PlannerAddIn.Tests
             ex = Assert.Throws<Exception>(() => Api.Delete<Dictionary<string, string>>(live.CookieCollection, live.UrlPrefix + "api/plannertasks", "forged", "{\"id\":\"t-launch\"}"));
             Assert.Equal("Unauthorized", ex.Message);
             Assert.NotNull(ServerTask("t-launch"));
+        }
+
+        [Fact]
+        public void SuccessfulAnswersWithoutContentGiveTheDefaultValue()
+        {
+            var port = new TcpListener(IPAddress.Loopback, 0);
+            port.Start();
+            var url = "http://127.0.0.1:" + ((IPEndPoint)port.LocalEndpoint).Port + "/";
+            port.Stop();
+            using (var listener = new HttpListener())
+            {
+                listener.Prefixes.Add(url);
+                listener.Start();
+                var answers = Task.Run(() =>
+                {
+                    for (var i = 0; i < 2; i++)
+                    {
+                        var context = listener.GetContext();
+                        context.Response.StatusCode = (int)HttpStatusCode.NoContent;
+                        context.Response.Close();
+                    }
+                });
+
+                Assert.Null(Api.Put<AddTaskResult>(null, url + "api/plannertasks", "{}", "token"));
+                Assert.Null(Api.Delete<Dictionary<string, string>>(null, url + "api/plannertasks", "token", "{}"));
+                answers.Wait();
+            }
         }
     }
 }

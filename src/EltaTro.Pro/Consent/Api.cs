@@ -112,7 +112,7 @@ namespace PlannerAddIn.Consent
 
                 if (httpResponseMessage.IsSuccessStatusCode)
                 {
-                    if (httpResponseMessage.Content.Headers.ContentType.MediaType.Equals("application/json", System.StringComparison.OrdinalIgnoreCase))
+                    if (httpResponseMessage.Content.Headers.ContentType == null || httpResponseMessage.Content.Headers.ContentType.MediaType.Equals("application/json", System.StringComparison.OrdinalIgnoreCase))
                     {
                         var str = httpResponseMessage.Content.ReadAsStringAsync().Result;
 
@@ -177,6 +177,12 @@ namespace PlannerAddIn.Consent
                     dynamic result = JsonConvert.DeserializeObject(httpResponseMessage.Content.ReadAsStringAsync().Result, new JsonSerializerSettings() { MissingMemberHandling = MissingMemberHandling.Ignore, NullValueHandling = NullValueHandling.Ignore });
                     return result.ToObject<T>();
                 }
+                else
+                {
+                    Log.Error(httpResponseMessage.ReasonPhrase);
+                    Log.Error($"Url: {url}");
+                    Log.Error(httpResponseMessage.Content.ReadAsStringAsync().Result);
+                }
             }
 
             return default(T);
@@ -209,7 +215,7 @@ namespace PlannerAddIn.Consent
 
                 if (httpResponseMessage.IsSuccessStatusCode)
                 {
-                    if (httpResponseMessage.Content.Headers.ContentType.MediaType.Equals("application/json", System.StringComparison.OrdinalIgnoreCase))
+                    if (httpResponseMessage.Content.Headers.ContentType == null || httpResponseMessage.Content.Headers.ContentType.MediaType.Equals("application/json", System.StringComparison.OrdinalIgnoreCase))
                     {
                         var str = httpResponseMessage.Content.ReadAsStringAsync().Result;
 
@@ -266,7 +272,7 @@ namespace PlannerAddIn.Consent
 
                 if (httpResponseMessage.IsSuccessStatusCode)
                 {
-                    if (httpResponseMessage.Content.Headers.ContentType.MediaType.Equals("application/json", System.StringComparison.OrdinalIgnoreCase))
+                    if (httpResponseMessage.Content.Headers.ContentType == null || httpResponseMessage.Content.Headers.ContentType.MediaType.Equals("application/json", System.StringComparison.OrdinalIgnoreCase))
                     {
                         var str = httpResponseMessage.Content.ReadAsStringAsync().Result;
 

@@ -294,6 +294,7 @@ namespace PlannerAddIn.Consent
                 {
                     if (ti.MessageClass != "IPM.Appointment.Planner")
                     {
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(ti);
                         continue;
                     }
 
@@ -319,6 +320,7 @@ namespace PlannerAddIn.Consent
                 {
                     if (ti.MessageClass != "IPM.TaskItem.Planner")
                     {
+                        System.Runtime.InteropServices.Marshal.ReleaseComObject(ti);
                         continue;
                     }
 

@@ -107,7 +107,7 @@ namespace PlannerAddIn.BE
                         parser.SetDelimiters(",");
                         while (!parser.EndOfData)
                         {
-                            values = parser.ReadFields().ToList();
+                            values.AddRange(parser.ReadFields());
                         }
                         parser.Close();
                     }

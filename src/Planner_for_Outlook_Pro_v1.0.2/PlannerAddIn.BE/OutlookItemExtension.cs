@@ -154,7 +154,7 @@ namespace PlannerAddIn.BE
                     Log.Info(appointmentItem.Categories);
                     Log.Info(tw.appliedCategories);
                     if (!string.IsNullOrEmpty(appointmentItem.Categories))
-                        newTw.appliedCategories = appointmentItem.Categories.Split(',').Select(s => s.Trim()).Where(s => s.StartsWith("Category")).Select(s => Convert.ToInt32(s.Substring(8)) - 1).ToList();
+                        newTw.appliedCategories = appointmentItem.Categories.Split(',').Select(s => s.Trim()).Where(s => s.StartsWith("Category") && int.TryParse(s.Substring(8), out _)).Select(s => Convert.ToInt32(s.Substring(8)) - 1).ToList();
                     else
                         newTw.appliedCategories = null;
                     isNeedToUpdate = true;
@@ -225,7 +225,7 @@ namespace PlannerAddIn.BE
                     Log.Info(taskItem.Categories);
                     Log.Info(tw.appliedCategories);
                     if (!string.IsNullOrEmpty(taskItem.Categories))
-                        newTw.appliedCategories = taskItem.Categories.Split(',').Select(s => s.Trim()).Where(s => s.StartsWith("Category")).Select(s => Convert.ToInt32(s.Substring(8)) - 1).ToList();
+                        newTw.appliedCategories = taskItem.Categories.Split(',').Select(s => s.Trim()).Where(s => s.StartsWith("Category") && int.TryParse(s.Substring(8), out _)).Select(s => Convert.ToInt32(s.Substring(8)) - 1).ToList();
                     else
                         newTw.appliedCategories = null;
                     isNeedToUpdate = true;
@@ -345,7 +345,7 @@ namespace PlannerAddIn.BE
             {
                 if (!string.IsNullOrEmpty(item1) && item2 != null)
                 {
-                    List<int> cat = item1.Split(',').Select(s => s.Trim()).Where(s => s.StartsWith("Category")).Select(s => Convert.ToInt32(s.Substring(8)) - 1).ToList();
+                    List<int> cat = item1.Split(',').Select(s => s.Trim()).Where(s => s.StartsWith("Category") && int.TryParse(s.Substring(8), out _)).Select(s => Convert.ToInt32(s.Substring(8)) - 1).ToList();
                     if (cat.Except(item2).Any())
                     {
                         result = false;
@@ -491,7 +491,7 @@ namespace PlannerAddIn.BE
             {
                 var tempCate = oldCategory.Split(',').ToList();
                 tempCate.RemoveAll(x => x.Trim(' ').StartsWith("Category") || x.Trim(' ') == "Completed");
-                tempCate.Remove("PlannerAddIn.PCS_Standard_Planner");
+                tempCate.RemoveAll(x => x.Trim(' ') == "PlannerAddIn.PCS_Standard_Planner");
                 if (tempCate.Count > 0)
                 {
                     if (string.IsNullOrEmpty(newCategoryFromPlanner))

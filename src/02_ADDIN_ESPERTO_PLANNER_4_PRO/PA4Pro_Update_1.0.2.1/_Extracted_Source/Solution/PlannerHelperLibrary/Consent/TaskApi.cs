@@ -86,7 +86,7 @@ namespace PlannerAddIn.Consent
                     var thread = new Thread(Load);
                     thread.SetApartmentState(ApartmentState.STA);
                     thread.Start();
-                    if (!thread.Join(TimeSpan.FromSeconds(30)))
+                    if (!thread.Join(Timeout.InfiniteTimeSpan))
                     {
                         thread.Abort();
                         _neverTryAgain = true;
@@ -254,7 +254,7 @@ namespace PlannerAddIn.Consent
             {
                 var bucketswrapper = Get<BucketsWrapper>(WebSetting.CookieCollection, WebSetting.UrlPrefix + "api/plannerBuckets/plans/" + planId);
                 var buckets = bucketswrapper?.Buckets?.OrderByDescending(a => a.orderHint).ToList();
-                return new BucketsWrapper { Buckets = buckets, Success = bucketswrapper.Success, Groups = bucketswrapper.Groups };
+                return new BucketsWrapper { Buckets = buckets, Success = bucketswrapper?.Success ?? false, Groups = bucketswrapper?.Groups };
             }
             catch (Exception ex)
             {
@@ -328,7 +328,7 @@ namespace PlannerAddIn.Consent
                 if (ex.Message.Contains("401") || ex.Message.Contains("Unauthorized") || ex.GetType() == typeof(UnauthorizedAccessException))
                 {
                     ResetWebSetting();
-                    return Get<Groups>(WebSetting.CookieCollection, WebSetting.UrlPrefix + "api/subscribedgroups?filtertype=" + (isFavourite ? "2" : "1") + "&count=1000&skip=0");
+                    return Get<Groups>(WebSetting.CookieCollection, WebSetting.UrlPrefix + "api/groups?filtertype=" + (isFavourite ? "2" : "1") + "&count=1000&skip=0");
                 }
                 throw;
             }
@@ -877,7 +877,7 @@ namespace PlannerAddIn.Consent
             if (planSharepointDetail == null || planSharepointDetail.SharePointDetail == null || string.IsNullOrEmpty(planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl))
             {
                 Log.Error(planSharepointDetail);
-                throw new Exception(string.Format(Messages.No_SP_For_Group, planSharepointDetail.PlanDetail.DisplayName));
+                throw new Exception(string.Format(Messages.No_SP_For_Group, planSharepointDetail?.PlanDetail.DisplayName));
             }
 
             if (planSharepointDetail.SharePointDetail.OtherWorkLoads == null || !planSharepointDetail.SharePointDetail.OtherWorkLoads.Any(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)) || string.IsNullOrEmpty(planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl))
@@ -890,7 +890,7 @@ namespace PlannerAddIn.Consent
                 var name = "open-notebook/";
                 var siteuRL = planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl;
                 var index = siteuRL.IndexOf(name);
-                var cleanPath = siteuRL.Substring(index).TrimStart(name.ToCharArray());
+                var cleanPath = siteuRL.Substring(index + name.Length);
 
                 var req1 = (HttpWebRequest)WebRequest.Create(planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl + "_api/contextinfo");
                 req1.ContentType = "application/json;odata=verbose";
@@ -922,7 +922,7 @@ namespace PlannerAddIn.Consent
                 req.CookieContainer = new CookieContainer();
                 req.CookieContainer.Add(cookieCollection);
 
-                var bytes = Encoding.ASCII.GetBytes(input);
+                var bytes = Encoding.UTF8.GetBytes(input);
                 req.ContentLength = bytes.Length;
                 req.GetRequestStream().Write(bytes, 0, bytes.Length);
                 req.GetRequestStream().Close();
@@ -946,6 +946,7 @@ namespace PlannerAddIn.Consent
                 {
                     throw new Exception(Messages.PlannerNotLoaded);
                 }
+                throw;
             }
         }
 
@@ -959,7 +960,7 @@ namespace PlannerAddIn.Consent
             if (planSharepointDetail == null || planSharepointDetail.SharePointDetail == null || string.IsNullOrEmpty(planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl))
             {
                 Log.Error(planSharepointDetail);
-                throw new Exception(string.Format(Messages.No_SP_For_Group, planSharepointDetail.PlanDetail.DisplayName));
+                throw new Exception(string.Format(Messages.No_SP_For_Group, planSharepointDetail?.PlanDetail.DisplayName));
             }
 
             if (planSharepointDetail.SharePointDetail.OtherWorkLoads == null || !planSharepointDetail.SharePointDetail.OtherWorkLoads.Any(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)) || string.IsNullOrEmpty(planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl))
@@ -973,7 +974,7 @@ namespace PlannerAddIn.Consent
                 var name = "open-notebook/";
                 var siteuRL = planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl;
                 var index = siteuRL.IndexOf(name);
-                var cleanPath = siteuRL.Substring(index).TrimStart(name.ToCharArray());
+                var cleanPath = siteuRL.Substring(index + name.Length);
 
                 var req = (HttpWebRequest)WebRequest.Create(
                   planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl
@@ -1005,6 +1006,8 @@ namespace PlannerAddIn.Consent
                 {
                     throw new Exception(Messages.PlannerNotLoaded);
                 }
+                if (((ex as WebException)?.Response as HttpWebResponse)?.StatusCode != HttpStatusCode.NotFound)
+                    throw;
             }
 
             return response;
@@ -1019,7 +1022,7 @@ namespace PlannerAddIn.Consent
             if (planSharepointDetail == null || planSharepointDetail.SharePointDetail == null || string.IsNullOrEmpty(planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl))
             {
                 Log.Info(planSharepointDetail);
-                throw new Exception(string.Format(Messages.No_SP_For_Group, planSharepointDetail.PlanDetail.DisplayName));
+                throw new Exception(string.Format(Messages.No_SP_For_Group, planSharepointDetail?.PlanDetail.DisplayName));
             }
 
             var siteURL = planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl;
