@@ -89,6 +89,7 @@ namespace PlannerAddIn
             catch (Exception exc)
             {
                 log.Error(exc);
+                ShowProgressBar(false);
                 MessageBox.Show(exc.Message, "Operation Failed",
                    MessageBoxButton.OK, MessageBoxImage.Error);
             }
@@ -111,7 +112,10 @@ namespace PlannerAddIn
                     log.Info(selectedTasks);
                     var selectedPlan = sbtnPlans.SelectedItem as Plan;
                     if (selectedPlan == null)
+                    {
+                        await controller.CloseAsync();
                         return;
+                    }
                     var taskIdList = selectedTasks.Select(t => t.id).ToList<string>();
                     var allAttachedTaskIList = new List<string>();
 

@@ -35,6 +35,7 @@ namespace PlannerAddIn
                 var selectedPlan = sbtnPlans.SelectedItem as Plan;
                 if (selectedPlan == null)
                 {
+                    ShowProgressBar(false);
                     return;
                 }
                 var selectedItems = await Task.Run(() =>
@@ -51,7 +52,7 @@ namespace PlannerAddIn
                         if ((availableTask.childTasks.Count > 0) && (!selectedItems.Any(c => c.id.Equals(availableTask.id)) && !IsActiveChildTaskExists(selectedItems, availableTask.childTasks.ToList())))
                         {
                             var linkS = LinkSetting.Get(selectedPlan.PlanId, availableTask.id);
-                            if (linkS == null) { return; }
+                            if (linkS == null) { continue; }
                             TreeLinkSetting.DeleteTreeLinkSetting(selectedPlan.PlanId, linkS.TreeId, linkS.ParentTaskId, availableTask.id);
                         }
                     }
@@ -61,7 +62,7 @@ namespace PlannerAddIn
             Refresh();
         }
 
-        private async void LoadTasksWithSubtasks(PlannerAddIn.Consent.Plan selectedPlan)
+        private async Task LoadTasksWithSubtasks(PlannerAddIn.Consent.Plan selectedPlan)
         {
             // Fetch all tasks within the selected plan
             AllTasks = await Task.Run(() =>
@@ -84,7 +85,7 @@ namespace PlannerAddIn
             if (allTreeLinkSetting == null || !allTreeLinkSetting.Any())
             {
                 // Without tree link settings only the unlinked tasks are loaded
-                LoadTasksWithoutSubtasks(selectedPlan);
+                await LoadTasksWithoutSubtasks(selectedPlan);
                 return;
             }
             var allTasks = AllTasks.ToList();
@@ -181,7 +182,7 @@ namespace PlannerAddIn
                                MessageBoxButton.OK,
                                MessageBoxImage.Asterisk);
             }
-            LoadTasksWithoutSubtasks(selectedPlan);
+            await LoadTasksWithoutSubtasks(selectedPlan);
         }
 
     }

@@ -38,7 +38,7 @@ namespace PlannerAddIn
 	/// </summary>
 	public partial class ManagePlannerHub : MetroWindow
     {
-		public static ObservableCollection<TaskWrapper> AllTasks = new ObservableCollection<TaskWrapper>();
+		public ObservableCollection<TaskWrapper> AllTasks = new ObservableCollection<TaskWrapper>();
 		private void ckSelectTask_Checked(object sender, RoutedEventArgs e)
 		{
 			CheckBox btnSelect = sender as CheckBox;

@@ -17,27 +17,40 @@ namespace PlannerAddIn
         {
             log.Info("");
             ShowProgressBar(true);
-            var allplans = await System.Threading.Tasks.Task.Run(() => TaskApi.GetAllPlans());
-            if (allplans.Count > 0)
+            try
             {
-                this.AllPlans = new ObservableCollection<Plan>(allplans);
-                sbtnPlans.ItemsSource = this.AllPlans;
-
-                if (this.AllPlans.Count > 0)
+                var allplans = await System.Threading.Tasks.Task.Run(() => TaskApi.GetAllPlans());
+                if (allplans.Count > 0)
                 {
-                    AllPlanDetails.Clear();
-                    foreach (var pln in this.AllPlans)
-                    {
-                        AllPlanDetails.Add(pln.PlanId, new PlanDetail
-                        {
-                            PlanW = pln,
-                            Buckets = new List<BucketWrapper>(),
-                            Users = new List<UserDetails>()
-                        });
-                    }
+                    this.AllPlans = new ObservableCollection<Plan>(allplans);
+                    sbtnPlans.ItemsSource = this.AllPlans;
 
-                    sbtnPlans.SelectedItem = this.AllPlans[0]; //Load first plan if items exists
+                    if (this.AllPlans.Count > 0)
+                    {
+                        AllPlanDetails.Clear();
+                        foreach (var pln in this.AllPlans)
+                        {
+                            AllPlanDetails.Add(pln.PlanId, new PlanDetail
+                            {
+                                PlanW = pln,
+                                Buckets = new List<BucketWrapper>(),
+                                Users = new List<UserDetails>()
+                            });
+                        }
+
+                        sbtnPlans.SelectedItem = this.AllPlans[0]; //Load first plan if items exists
+                    }
                 }
+                else
+                {
+                    ShowProgressBar(false);
+                }
+            }
+            catch (Exception x)
+            {
+                log.Error(x);
+                ShowProgressBar(false);
+                MessageBox.Show(x.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -98,6 +111,7 @@ namespace PlannerAddIn
             try
             {
                 log.Info(selectedPlan.PlanId);
+                var tasks = AllTasks;
                 await Task.Delay(1500);
                 AllResolvedTasks.Clear();
                 if (AllPlanDetails.Count == 0)
@@ -127,6 +141,8 @@ namespace PlannerAddIn
                     {
                         var tw = AllTasks[i];
                         var rtw = await Task.Run(() => Resolve(selectedPlan, tw));
+                        if (tasks != AllTasks)
+                            return; // a newer load has replaced the tasks
                         rtw.iteration = i;
                         if (dgTasks.ItemsSource != AllTasks || dgTasks.Items.Contains(tw))
                         {
@@ -170,14 +186,16 @@ namespace PlannerAddIn
             try
             {
                 log.Info(selectedPlan.PlanId);
-                await System.Threading.Tasks.Task.Run(() => this.Dispatcher.Invoke(() =>
+                var photo = await System.Threading.Tasks.Task.Run(() =>
                 {
-                    var photo = TaskApi.GetGroupPhoto(selectedPlan.GroupId);
-                    if (photo != null)
-                    {
-                        imgPlan.Source = photo;
-                    }
-                }));
+                    var image = TaskApi.GetGroupPhoto(selectedPlan.GroupId);
+                    image?.Freeze();
+                    return image;
+                });
+                if (photo != null)
+                {
+                    imgPlan.Source = photo;
+                }
             }
             catch (Exception x)
             {

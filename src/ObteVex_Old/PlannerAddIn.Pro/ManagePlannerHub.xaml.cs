@@ -135,7 +135,7 @@ namespace PlannerAddIn
             }
         }
 
-        public async void LoadTasksGrid(Plan selectedPlan)
+        public async System.Threading.Tasks.Task LoadTasksGrid(Plan selectedPlan)
         {
             await System.Threading.Tasks.Task.Delay(1000);
 
@@ -145,15 +145,16 @@ namespace PlannerAddIn
             gridMain.Visibility = Visibility.Collapsed;
             progressBar.Visibility = Visibility.Visible;
 
-            AllCategories = AllPlanDetails[selectedPlan.PlanId].Categories ?? (AllPlanDetails[selectedPlan.PlanId].Categories = TaskApi.GetProjectDetails(selectedPlan.PlanId));
+            AllCategories = AllPlanDetails[selectedPlan.PlanId].Categories ?? (AllPlanDetails[selectedPlan.PlanId].Categories = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(selectedPlan.PlanId)));
 
             AllResolvedTasks.Clear();
             AllTaskDetails.Clear();
 
             AllTasks.Clear();
-            AllTasks = new ObservableCollection<TaskWrapper>(TaskApi.GetAllTasks(selectedPlan.PlanId));
+            AllTasks = new ObservableCollection<TaskWrapper>(await System.Threading.Tasks.Task.Run(() => TaskApi.GetAllTasks(selectedPlan.PlanId)));
 
-            AllTaskDetails = new ObservableCollection<TaskDetails>(TaskApi.GetTaskDetails(AllTasks.Select(t => t.id).ToList()));
+            var taskIds = AllTasks.Select(t => t.id).ToList();
+            AllTaskDetails = new ObservableCollection<TaskDetails>(await System.Threading.Tasks.Task.Run(() => TaskApi.GetTaskDetails(taskIds)));
 
             //Update Categories
             if (AllCategories != null

@@ -224,7 +224,7 @@ namespace PlannerAddIn
                                     }
                                     else
                                     {
-                                        if (IsActiveChildTaskExists(AllTasks.ToList(), task.childTasks.ToList()))
+                                        if (IsActiveChildTaskExists(AllTasks.ToList(), task.childTasks.ToList()) || !AllTasks.Any(t => t.id == task.id))
                                         {
                                             continue;
                                         }
@@ -478,7 +478,7 @@ namespace PlannerAddIn
                 log.Error($"Failed to load subtasks, Selected planId: {selectedPlan}");
                 return;
             }
-            List<Group> allBuckets = Enumerable.ToList(TaskApi.GetBuckets(selectedPlan.PlanId)?.Groups);
+            List<Group> allBuckets = Enumerable.ToList(TaskApi.GetBuckets(selectedPlan.PlanId)?.Groups ?? Enumerable.Empty<Group>());
             ProjectDetails planDetails = TaskApi.GetProjectDetails(selectedPlan.PlanId);
             if (planDetails == null)
             {
@@ -506,10 +506,9 @@ namespace PlannerAddIn
                             List<Group> list = allSubBuckets.Where(b => b.Name.StartsWith(localBucket) && b.Name != localBucket).ToList();
                             if (list.Count > 0)
                             {
-                                childIdString += ",";
-                                foreach (Group childBucket in list)
+                                foreach (Group childBucket in list.Where(c => !childIdString.Split(',').Contains(c.Name)))
                                 {
-                                    childIdString += childBucket.Name;
+                                    childIdString += "," + childBucket.Name;
                                     findChildId(childBucket.Name);
                                 }
                             }
@@ -572,9 +571,15 @@ namespace PlannerAddIn
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private async void LoadTasksWithoutSubtasks(Plan selectedPlan)
+        private async Task LoadTasksWithoutSubtasks(Plan selectedPlan)
         {
             log.Info("");
+
+            if (selectedPlan == null)
+            {
+                log.Error($"Failed to load Tasks, Selected planId: {selectedPlan}");
+                return;
+            }
 
             var allLinkSetting = await Task.Run(() =>
             {
@@ -614,12 +619,6 @@ namespace PlannerAddIn
                     ShowProgressBar(false);
                 });
             });
-
-            if (selectedPlan == null)
-            {
-                log.Error($"Failed to load Tasks, Selected planId: {selectedPlan}");
-                return;
-            }
 
             ProjectDetails planDetails = TaskApi.GetProjectDetails(selectedPlan.PlanId);
             if (planDetails == null)

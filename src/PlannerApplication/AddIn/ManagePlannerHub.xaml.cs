@@ -247,7 +247,7 @@ private void sbtnPlans_SelectionChanged(object sender, SelectionChangedEventArgs
 
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-private void InitializeTask(Plan selectedPlan)
+private async void InitializeTask(Plan selectedPlan)
         {
             try
             {
@@ -261,18 +261,21 @@ private void InitializeTask(Plan selectedPlan)
                 dgTasks.Visibility = Visibility.Visible;
                 gridTreeLinkTask.Visibility = Visibility.Collapsed;
                 toggleGroupBy.IsEnabled = true;
-                LoadTasksGrid(selectedPlan);
+                await LoadTasksGrid(selectedPlan);
                 
             }
             catch (Exception ex)
             {
                 log.Error(ex);
+                progressBar.Visibility = Visibility.Collapsed;
+                gridMain.Visibility = Visibility.Visible;
+                MessageBox.Show(ex.Message, "Warning", MessageBoxButton.OK, MessageBoxImage.Error);
             }
 
         }
 
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-private void InitializeSubtasks(Plan selectedPlan)
+private async void InitializeSubtasks(Plan selectedPlan)
         {
             try
             {
@@ -292,7 +295,7 @@ private void InitializeSubtasks(Plan selectedPlan)
                 AllRecursiveSubTasks.Clear();
                 AllSubTasks.Clear();
 
-                LoadTasksWithSubtasks(selectedPlan);
+                await LoadTasksWithSubtasks(selectedPlan);
 
                 btnImport.Visibility = Visibility.Visible;
                 btnExport.Visibility = Visibility.Visible;
@@ -307,6 +310,7 @@ private void InitializeSubtasks(Plan selectedPlan)
             catch (Exception ex)
             {
                 log.Error(ex);
+                ShowProgressBar(false);
                 MessageBox.Show(ex.Message, "Warning", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }

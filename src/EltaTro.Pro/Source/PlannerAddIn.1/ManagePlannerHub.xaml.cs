@@ -108,10 +108,10 @@ namespace PlannerAddIn
             }
             else
             {
-                var ud = TaskApi.GetUserDetails(new List<string> { id });
-                if (ud != null && ud.ToList().Count > 0)
+                var bucket = TaskApi.GetBuckets(selectedPlan.PlanId)?.Buckets?.Where(x => id.Equals(x.id)).FirstOrDefault();
+                if (bucket != null)
                 {
-                    return ud.ToList().FirstOrDefault().DisplayName;
+                    return bucket.name;
                 }
             }
             return id;
@@ -179,6 +179,10 @@ namespace PlannerAddIn
                 InitializeSubtasks(selectedPlan);
                 gridMain.RowDefinitions[2].Height = new GridLength(1, GridUnitType.Star);
                 gridMain.RowDefinitions[3].Height = GridLength.Auto;
+            }
+            else
+            {
+                ShowProgressBar(false);
             }
         }
 
