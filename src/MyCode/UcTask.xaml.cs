@@ -251,21 +251,27 @@ namespace PlannerAddIn
             SetControlVisibility(true);
             ccAddNewTask.Visibility = Visibility.Collapsed;
 
+            lvCategories.ItemsSource = null;
             lvCategories.Items.Clear();
             lvCategories.ItemsSource = _allCategories;
             wpTaskCategories.ItemsSource = _allCategories;
 
+            lvAttachments.ItemsSource = null;
             lvAttachments.Items.Clear();
             lvAttachments.ItemsSource = _allAttachments;
 
+            lvPosts.ItemsSource = null;
             lvPosts.Items.Clear();
             lvPosts.ItemsSource = RowsSorted;
 
+            lvOneDriveContent.ItemsSource = null;
             lvOneDriveContent.Items.Clear();
             lvOneDriveContent.ItemsSource = _allOneDriveFiles;
+            lvOneDriveHeader.ItemsSource = null;
             lvOneDriveHeader.Items.Clear();
             lvOneDriveHeader.ItemsSource = _allOneDriveHeaders;
 
+            treeLinkedTasks.ItemsSource = null;
             treeLinkedTasks.Items.Clear();
             treeLinkedTasks.ItemsSource = _allSubTaskDetails;
 
@@ -579,9 +585,8 @@ namespace PlannerAddIn
             try
             {
                 CurrentTdw = (await Task.Run(() => TaskApi.GetTaskDetails(new List<string> { tw.id })))?.FirstOrDefault();
-                if (CurrentTdw == null) return;
-
                 ShowProgressBar(false);
+                if (CurrentTdw == null) return;
 
                 this.Dispatcher.BeginInvoke(new Action(() =>
                 {

@@ -92,35 +92,40 @@ namespace PlannerAddIn
                         //ADD MSG To File Attachment
                         if (System.IO.File.Exists(folderPath + fileName + ".msg"))
                         {
-                            var attachResult = await Task.Run(() => TaskApi.UploadTaskAttachment(folderPath + fileName + ".msg", taskId, groupId));
-
-                            if (attachResult != null && attachResult.CurrentItem != null)
+                            try
                             {
-                                await Task.Run(() => Dispatcher.Invoke(() =>
+                                var attachResult = await Task.Run(() => TaskApi.UploadTaskAttachment(folderPath + fileName + ".msg", taskId, groupId));
+
+                                if (attachResult != null && attachResult.CurrentItem != null)
                                 {
-                                    _allAttachments.Add(new TaskAttachment
+                                    await Task.Run(() => Dispatcher.Invoke(() =>
                                     {
-                                        Id = attachResult.CurrentItem.Id,
-                                        Name = attachResult.CurrentItem.Name,
-                                        Address = attachResult.CurrentItem.Url
-                                    });
-                                }, DispatcherPriority.Send));
+                                        _allAttachments.Add(new TaskAttachment
+                                        {
+                                            Id = attachResult.CurrentItem.Id,
+                                            Name = attachResult.CurrentItem.Name,
+                                            Address = attachResult.CurrentItem.Url
+                                        });
+                                    }, DispatcherPriority.Send));
+                                }
+                                else if (attachResult?.CurrentItem == null)
+                                {
+                                    if (attachResult?.ResultCode == 1)
+                                    {
+                                        MessageBox.Show(string.Format("Failed to upload “{0}”.", fileName), "Plann&r:4 - INFORMATION",
+                                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    }
+                                    else
+                                    {
+                                        MessageBox.Show(string.Format("Failed to upload “{0}”.\nCheck setting to make sure the workspace name and Id are correct", fileName), "Plann&r:4 - INFORMATION",
+                                        MessageBoxButton.OK, MessageBoxImage.Warning);
+                                    }
+                                }
                             }
-                            else if (attachResult.CurrentItem == null)
+                            finally
                             {
-                                if (attachResult.ResultCode == 1)
-                                {
-                                    MessageBox.Show(string.Format("Failed to upload “{0}”.", fileName), "Plann&r:4 - INFORMATION",
-                                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                                }
-                                else
-                                {
-                                    MessageBox.Show(string.Format("Failed to upload “{0}”.\nCheck setting to make sure the workspace name and Id are correct", fileName), "Plann&r:4 - INFORMATION",
-                                    MessageBoxButton.OK, MessageBoxImage.Warning);
-                                }
+                                File.Delete(folderPath + fileName + ".msg");
                             }
-
-                            File.Delete(folderPath + fileName + ".msg");
                         }
                         #endregion
                     }
@@ -239,6 +244,7 @@ namespace PlannerAddIn
         private void NotifyPropertyChanged(string propName)
         {
             UcTask._isCkListChanged = true;
+            PropertyChanged(this, new PropertyChangedEventArgs(propName));
         }
 
         #endregion

@@ -22,11 +22,14 @@ namespace PlannerAddIn
                 var data = await System.Threading.Tasks.Task.Run(() => TaskApi.GetTaskDetails(new System.Collections.Generic.List<string> { tw.id }));
                 if (data == null)
                 {
+                    ShowProgressBar(false);
                     return;
                 }
                 CurrentTdw = data.FirstOrDefault();
                 tbDescription.Text = CurrentTdw.Notes;
+                listCkList.ItemsSource = null;
                 listCkList.Items.Clear();
+                _ckList.Clear();
                 foreach (var checklist in CurrentTdw.Checklist)
                 {
                     _ckList.Add(new TaskChecklist()
@@ -34,7 +37,9 @@ namespace PlannerAddIn
 
                 }
                 listCkList.ItemsSource = _ckList;
+                _ckList.CollectionChanged -= _ckList_CollectionChanged;
                 _ckList.CollectionChanged += _ckList_CollectionChanged;
+                _allAttachments.Clear();
                 foreach (var attach in CurrentTdw.Attachments)
                 {
                     _allAttachments.Add(new TaskAttachment()
@@ -89,6 +94,7 @@ namespace PlannerAddIn
                 if (FindResource("menu_assignees") is System.Windows.Controls.ContextMenu menu)
                 {
                     menu.Items.Clear();
+                    _allMembers.Clear();
                     foreach (var user in users)
                     {
                         _allMembers.Add(user);
@@ -210,14 +216,22 @@ namespace PlannerAddIn
                         }
                     }
                 };
-                var data = await System.Threading.Tasks.Task.Run(() => TaskApi.PostComment(newComment));
-                if (data != null)
+                try
                 {
-                    UpdateCurrentT(JsonConvert.DeserializeObject<AddTaskResult>(data.ToString()));
+                    var data = await System.Threading.Tasks.Task.Run(() => TaskApi.PostComment(newComment));
+                    if (data != null)
+                    {
+                        UpdateCurrentT(JsonConvert.DeserializeObject<AddTaskResult>(data.ToString()));
+                    }
+                    _allPosts.Add(new TaskPost() { Name = name, LastModifiedTime = DateTime.Now, Comment = tbComments.Text });
+                    tbComments.Clear();
+                    scrollHome.ScrollToEnd();
                 }
-                _allPosts.Add(new TaskPost() { Name = name, LastModifiedTime = DateTime.Now, Comment = tbComments.Text });
-                tbComments.Clear();
-                scrollHome.ScrollToEnd();
+                catch (Exception ex)
+                {
+                    Log.Error(ex);
+                    MessageBox.Show(ex.Message, WARNING, MessageBoxButton.OK, MessageBoxImage.Error);
+                }
                 progressPost.Visibility = Visibility.Collapsed;
             }
             else

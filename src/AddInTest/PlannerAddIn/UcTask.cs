@@ -134,10 +134,6 @@ namespace PlannerAddIn
                         odataId = mailItem.ItemProperties["message_URL"]?.Value as string;
                         internetMessageId = mailItem.GetInternetMessageId();
                         From = Addin.GetSenderSmtpAddress(mailItem);
-
-                        var outlookAttachment = mailItem.Attachments.Add(MsgFileName, OlAttachmentType.olByValue);
-
-                        outlookAttachment.SaveAsFile(MsgFileName);
                     }
                     else
                     {
@@ -163,8 +159,6 @@ namespace PlannerAddIn
                             Subject = mailItem.Subject,
                             DateReceived = mailItem.ReceivedTime.ToString("dd MMMM yyyy hh:mm tt")
                         };
-
-                        mailItem.Attachments.Add(MsgFileName, OlAttachmentType.olByValue);
 
                         mailItem.SaveAs(MsgFileName, OlSaveAsType.olMSG);
 
@@ -233,8 +227,6 @@ namespace PlannerAddIn
                     #endregion
 
                     LoadAttachedMail();
-
-                    IOHelper.DeleteDirectoryAndFiles(UpmFolderFullPath);
                 }
             }
             catch (Exception ex)

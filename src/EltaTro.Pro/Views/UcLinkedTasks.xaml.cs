@@ -309,6 +309,7 @@ namespace PlannerAddIn
                 _mailItem.MessageClass = "IPM.Note";
                 _mailItem.SetString(ProductSetting.UserDefinedField_Id, "");
                 _mailItem.Save();
+                Initilaize(_mailItem);
                 MessageBox.Show("All tasks was unlinked", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }

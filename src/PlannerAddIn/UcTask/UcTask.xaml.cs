@@ -212,6 +212,7 @@ namespace PlannerAddIn
                 _allPlans = TaskApi.GetAllPlans(true);
                 if (_allPlans.Any())
                 {
+                    ddbtnPlans.ItemsSource = null;
                     ddbtnPlans.Items.Clear();
                     ddbtnPlans.ItemsSource = _allPlans;
                     ddbtnPlans.DisplayMemberPath = Constants.Title;
