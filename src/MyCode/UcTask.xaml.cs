@@ -609,7 +609,7 @@ namespace PlannerAddIn
                     }
                 }));
             }
-            catch (WebException ex)
+            catch (Exception ex)
             {
                 MessageBox.Show(Constants.AnErrorOccurredWhileGettingTaskDetails + ex.Message);
                 Log.Error(ex);

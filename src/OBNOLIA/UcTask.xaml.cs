@@ -24,36 +24,45 @@ namespace PlannerAddIn
     {
         private async void BtnSharePoint_Click(object sender, RoutedEventArgs e)
         {
-            var selectedPlan = ddbtnPlans.SelectedItem as Plan;
-            if (selectedPlan == null)
+            try
             {
-                ShowProgressBar(false);
-                return;
-            }
-            PlanSharePointDetails result = await Task.Run(() =>
-                    TaskApi.GetSharePointDetailForPlan(selectedPlan.PlanId));
-            if (result == null || result.SharePointDetail == null ||
-                string.IsNullOrEmpty(result.SharePointDetail.SharepointSiteWorkLoadUrl)
-                )
-            {
-                Log.Info(result);
-                MessageBox.Show(string.Format("Sorry, this plan “{0}” is either personal or not connected to SharePoint.", result?.PlanDetail?.DisplayName), "Plann&r:4 - INFORMATION",
-                    MessageBoxButton.OK, MessageBoxImage.Information);
-                return; //no sharepoint url found
-            }
+                var selectedPlan = ddbtnPlans.SelectedItem as Plan;
+                if (selectedPlan == null)
+                {
+                    ShowProgressBar(false);
+                    return;
+                }
+                PlanSharePointDetails result = await Task.Run(() =>
+                        TaskApi.GetSharePointDetailForPlan(selectedPlan.PlanId));
+                if (result == null || result.SharePointDetail == null ||
+                    string.IsNullOrEmpty(result.SharePointDetail.SharepointSiteWorkLoadUrl)
+                    )
+                {
+                    Log.Info(result);
+                    MessageBox.Show(string.Format("Sorry, this plan “{0}” is either personal or not connected to SharePoint.", result?.PlanDetail?.DisplayName), "Plann&r:4 - INFORMATION",
+                        MessageBoxButton.OK, MessageBoxImage.Information);
+                    return; //no sharepoint url found
+                }
 
-            string workload = result.SharePointDetail.SharepointSiteWorkLoadUrl;
-            Signin signin = new Signin(workload.Remove(workload.IndexOf("/_layouts")), true);
-            signin.ShowDialog();
-            //test for signin
-            if (signin.WebSetting != null && signin.WebSetting.SharePointCookieCollection != null)
-            {
-                TaskApi.WebSetting = signin.WebSetting;
-                LoadSubTasks(false);
+                string workload = result.SharePointDetail.SharepointSiteWorkLoadUrl;
+                Signin signin = new Signin(workload.Remove(workload.IndexOf("/_layouts")), true);
+                signin.ShowDialog();
+                //test for signin
+                if (signin.WebSetting != null && signin.WebSetting.SharePointCookieCollection != null)
+                {
+                    TaskApi.WebSetting = signin.WebSetting;
+                    LoadSubTasks(false);
+                }
+                else
+                    MessageBox.Show("SharePoint Sign-in failed",
+                        "Plann&r:4 - INFORMATION", MessageBoxButton.OK, MessageBoxImage.Information);
             }
-            else
-                MessageBox.Show("SharePoint Sign-in failed",
-                    "Plann&r:4 - INFORMATION", MessageBoxButton.OK, MessageBoxImage.Information);
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+                ShowProgressBar(false);
+                MessageBox.Show(ex.Message, "Plann&r:4 - INFORMATION", MessageBoxButton.OK, MessageBoxImage.Warning);
+            }
         }
 
         #region Paste Event From Outlook, paste EmailSelection and mail Attachment
@@ -134,14 +143,14 @@ namespace PlannerAddIn
                         Log.Error(ex);
                     }
                 }
-                await Task.Run(() => LoadSubTasks(false));
+                LoadSubTasks(false);
                 #endregion OutLook Confirm Paste
             }
             catch (Exception ex)
             {
                 Log.Error(ex);
 
-                await Task.Run(() => LoadSubTasks(false));
+                LoadSubTasks(false);
             }
         }
         #endregion

@@ -47,27 +47,35 @@ namespace PlannerAddIn
 
         private async void LoadAssignees(string planId)
         {
-            miAssignees.Items.Clear();
-            ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(planId));
-            if (details != null && details.SharedWith != null)
+            try
             {
-                string[] keys = details.SharedWith.ToArray();
-                var lookup = (await System.Threading.Tasks.Task.Run(() => TaskApi.GetUserDetails(keys.ToList())))?.Where(u => !string.IsNullOrEmpty(u.ObjectID)).GroupBy(u => u.ObjectID).ToDictionary(g => g.Key, g => g.First());
-                if (lookup == null || lookup.Count == 0)
-                    return;
-                foreach (string ch in keys)
+                miAssignees.Items.Clear();
+                ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(planId));
+                if (details != null && details.SharedWith != null)
                 {
-                    if (lookup.ContainsKey(ch))
+                    string[] keys = details.SharedWith.ToArray();
+                    var lookup = (await System.Threading.Tasks.Task.Run(() => TaskApi.GetUserDetails(keys.ToList())))?.Where(u => !string.IsNullOrEmpty(u.ObjectID)).GroupBy(u => u.ObjectID).ToDictionary(g => g.Key, g => g.First());
+                    if (lookup == null || lookup.Count == 0)
+                        return;
+                    foreach (string ch in keys)
                     {
-                        MenuItem mi = new MenuItem
+                        if (lookup.ContainsKey(ch))
                         {
-                            Header = lookup[ch].DisplayName,
-                            Tag = ch
-                        };
-                        mi.Click += MiAssignee_Click;
-                        miAssignees.Items.Add(mi);
+                            MenuItem mi = new MenuItem
+                            {
+                                Header = lookup[ch].DisplayName,
+                                Tag = ch
+                            };
+                            mi.Click += MiAssignee_Click;
+                            miAssignees.Items.Add(mi);
+                        }
                     }
                 }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
@@ -86,56 +94,64 @@ namespace PlannerAddIn
 
         private async void InitializeCategories(string currentPlanId)
         {
-            miCategories.Items.Clear();
-            ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(currentPlanId));
-            if (details != null && details.Categories != null)
+            try
             {
-                foreach (var ch in details.Categories.Select((name, i) => new KeyValuePair<string, string>((i + 1).ToString(), name)))
+                miCategories.Items.Clear();
+                ProjectDetails details = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(currentPlanId));
+                if (details != null && details.Categories != null)
                 {
-                    MenuItem mi = new MenuItem
+                    foreach (var ch in details.Categories.Select((name, i) => new KeyValuePair<string, string>((i + 1).ToString(), name)))
                     {
-                        Header = ch.Value,
-                        Tag = ch.Key,
-                        IsCheckable = true,
-                        IsChecked = false,
-                        Icon = new System.Windows.Shapes.Rectangle
+                        MenuItem mi = new MenuItem
                         {
-                            Height = 12,
-                            Width = 12,
-                            Fill = GetCategoryColor(ch.Key),
-                            StrokeThickness = 2
-                        }
-                    };
+                            Header = ch.Value,
+                            Tag = ch.Key,
+                            IsCheckable = true,
+                            IsChecked = false,
+                            Icon = new System.Windows.Shapes.Rectangle
+                            {
+                                Height = 12,
+                                Width = 12,
+                                Fill = GetCategoryColor(ch.Key),
+                                StrokeThickness = 2
+                            }
+                        };
 
-                    mi.Checked += (s, args) =>
-                    {
-                        var item = s as MenuItem;
-                        if (item == null)
-                            return;
-                        int iKey;
-                        if (!string.IsNullOrEmpty((string) item.Tag) &&
-                            int.TryParse((string) item.Tag, out iKey))
+                        mi.Checked += (s, args) =>
                         {
-                            if (!PlannerCategories.Contains(iKey))
-                                PlannerCategories.Add(iKey);
-                        }
-                    };
-                    mi.Unchecked += (s, args) =>
-                    {
-                        var item = s as MenuItem;
-                        if (item == null)
-                            return;
-                        int iKey;
-                        if (!string.IsNullOrEmpty((string) item.Tag) &&
-                            int.TryParse((string) item.Tag, out iKey))
+                            var item = s as MenuItem;
+                            if (item == null)
+                                return;
+                            int iKey;
+                            if (!string.IsNullOrEmpty((string) item.Tag) &&
+                                int.TryParse((string) item.Tag, out iKey))
+                            {
+                                if (!PlannerCategories.Contains(iKey))
+                                    PlannerCategories.Add(iKey);
+                            }
+                        };
+                        mi.Unchecked += (s, args) =>
                         {
-                            if (PlannerCategories.Contains(iKey))
-                                PlannerCategories.Remove(iKey);
-                        }
-                    };
+                            var item = s as MenuItem;
+                            if (item == null)
+                                return;
+                            int iKey;
+                            if (!string.IsNullOrEmpty((string) item.Tag) &&
+                                int.TryParse((string) item.Tag, out iKey))
+                            {
+                                if (PlannerCategories.Contains(iKey))
+                                    PlannerCategories.Remove(iKey);
+                            }
+                        };
 
-                    miCategories.Items.Add(mi);
+                        miCategories.Items.Add(mi);
+                    }
                 }
+            }
+            catch (Exception ex)
+            {
+                Log.Error(ex);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
             }
         }
 
