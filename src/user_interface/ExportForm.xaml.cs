@@ -206,6 +206,7 @@ namespace PlannerAddIn.UI
             catch (Exception ex)
             {
                 Log.Error(ex);
+                throw;
             }
 
             return dataTable;

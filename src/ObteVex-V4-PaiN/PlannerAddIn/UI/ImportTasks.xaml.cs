@@ -101,7 +101,7 @@ namespace PlannerAddIn.UI
                             (((columns as DataGridTextColumn).Header as StackPanel).Children[1] as ComboBox).SelectedValue = "NONE".ToLower();
                         }
                     }
-                    txtboxLoc.Text = string.Join(",", dlg.FileNames);
+                    txtboxLoc.Text = string.Join("|", dlg.FileNames);
                     UpdateGrid();
                 }
             }
@@ -117,7 +117,7 @@ namespace PlannerAddIn.UI
             // reset objects
             Headers = new List<string>();
             UserObjects = new List<Dictionary<string, string>>();
-            foreach (var path in tbBrowse.Text.Split(','))
+            foreach (var path in tbBrowse.Text.Split('|'))
             {
                 var headers = new List<string>();
                 var data = GetDataFromCsv(path, ref headers);
@@ -159,6 +159,8 @@ namespace PlannerAddIn.UI
             catch (Exception ex)
             {
                 Log.Error(ex);
+                MessageBox.Show(ex.Message, "Alert", MessageBoxButton.OK, MessageBoxImage.Asterisk);
+                objs.Clear();
             }
             return objs;
         }
