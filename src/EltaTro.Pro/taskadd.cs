@@ -183,9 +183,12 @@ public partial class UcAddTask : UserControl
         else
           this.ddbtnAllPlans.SelectedItem = this._allPlans[0];
       }
+      else
+        this.ShowProgressBar(false);
     }
     catch (Exception ex)
     {
+      this.ShowProgressBar(false);
       UcAddTask.Log.Error(ex);
     }
   }
@@ -196,7 +199,7 @@ public partial class UcAddTask : UserControl
     {
       BucketsWrapper bucketsWrapper = await System.Threading.Tasks.Task.Run(() => TaskApi.GetBuckets(selectedPlan?.PlanId));
       this._allBuckets = bucketsWrapper.Buckets;
-      BucketWrapper[] bucketWrapperArray = this._allBuckets as BucketWrapper[] ?? this._allBuckets.ToArray();
+      BucketWrapper[] bucketWrapperArray = this._allBuckets as BucketWrapper[] ?? this._allBuckets?.ToArray();
       if (this._allBuckets != null && bucketWrapperArray.Any())
       {
         this.ddbtnAllBuckets.ItemsSource = bucketWrapperArray;
@@ -217,9 +220,10 @@ public partial class UcAddTask : UserControl
     {
       if (selectedPlan == null)
         return;
+      this.lbAssign.Content = null;
+      this.lbAssign.Tag = null;
+      this.iconAssign.Kind = PackIconMaterialKind.AccountPlus;
       IEnumerable<UserDetails> userDetailses = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectUsers(selectedPlan.PlanId));
-      if (userDetailses.Count() == 0)
-        return;
       this._allMembers = userDetailses.ToList();
       if (this.FindResource(Properties.Resources.btnAssign_Tag) is ContextMenu resource)
       {
@@ -249,7 +253,7 @@ public partial class UcAddTask : UserControl
       if (signedInUser == null)
         return;
       IEnumerable<UserDetails> signedInUserDetails = await System.Threading.Tasks.Task.Run(() => TaskApi.GetUserDetails(new List<string>() { signedInUser.Id }));
-      if (signedInUserDetails == null && signedInUserDetails.Count() == 0)
+      if (signedInUserDetails == null || signedInUserDetails.Count() == 0)
         return;
       string userId = signedInUserDetails.FirstOrDefault().ExternalId;
       if (!this._allMembers.Any(a => a.ExternalId.Equals(userId)))
@@ -261,12 +265,14 @@ public partial class UcAddTask : UserControl
         this.lbAssign.Tag = signedInMember.ExternalId;
       }
       this.iconAssign.Kind = PackIconMaterialKind.AccountCheck;
-      this.ShowProgressBar(false);
     }
     catch (Exception ex)
     {
-      this.ShowProgressBar(false);
       UcAddTask.Log.Error(ex);
+    }
+    finally
+    {
+      this.ShowProgressBar(false);
     }
   }
 
@@ -533,9 +539,6 @@ public partial class UcAddTask : UserControl
       }
       else
         throw new Exception(Properties.Resources.task_update_to_planner);
-      if (this.TaskItem != null)
-        return;
-      (this.Parent as MetroWindow)?.Close();
     }
     catch (Exception ex)
     {
@@ -569,7 +572,10 @@ public partial class UcAddTask : UserControl
         {
           AddAttachmentResult addAttachmentResult = await System.Threading.Tasks.Task.Run(() => TaskApi.UploadTaskAttachment(folderPath + fileName + ".msg", taskId, groupId));
           if (addAttachmentResult == null || addAttachmentResult.UpdatedTaskDetails == null || addAttachmentResult.UpdatedTaskDetails.Attachments == null || addAttachmentResult.UpdatedTaskDetails.Attachments.Count == 0 || !addAttachmentResult.UpdatedTaskDetails.Attachments.Any(a => a.Name.Equals(fileName + ".msg")))
+          {
             UcAddTask.Log.Error(string.Format(Properties.Resources.attach_mail_to_task_error_message, taskId));
+            MessageBox.Show(string.Format(Properties.Resources.attach_mail_to_task_error_message, taskId), Properties.Resources.task_add_error_box_title, MessageBoxButton.OK, MessageBoxImage.Hand);
+          }
           File.Delete(folderPath + fileName + ".msg");
         }
       }
@@ -577,6 +583,7 @@ public partial class UcAddTask : UserControl
     catch (Exception ex)
     {
       UcAddTask.Log.Error(ex);
+      MessageBox.Show(ex.Message, Properties.Resources.task_add_error_box_title, MessageBoxButton.OK, MessageBoxImage.Hand);
     }
   }
 
@@ -716,9 +723,12 @@ public partial class UcAddTask : UserControl
         else
           this.ddbtnAllPlans.SelectedItem = this._allPlans[0];
       }
+      else
+        this.ShowProgressBar(false);
     }
     catch (Exception ex)
     {
+      this.ShowProgressBar(false);
       UcAddTask.Log.Error(ex);
       MessageBox.Show(ex.Message, Properties.Resources.task_add_error_box_title, MessageBoxButton.OK, MessageBoxImage.Hand);
     }
@@ -744,9 +754,9 @@ public partial class UcAddTask : UserControl
       membersView.Filter = new Predicate<object>(this.CcFilter);
       List<UserDetails> list = membersView.Cast<UserDetails>().ToList();
       this.popUpCcSuggestions.IsOpen = true;
+      this.lvFilteredCc.Items.Clear();
       if (list.Count > 0)
       {
-        this.lvFilteredCc.Items.Clear();
         foreach (UserDetails userDetails in list)
           this.lvFilteredCc.Items.Add(userDetails);
       }

@@ -182,6 +182,7 @@ namespace PlannerAddIn.UI
 
                 if (allPlans is null || allPlans.Count == 0)
                 {
+                    ShowProgressBar(false);
                     return;
                 }
 
@@ -201,6 +202,7 @@ namespace PlannerAddIn.UI
             }
             catch (Exception ex)
             {
+                ShowProgressBar(false);
                 Log.Error(ex);
                 MessageBox.Show(ex.Message);
             }
@@ -231,6 +233,7 @@ namespace PlannerAddIn.UI
         {
             try
             {
+                AllMembers.Clear();
                 IEnumerable<UserDetails> allUsers = TaskApi.GetProjectUsers(planId);
                 if (allUsers.Count() == 0)
                 {
@@ -246,7 +249,7 @@ namespace PlannerAddIn.UI
                     return;
                 }
                 IEnumerable<UserDetails> currentUser = TaskApi.GetUserDetails(new List<string> { cud.Id });
-                if (currentUser == null && currentUser.Count() == 0)
+                if (currentUser == null || currentUser.Count() == 0)
                 {
                     return;
                 }
@@ -345,7 +348,7 @@ namespace PlannerAddIn.UI
                 PlannerTask newWrapper = new PlannerTask();
                 newWrapper.ID = mi.EntryID;
                 newWrapper.TaskWrapper.title = mi.Subject;
-                newWrapper.TaskWrapper.assignedTo = AllMembers?[0]?.ExternalId;
+                newWrapper.TaskWrapper.assignedTo = AllMembers?.FirstOrDefault()?.ExternalId;
                 newWrapper.TaskWrapper.planId = AllPlans?.FirstOrDefault()?.PlanId;
                 newWrapper.TaskWrapper.bucketId = AllBuckets?.FirstOrDefault()?.id;
                 newWrapper.TaskDetailsWrapper.Notes = mi.Body;
@@ -361,7 +364,7 @@ namespace PlannerAddIn.UI
                 PlannerTask newWrapper = new PlannerTask();
                 newWrapper.ID = ti.EntryID;
                 newWrapper.TaskWrapper.title = ti.Subject;
-                newWrapper.TaskWrapper.assignedTo = AllMembers?[0]?.ExternalId;
+                newWrapper.TaskWrapper.assignedTo = AllMembers?.FirstOrDefault()?.ExternalId;
                 newWrapper.TaskWrapper.planId = AllPlans?.FirstOrDefault()?.PlanId;
                 newWrapper.TaskWrapper.bucketId = AllBuckets?.FirstOrDefault()?.id;
 
@@ -603,7 +606,6 @@ namespace PlannerAddIn.UI
                     controller.SetMessage(string.Format(AppMessages.FailedToUploadTaskException, pw.TaskWrapper.title, ex.Message));
                 }
             }
-            this?.Close();
         }
 
         private Dictionary<string, Checklist> GetChecklistUiValue(string taskId, List<TaskChecklist> ckList)
@@ -653,20 +655,22 @@ namespace PlannerAddIn.UI
                     }
                     fileName = Regex.Replace(fileName, @"[^0-9a-zA-Z_-]+", "");
                     fileName = string.Join("_", fileName.Split(' ').Take(10).ToArray()) + "_" + System.DateTime.Now.ToString("MM-dd-yyyy-hh-mm-ss-fff");
-                    MailItemToConvert.SaveAs(folderPath + fileName + ".eml", OlSaveAsType.olMSG);
-                    if (System.IO.File.Exists(folderPath + fileName + ".eml"))
+                    MailItemToConvert.SaveAs(folderPath + fileName + ".msg", OlSaveAsType.olMSG);
+                    if (System.IO.File.Exists(folderPath + fileName + ".msg"))
                     {
-                        var newWrapper = await Task.Run(() => TaskApi.UploadTaskAttachment(folderPath + fileName + ".eml", taskId, groupId));
-                        if(newWrapper is null || newWrapper.UpdatedTaskDetails is null || newWrapper.UpdatedTaskDetails.Attachments is null || newWrapper.UpdatedTaskDetails.Attachments.Count == 0 || !newWrapper.UpdatedTaskDetails.Attachments.Any(a => a.Name.Equals(fileName + ".eml")))
+                        var newWrapper = await Task.Run(() => TaskApi.UploadTaskAttachment(folderPath + fileName + ".msg", taskId, groupId));
+                        if(newWrapper is null || newWrapper.UpdatedTaskDetails is null || newWrapper.UpdatedTaskDetails.Attachments is null || newWrapper.UpdatedTaskDetails.Attachments.Count == 0 || !newWrapper.UpdatedTaskDetails.Attachments.Any(a => a.Name.Equals(fileName + ".msg")))
                         {
                             Log.Error($"Failed to upload mail as attachment file against the task [{taskId}]");
+                            MessageBox.Show($"Failed to upload mail as attachment file against the task [{taskId}]", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                         }
-                        System.IO.File.Delete(folderPath + fileName + ".eml");
+                        System.IO.File.Delete(folderPath + fileName + ".msg");
                     }
                 }
                 catch (Exception ex)
                 {
                     Log.Error(ex);
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
                 }
             }
         }
@@ -739,18 +743,28 @@ namespace PlannerAddIn.UI
         #region [ Cc REGION ]
         private async void hyperlinkRefreshPlan_RequestNavigate(object sender, RequestNavigateEventArgs e)
         {
-            ShowProgressBar(true);
-            AllPlans.Clear();
-            List<Plan> allPlans = await Task.Run(() => TaskApi.GetAllPlans(true));
-            if (allPlans is null || allPlans.Count == 0)
+            try
             {
-                return;
+                ShowProgressBar(true);
+                AllPlans.Clear();
+                List<Plan> allPlans = await Task.Run(() => TaskApi.GetAllPlans(true));
+                if (allPlans is null || allPlans.Count == 0)
+                {
+                    ShowProgressBar(false);
+                    return;
+                }
+                this.AllPlans = new ObservableCollection<Plan>(allPlans);
+                this.cmbAllPlans.ItemsSource = null;
+                this.cmbAllPlans.ItemsSource = this.AllPlans;
+                this.cmbAllPlans.SelectedItem = this.AllPlans[0];
+                ShowProgressBar(false);
             }
-            this.AllPlans = new ObservableCollection<Plan>(allPlans);
-            this.cmbAllPlans.ItemsSource = null;
-            this.cmbAllPlans.ItemsSource = this.AllPlans;
-            this.cmbAllPlans.SelectedItem = this.AllPlans[0];
-            ShowProgressBar(false);
+            catch (Exception ex)
+            {
+                ShowProgressBar(false);
+                Log.Error(ex);
+                MessageBox.Show(ex.Message);
+            }
         }
 
         private void ckAttachEmailAsAttachment_Checked(object sender, RoutedEventArgs e)
@@ -774,9 +788,9 @@ namespace PlannerAddIn.UI
                 view.Filter = CcFilter;
                 List<UserDetails> allFilteredMembers = view.Cast<UserDetails>().ToList();
                 popUpCcSuggestions.IsOpen = true;
+                lvFilteredCc.Items.Clear();
                 if (allFilteredMembers.Count > 0)
                 {
-                    lvFilteredCc.Items.Clear();
                     foreach (var f in allFilteredMembers)
                     {
                         lvFilteredCc.Items.Add(f);

@@ -281,9 +281,9 @@ namespace PlannerAddIn
                                 System.Windows.Forms.MessageBoxButtons.YesNo, System.Windows.Forms.MessageBoxIcon.Question);
                             if (result == DialogResult.Yes)
                             {
-                                description = htmlString.Substring(255);
+                                description = htmlString.Substring(256);
                             }
-                            htmlString = htmlString.Substring(0, 255);
+                            htmlString = htmlString.Substring(0, 256);
                         }
 
                         var task = new UcAddTask(htmlString, description, _addIn.MappedOutlookAccount, taskItem);
