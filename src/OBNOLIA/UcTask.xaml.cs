@@ -253,7 +253,7 @@ namespace PlannerAddIn
         private void NotifyPropertyChanged(string propName)
         {
             UcTask._isCkListChanged = true;
-            PropertyChanged(this, new PropertyChangedEventArgs(propName));
+            PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(propName));
         }
 
         #endregion

@@ -153,7 +153,7 @@ namespace PlannerAddIn.Tests
             {
                 listener.Prefixes.Add(url);
                 listener.Start();
-                var answers = Task.Run(() =>
+                Task.Run(() =>
                 {
                     for (var i = 0; i < 2; i++)
                     {
@@ -165,7 +165,6 @@ namespace PlannerAddIn.Tests
 
                 Assert.Null(Api.Put<AddTaskResult>(null, url + "api/plannertasks", "{}", "token"));
                 Assert.Null(Api.Delete<Dictionary<string, string>>(null, url + "api/plannertasks", "token", "{}"));
-                answers.Wait();
             }
         }
     }

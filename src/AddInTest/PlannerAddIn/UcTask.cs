@@ -331,13 +331,21 @@ namespace PlannerAddIn
                 var plan = (ddbtnPlans.SelectedItem as Plan);
                 if (plan == null) return;
 
-                var treeLinkSetting = LinkSetting.Get(plan.PlanId, m.Id);
+                try
+                {
+                    var treeLinkSetting = LinkSetting.Get(plan.PlanId, m.Id);
 
-                if (treeLinkSetting == null) return;
+                    if (treeLinkSetting == null) return;
 
-                TreeLinkSetting.DeleteTreeLinkSetting(plan.PlanId, treeLinkSetting.TreeId, treeLinkSetting.ParentTaskId,
-                    m.Id);
-                LoadSubTasks(true);
+                    TreeLinkSetting.DeleteTreeLinkSetting(plan.PlanId, treeLinkSetting.TreeId, treeLinkSetting.ParentTaskId,
+                        m.Id);
+                    LoadSubTasks(true);
+                }
+                catch (Exception ex)
+                {
+                    Log.Error(ex);
+                    MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                }
             }
         }
 

@@ -587,11 +587,19 @@ namespace PlannerAddIn
             Plan SelectedPlan = sbtnPlans.SelectedItem as Plan;
             if (SelectedPlan == null)
                 return;
-            var s = LinkSetting.Get(SelectedPlan.PlanId, subtask.id);
-            if (s == null)
-                return;
+            try
+            {
+                var s = LinkSetting.Get(SelectedPlan.PlanId, subtask.id);
+                if (s == null)
+                    return;
 
-            TreeLinkSetting.DeleteTreeLinkSetting(SelectedPlan.PlanId, s.TreeId, s.ParentTaskId, subtask.id);
+                TreeLinkSetting.DeleteTreeLinkSetting(SelectedPlan.PlanId, s.TreeId, s.ParentTaskId, subtask.id);
+            }
+            catch (Exception ex)
+            {
+                log.Error(ex);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+            }
         }
 
         private void ckShowCompletedTasks_Checked(object sender, RoutedEventArgs e)
