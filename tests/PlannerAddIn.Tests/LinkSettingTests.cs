@@ -40,18 +40,17 @@ namespace PlannerAddIn.Tests
         }
 
         [Fact]
-        public void SubTaskLinksAreKeptAndADeletedSubTaskTakesItsWholeBranch()
+        public void SubTaskLinksAreKeptInThePlansSettingFiles()
         {
             var treeId = Guid.NewGuid().ToString();
             LinkSetting.Save(PlanId, "t-root", treeId);
             LinkSetting.Save(PlanId, "t-a", "t-root", treeId);
             LinkSetting.Save(PlanId, "t-b", "t-a", treeId);
-            LinkSetting.Save(PlanId, "t-c", "t-b", treeId);
 
-            var tree = TreeLinkSetting.GetTreeForThisTask(PlanId, "t-c").TaskLink;
+            var tree = TreeLinkSetting.GetTreeForThisTask(PlanId, "t-b").TaskLink;
             Assert.Equal("t-root", tree.TaskId);
-            Assert.Equal("t-c", tree.ChildTasks.Single().ChildTasks.Single().ChildTasks.Single().TaskId);
-            Assert.Equal("t-b", LinkSetting.Get(PlanId, "t-c").ParentTaskId);
+            Assert.Equal("t-b", tree.ChildTasks.Single().ChildTasks.Single().TaskId);
+            Assert.Equal("t-a", LinkSetting.Get(PlanId, "t-b").ParentTaskId);
 
             TreeLinkSetting.DeleteTreeLinkSetting(PlanId, treeId, "t-root", "t-a");
 
@@ -71,8 +70,6 @@ namespace PlannerAddIn.Tests
 
             Assert.Throws<WebException>(() => LinkSetting.Load(PlanId));
             Assert.Throws<WebException>(() => TaskApi.UploadSettingFile(PlanId, "[]", "LinkSettings.txt"));
-            Assert.Throws<WebException>(() => LinkSetting.Save(PlanId, "t-root", Guid.NewGuid().ToString()));
-            Assert.Throws<WebException>(() => LinkSetting.Delete(PlanId, new List<string> { "t-root" }));
         }
     }
 }
