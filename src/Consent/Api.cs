@@ -21,7 +21,7 @@ namespace PlannerAddIn.Consent
     {
         private static readonly ILog Log = LogManager.GetLogger(MethodBase.GetCurrentMethod().DeclaringType);
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static T Get<T>(CookieCollection accessToken, string url, bool isCollection = true, bool supressException = false)
+        internal static T Get<T>(CookieCollection accessToken, string url, bool isCollection = true, bool suppressException = false)
         {
             Log.Info(new StackTrace().GetFrame(0).GetMethod().Name);
             if (accessToken == null)
@@ -71,7 +71,7 @@ namespace PlannerAddIn.Consent
                     Log.Error($"Url: {url}");
                     Log.Error(httpResponseMessage.Content.ReadAsStringAsync().Result);
 
-                    if (!supressException)
+                    if (!suppressException)
                     {
                         throw new System.Exception(httpResponseMessage.ReasonPhrase);
                     }
@@ -82,7 +82,7 @@ namespace PlannerAddIn.Consent
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static T Put<T>(CookieCollection accessToken, string url, string input, string requestVerificationToken = null, bool supressException = false)
+        internal static T Put<T>(CookieCollection accessToken, string url, string input, string requestVerificationToken = null, bool suppressException = false)
         {
             Log.Info(new StackTrace().GetFrame(0).GetMethod().Name);
 
@@ -133,7 +133,7 @@ namespace PlannerAddIn.Consent
                     Log.Error($"Url: {url}");
                     Log.Error(httpResponseMessage.Content.ReadAsStringAsync().Result);
 
-                    if (!supressException)
+                    if (!suppressException)
                     {
                         throw new System.Exception(httpResponseMessage.ReasonPhrase);
                     }
@@ -189,7 +189,7 @@ namespace PlannerAddIn.Consent
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static T Post<T>(CookieCollection accessToken, string url, string requestVerificationToken, string input, bool supressException = false)
+        internal static T Post<T>(CookieCollection accessToken, string url, string requestVerificationToken, string input, bool suppressException = false)
         {
             Log.Info(new StackTrace().GetFrame(0).GetMethod().Name);
 
@@ -236,7 +236,7 @@ namespace PlannerAddIn.Consent
                     Log.Error($"Url: {url}");
                     Log.Error(httpResponseMessage.Content.ReadAsStringAsync().Result);
 
-                    if (!supressException)
+                    if (!suppressException)
                     {
                         throw new System.Exception(httpResponseMessage.ReasonPhrase);
                     }
@@ -246,7 +246,7 @@ namespace PlannerAddIn.Consent
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        internal static T Delete<T>(CookieCollection accessToken, string url, string requestVerificationToken, string input, bool supressException = false)
+        internal static T Delete<T>(CookieCollection accessToken, string url, string requestVerificationToken, string input, bool suppressException = false)
         {
             Log.Info(new StackTrace().GetFrame(0).GetMethod().Name);
 
@@ -291,7 +291,7 @@ namespace PlannerAddIn.Consent
                     Log.Error($"Url: {url}");
                     Log.Error(httpResponseMessage.Content.ReadAsStringAsync().Result);
 
-                    if (!supressException)
+                    if (!suppressException)
                     {
                         throw new System.Exception(httpResponseMessage.ReasonPhrase);
                     }

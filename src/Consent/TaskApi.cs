@@ -39,7 +39,7 @@ namespace PlannerAddIn.Consent
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        public static bool SetWebSettingIfNull(bool supressException = false)
+        public static bool SetWebSettingIfNull(bool suppressException = false)
         {
             Log.Info("");
             if (WebSetting != null)
@@ -47,20 +47,20 @@ namespace PlannerAddIn.Consent
                 return true;
             }
 
-            return LoadWebSettings(supressException);
+            return LoadWebSettings(suppressException);
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static WebSetting ResetWebSetting(bool supressException = false)
+        static WebSetting ResetWebSetting(bool suppressException = false)
         {
             Log.Info("");
             WebSetting = null;
-            LoadWebSettings(supressException);
+            LoadWebSettings(suppressException);
             return WebSetting;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        static bool LoadWebSettings(bool supressException = false)
+        static bool LoadWebSettings(bool suppressException = false)
         {
             Log.Info("");
             lock (SignInLock)
@@ -73,7 +73,7 @@ namespace PlannerAddIn.Consent
                 if (_neverTryAgain)
                 {
                     Log.Info("_neverTryAgain");
-                    if (supressException)
+                    if (suppressException)
                     {
                         return false;
                     }
@@ -110,7 +110,7 @@ namespace PlannerAddIn.Consent
                 }
                 catch (Exception)
                 {
-                    if (supressException)
+                    if (suppressException)
                     {
                         return false;
                     }

@@ -134,7 +134,7 @@ namespace PlannerAddIn.Tests
 
             var ex = Assert.Throws<Exception>(() => Api.Post<List<UserDetails>>(ended.CookieCollection, ended.UrlPrefix + "api/userdetails/bulk", ended.Name, ids));
             Assert.Equal("Unauthorized", ex.Message);
-            Assert.Null(Api.Put<Dictionary<string, string>>(ended.CookieCollection, ended.UrlPrefix + "api/plans/groups", "{\"groupIds\":[\"g-dev\"]}", supressException: true));
+            Assert.Null(Api.Put<Dictionary<string, string>>(ended.CookieCollection, ended.UrlPrefix + "api/plans/groups", "{\"groupIds\":[\"g-dev\"]}", suppressException: true));
 
             var live = _server.WebSetting;
             ex = Assert.Throws<Exception>(() => Api.Delete<Dictionary<string, string>>(live.CookieCollection, live.UrlPrefix + "api/plannertasks", "forged", "{\"id\":\"t-launch\"}"));
