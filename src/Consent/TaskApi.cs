@@ -888,9 +888,9 @@ namespace PlannerAddIn.Consent
             try
             {
                 var name = "open-notebook/";
-                var siteuRL = planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl;
-                var index = siteuRL.IndexOf(name);
-                var cleanPath = siteuRL.Substring(index + name.Length);
+                var notebookUrl = planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl;
+                var index = notebookUrl.IndexOf(name);
+                var cleanPath = notebookUrl.Substring(index + name.Length);
 
                 var req1 = (HttpWebRequest)WebRequest.Create(planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl + "_api/contextinfo");
                 req1.ContentType = "application/json;odata=verbose";
@@ -972,9 +972,9 @@ namespace PlannerAddIn.Consent
             try
             {
                 var name = "open-notebook/";
-                var siteuRL = planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl;
-                var index = siteuRL.IndexOf(name);
-                var cleanPath = siteuRL.Substring(index + name.Length);
+                var notebookUrl = planSharepointDetail.SharePointDetail.OtherWorkLoads.Where(a => a.WorkLoadName.Equals("OneNote", StringComparison.OrdinalIgnoreCase)).FirstOrDefault().WorkLoadUrl;
+                var index = notebookUrl.IndexOf(name);
+                var cleanPath = notebookUrl.Substring(index + name.Length);
 
                 var req = (HttpWebRequest)WebRequest.Create(
                   planSharepointDetail.SharePointDetail.SharepointSiteWorkLoadUrl
