@@ -6,7 +6,7 @@ using System.Text.RegularExpressions;
 
 namespace PlannerAddIn.BE
 {
-    public class SaveReponseOfFile
+    public class SaveResponseOfFile
     {
         public string Extension { get; set; }
         public byte[] FileContent { get; set; }
@@ -57,18 +57,18 @@ namespace PlannerAddIn.BE
 
     public class CheckPPS3 : INotifyPropertyChanged
     {
-        private string _checkITemName;
+        private string _checkItemName;
 
         private bool _selectFlag;
 
         public string checkItemName
         {
-            get { return _checkITemName; }
+            get { return _checkItemName; }
             set
             {
-                if (_checkITemName != value)
+                if (_checkItemName != value)
                 {
-                    _checkITemName = value;
+                    _checkItemName = value;
                     OnPropertyChanged(nameof(checkItemName));
                 }
             }
