@@ -190,7 +190,7 @@ namespace PlannerAddIn.BE
         {
             get
             {
-                return UtilityPPS3.JirraRegex(Id);
+                return UtilityPPS3.JiraRegex(Id);
             }
         }
     }

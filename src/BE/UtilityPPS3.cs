@@ -7,7 +7,7 @@ namespace PlannerAddIn.BE
         /// <summary>
         /// Regex matching the given task key as a whole word, e.g. "PRJ-12" in a mail subject or text.
         /// </summary>
-        public static Regex JirraRegex(string id)
+        public static Regex JiraRegex(string id)
         {
             return new Regex(@"(?<![\w-])" + Regex.Escape(id ?? string.Empty) + @"(?![\w-])", RegexOptions.IgnoreCase | RegexOptions.CultureInvariant);
         }
