@@ -92,7 +92,7 @@ namespace PlannerAddIn.BE
             e.Handled = true;
             SaveCurrentTask?.Invoke();
         }
-        public static List<string> GetCommaSeperatedValues(string input)
+        public static List<string> GetCommaSeparatedValues(string input)
         {
             Log.Info(input);
             List<string> values = new List<string>();
