@@ -30,7 +30,6 @@ namespace PlannerAddIn.BE
             {
                 string strConfigFile = TaskApi.GetSettingFile(planId, "LinkSettings.txt");
                 if (strConfigFile == null) { return null; }
-                var allLinkSettings = new List<LinkSetting>();
                 return JsonConvert.DeserializeObject<List<LinkSetting>>(strConfigFile);
             }
         }

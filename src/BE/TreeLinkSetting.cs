@@ -23,10 +23,8 @@ namespace PlannerAddIn.BE
         {
             lock (myLock)
             {
-                List<TreeLinkSetting> allTreeLinkSettings = null;
                 string strConfigFile = TaskApi.GetSettingFile(planId, "TreeLinkSettings.txt");
                 if (strConfigFile == null) { return null; }
-                allTreeLinkSettings = new List<TreeLinkSetting>();
                 return JsonConvert.DeserializeObject<List<TreeLinkSetting>>(strConfigFile);
             }
         }
