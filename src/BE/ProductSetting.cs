@@ -95,7 +95,7 @@ namespace PlannerAddIn.BE
                 {
                     _remindWithStartOrDueDate = ProtectedStrings.Get(3480);
                 }
-                return (string)_remindWithStartOrDueDate;
+                return _remindWithStartOrDueDate;
             }
             [MethodImpl(MethodImplOptions.NoInlining)]
             set
@@ -113,7 +113,7 @@ namespace PlannerAddIn.BE
             {
                 if (_installationDir != null)
                 {
-                    return (string)_installationDir;
+                    return _installationDir;
                 }
                 _installationDir = Environment.ExpandEnvironmentVariables(ProtectedStrings.Get(21634));
                 return _installationDir;
