@@ -500,7 +500,7 @@ namespace PlannerAddIn
                 ShowProgressBar(true);
                 await Task.Delay(50);
                 log.Info("START: Attach Mail to Task");
-                btnAssignITem_Click2(sender, e);
+                AttachMailsToCheckedTasks(sender, e);
 
                 // Stop the progressbar
                 ShowProgressBar(false);

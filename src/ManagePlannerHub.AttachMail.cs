@@ -25,7 +25,7 @@ namespace PlannerAddIn
     public partial class ManagePlannerHub : MetroWindow
     {
 
-        private async void btnAssignITem_Click2(object sender, RoutedEventArgs e)
+        private async void AttachMailsToCheckedTasks(object sender, RoutedEventArgs e)
         {
             var checkedTask = GetCheckedSelectedTasks();
             if (checkedTask.Count > 0)
@@ -66,7 +66,7 @@ namespace PlannerAddIn
             }
         }
 
-        private async void btnAssignITem_Click(Plan selectedPlan)
+        private async void ExpandNewSubTaskTreeAfterLoad(Plan selectedPlan)
         {
             List<LinkSetting> allLinkSetting = await Task.Run(() => LinkSetting.Load(selectedPlan.PlanId));
 
@@ -78,7 +78,7 @@ namespace PlannerAddIn
             ExpandNewSubTaskTree();
         }
 
-        private async void ExpandNewSubTaskTree2(Plan selectedPlan)
+        private async void LoadWebSettingsAndSubtasks(Plan selectedPlan)
         {
             await Task.Run(() => this.Dispatcher.Invoke(() =>
         {
