@@ -96,9 +96,9 @@ namespace PlannerAddIn
         }
 
         /// <summary>
-        /// Handles the Click event of the btnOk control.
+        /// Handles the Click event of the btnLinkToMail control.
         /// </summary>
-        private async void btnOk_Click(object sender, RoutedEventArgs e)
+        private async void btnLinkToMail_Click(object sender, RoutedEventArgs e)
         {
 
             var controller = await this.ShowProgressAsync(Globals.ThisAddIn.GetResourceText("msgMenuItemMindMeisterUpdates"), Globals.ThisAddIn.GetResourceText("msgMenuItemTaskUploading"));

@@ -567,7 +567,7 @@ namespace PlannerAddIn
             }
         }
 
-        private void btnDelete_DeletedTask_Click(object sender, RoutedEventArgs e)
+        private void btnRemoveSubTask_Click(object sender, RoutedEventArgs e)
         {
             Button btn = sender as Button;
             if (btn == null || btn.DataContext == null)
