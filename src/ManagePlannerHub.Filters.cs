@@ -29,7 +29,7 @@ namespace PlannerAddIn
         /// <param name="item"></param>
         /// <returns></returns>
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-private bool InitializeFilter(object item)
+private bool SearchFilter(object item)
         {
             log.Info("");
             bool result = false;
@@ -67,7 +67,7 @@ private bool InitializeFilter(object item)
                     return true;
 
             if (toggleSubTask.IsChecked == true && (item as ResolvedTaskWrapper).childTasks != null && (item as ResolvedTaskWrapper).childTasks.Count > 0)
-                if (InitializeRecursiveFilter(item))
+                if (RecursiveSearchFilter(item))
                     return true;
 
 
@@ -76,7 +76,7 @@ private bool InitializeFilter(object item)
         }
         #region Recursive Filters
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
-private bool InitializeRecursiveFilter(object item)
+private bool RecursiveSearchFilter(object item)
         {
             bool result = false;
 
@@ -103,7 +103,7 @@ private bool InitializeRecursiveFilter(object item)
                         return true;
 
                 if (rw1.childTasks != null && rw1.childTasks.Count > 0)
-                    if (InitializeRecursiveFilter(rw1))
+                    if (RecursiveSearchFilter(rw1))
                         return true;
                 result = false;
             }
@@ -215,7 +215,7 @@ private void MetroWindow_ManagePlannerHub_Loaded(object sender, RoutedEventArgs 
 
                 ckShowCompletedTasks.IsChecked = ProductSetting.ShowCompletedTasks;
 
-                LoadPlansOnClick();
+                LoadPlans();
 
                 SetGroupByValues();
 
@@ -334,7 +334,7 @@ private void ckGroupBy_Checked(object sender, RoutedEventArgs e)
             log.Info("");
             InitializeGrouping();
 
-            CollectionViewSource.GetDefaultView(dgTasks.ItemsSource).Filter = InitializeFilter;
+            CollectionViewSource.GetDefaultView(dgTasks.ItemsSource).Filter = SearchFilter;
         }
         #endregion
 

@@ -13,7 +13,7 @@ namespace PlannerAddIn
 {
     public partial class ManagePlannerHub : MetroWindow
     {
-        private async void LoadPlansOnClick()
+        private async void LoadPlans()
         {
             log.Info("");
             ShowProgressBar(true);
@@ -161,7 +161,7 @@ namespace PlannerAddIn
                         toggleSubTask.IsEnabled = true;
 
                         InitializeGrouping();
-                        ((CollectionView)CollectionViewSource.GetDefaultView(dgTasks.ItemsSource)).Filter = InitializeFilter;
+                        ((CollectionView)CollectionViewSource.GetDefaultView(dgTasks.ItemsSource)).Filter = SearchFilter;
                     }
                 }
                 else

@@ -27,7 +27,7 @@ namespace PlannerAddIn
 {
     public partial class ManagePlannerHub : MetroWindow
     {
-        private async void OnToggleSubTaskClick(List<PlannerAddIn.Consent.TaskWrapper> selectedTasks)
+        private async void UnlinkUncheckedParentTasks(List<PlannerAddIn.Consent.TaskWrapper> selectedTasks)
         {
             if (Convert.ToBoolean(toggleSubTask.IsChecked))
             {

@@ -173,7 +173,7 @@ namespace PlannerAddIn
         private async void LoadSharePointCookieCollection(Plan selectedPlan)
         {
             await Task.Delay(15000);
-            Load(ConfigurationManager.AppSettings["SiteUrl"]);
+            SignIn(ConfigurationManager.AppSettings["SiteUrl"]);
             if (TaskApi.WebSetting != null)
             {
                 InitializeSubtasks(selectedPlan);
@@ -186,7 +186,7 @@ namespace PlannerAddIn
             }
         }
 
-        private void Load(string siteURL)
+        private void SignIn(string siteURL)
         {
             try
             {

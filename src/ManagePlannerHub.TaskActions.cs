@@ -615,7 +615,7 @@ namespace PlannerAddIn
                     }
                     treeLinkedTasks.ItemsSource = AllRecursiveSubTasks;
                     var myPlans = System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource);
-                    myPlans.Filter = InitializeFilter;
+                    myPlans.Filter = SearchFilter;
                     ShowProgressBar(false);
                 });
             });
