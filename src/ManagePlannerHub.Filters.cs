@@ -83,27 +83,27 @@ private bool RecursiveSearchFilter(object item)
             var rw = item as ResolvedTaskWrapper;
             if (rw == null) return result;
 
-            foreach (var rw1 in rw.childTasks)
+            foreach (var childTask in rw.childTasks)
             {
-                if (!string.IsNullOrEmpty(rw1.title) && rw1.title.IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (!string.IsNullOrEmpty(childTask.title) && childTask.title.IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
 
-                if (!string.IsNullOrEmpty(rw1.percentComplete) && rw1.percentComplete.IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (!string.IsNullOrEmpty(childTask.percentComplete) && childTask.percentComplete.IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
 
-                if (!string.IsNullOrEmpty(rw1.assignedTo) && rw1.assignedTo.IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (!string.IsNullOrEmpty(childTask.assignedTo) && childTask.assignedTo.IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
                     return true;
 
-                if (rw1.startDateTime != null)
-                    if (rw1.startDateTime.ToString().IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (childTask.startDateTime != null)
+                    if (childTask.startDateTime.ToString().IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
                         return true;
 
-                if (rw1.dueDateTime != null)
-                    if (rw1.dueDateTime.ToString().IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
+                if (childTask.dueDateTime != null)
+                    if (childTask.dueDateTime.ToString().IndexOf(tbSearch.Text, StringComparison.OrdinalIgnoreCase) >= 0)
                         return true;
 
-                if (rw1.childTasks != null && rw1.childTasks.Count > 0)
-                    if (RecursiveSearchFilter(rw1))
+                if (childTask.childTasks != null && childTask.childTasks.Count > 0)
+                    if (RecursiveSearchFilter(childTask))
                         return true;
                 result = false;
             }
@@ -370,8 +370,8 @@ private void btnExport_Click(object sender, RoutedEventArgs e)
 
                     if (dlg.ShowDialog() == true)
                     {
-                        var abc = new UI.ExportForm(dlg.FileName, ltr);
-                        abc.Show();
+                        var exportForm = new UI.ExportForm(dlg.FileName, ltr);
+                        exportForm.Show();
                     }
                 }
             }
@@ -526,14 +526,14 @@ private void TaskWrapper_Changed(TaskWrapper updatedTw)
             //ResolvedTaskW updation --only if already created
             var twr1 = AllResolvedTasks.FirstOrDefault(m => m.id == updatedTw.id);
 
-            var resoledTaskW1 = Resolve(plan, updatedTw);
+            var newResolvedTask = Resolve(plan, updatedTw);
             if (twr1 != null)
             {
                 var index = AllResolvedTasks.IndexOf(twr1);
                 if (index != -1)
                 {
                     AllResolvedTasks.Remove(twr1);
-                    AllResolvedTasks.Insert(index, resoledTaskW1);
+                    AllResolvedTasks.Insert(index, newResolvedTask);
                 }
             }
         }

@@ -41,14 +41,14 @@ namespace PlannerAddIn
 		public ObservableCollection<TaskWrapper> AllTasks = new ObservableCollection<TaskWrapper>();
 		private void ckSelectTask_Checked(object sender, RoutedEventArgs e)
 		{
-			CheckBox btnSelect = sender as CheckBox;
-			if (btnSelect == null)
+			CheckBox ckSelect = sender as CheckBox;
+			if (ckSelect == null)
 				return;
 
-			ResolvedTaskWrapper foundItem = AllResolvedTasks.Where(a => a.id == btnSelect.Tag.ToString()).FirstOrDefault();
+			ResolvedTaskWrapper foundItem = AllResolvedTasks.Where(a => a.id == ckSelect.Tag.ToString()).FirstOrDefault();
 			if (foundItem != null)
-				foundItem.IsSelected = Convert.ToBoolean(btnSelect.IsChecked);
-			if (Convert.ToBoolean(btnSelect.IsChecked))
+				foundItem.IsSelected = Convert.ToBoolean(ckSelect.IsChecked);
+			if (Convert.ToBoolean(ckSelect.IsChecked))
 			{
 				if (foundItem != null)
 					dgTasks.SelectedItems.Add(foundItem);

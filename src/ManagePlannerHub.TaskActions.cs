@@ -614,8 +614,8 @@ namespace PlannerAddIn
                         }
                     }
                     treeLinkedTasks.ItemsSource = AllRecursiveSubTasks;
-                    var myPlans = System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource);
-                    myPlans.Filter = SearchFilter;
+                    var linkedTasksView = System.Windows.Data.CollectionViewSource.GetDefaultView(treeLinkedTasks.ItemsSource);
+                    linkedTasksView.Filter = SearchFilter;
                     ShowProgressBar(false);
                 });
             });
@@ -732,23 +732,23 @@ namespace PlannerAddIn
                 {
                     var task = allTasks.Where(w => w.id == child.TaskId).FirstOrDefault();
 
-                    var ResolvedTaskWrapper = new ResolvedTaskWrapper();
+                    var resolvedTaskWrapper = new ResolvedTaskWrapper();
                     if (task == null)
                     {
-                        ResolvedTaskWrapper.id = child.TaskId;
-                        ResolvedTaskWrapper.title = "TASK DELETED!";
+                        resolvedTaskWrapper.id = child.TaskId;
+                        resolvedTaskWrapper.title = "TASK DELETED!";
                     }
                     else
                     {
-                        ResolvedTaskWrapper = Resolve(selectedPlan, task);
-                        ResolvedTaskWrapper.treeId = treeId;
+                        resolvedTaskWrapper = Resolve(selectedPlan, task);
+                        resolvedTaskWrapper.treeId = treeId;
                     }
 
-                    ResolvedTaskWrapper.isLinkedTask = false;
-                    parentTask.childTasks.Add(ResolvedTaskWrapper);
-                    AllSubTasks.Add(ResolvedTaskWrapper);
+                    resolvedTaskWrapper.isLinkedTask = false;
+                    parentTask.childTasks.Add(resolvedTaskWrapper);
+                    AllSubTasks.Add(resolvedTaskWrapper);
                     if (child.ChildTasks?.Count > 0)
-                        AddRecursiveChildTasks(selectedPlan, allTasks, child.ChildTasks, treeId, ResolvedTaskWrapper);
+                        AddRecursiveChildTasks(selectedPlan, allTasks, child.ChildTasks, treeId, resolvedTaskWrapper);
                 }
             }
         }
