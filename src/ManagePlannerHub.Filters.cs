@@ -32,7 +32,6 @@ namespace PlannerAddIn
 private bool SearchFilter(object item)
         {
             log.Info("");
-            bool result = false;
 
             if (string.IsNullOrEmpty(tbSearch.Text))
                 return true;
@@ -71,17 +70,14 @@ private bool SearchFilter(object item)
                     return true;
 
 
-            result = false;
-            return result;
+            return false;
         }
         #region Recursive Filters
         [System.Runtime.CompilerServices.MethodImpl(System.Runtime.CompilerServices.MethodImplOptions.NoInlining)]
 private bool RecursiveSearchFilter(object item)
         {
-            bool result = false;
-
             var rw = item as ResolvedTaskWrapper;
-            if (rw == null) return result;
+            if (rw == null) return false;
 
             foreach (var childTask in rw.childTasks)
             {
@@ -105,9 +101,8 @@ private bool RecursiveSearchFilter(object item)
                 if (childTask.childTasks != null && childTask.childTasks.Count > 0)
                     if (RecursiveSearchFilter(childTask))
                         return true;
-                result = false;
             }
-            return result;
+            return false;
         }
         #endregion
         #endregion

@@ -86,8 +86,7 @@ namespace PlannerAddIn
                         this.AllTaskDetails = await System.Threading.Tasks.Task.Run(() =>
                         {
                             var tasks = TaskApi.GetTaskDetails(allIds);
-                            var td = new ObservableCollection<TaskDetails>(tasks);
-                            return td;
+                            return new ObservableCollection<TaskDetails>(tasks);
                         });
                     }
                     AllCategories = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectDetails(selectedPlan.PlanId));

@@ -287,8 +287,6 @@ namespace PlannerAddIn
         [MethodImpl(MethodImplOptions.NoInlining)]
         private bool IsActiveChildTaskExists(List<TaskWrapper> allTasks, List<ResolvedTaskWrapper> childrenRTW)
         {
-            var isChildTaskExists = false;
-
             foreach (var rtw in childrenRTW)
             {
                 if (allTasks.Any(t => t.id == rtw.id))
@@ -302,7 +300,7 @@ namespace PlannerAddIn
                 }
             }
 
-            return isChildTaskExists;
+            return false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
@@ -694,8 +692,7 @@ namespace PlannerAddIn
                                 AllTasks.Add(task);
                             }
 
-                            ResolvedTaskWrapper resolvedTask = parent;
-                            AllResolvedTasks.Add(resolvedTask);
+                            AllResolvedTasks.Add(parent);
                         }
                         catch (Exception ex)
                         {
