@@ -117,7 +117,7 @@ namespace PlannerAddIn
                         return;
                     }
                     var taskIdList = selectedTasks.Select(t => t.id).ToList<string>();
-                    var allAttachedTaskIList = new List<string>();
+                    var allAttachedTaskIdList = new List<string>();
 
                     if (_mailLinkedTaskIds == null)
                     {
@@ -125,14 +125,14 @@ namespace PlannerAddIn
                         _mailLinkedTaskIds.Add(selectedPlan.PlanId, taskIdList);
                         _mailToLink.SetString(ProductSetting.UserDefinedField_Id, Newtonsoft.Json.JsonConvert.SerializeObject(_mailLinkedTaskIds));
                     }
-                    else if (_mailLinkedTaskIds.Count > 0 && _mailLinkedTaskIds.TryGetValue(selectedPlan.PlanId, out allAttachedTaskIList))
+                    else if (_mailLinkedTaskIds.Count > 0 && _mailLinkedTaskIds.TryGetValue(selectedPlan.PlanId, out allAttachedTaskIdList))
                     {
-                        var newToAttach = taskIdList.Except(allAttachedTaskIList).ToList();
+                        var newToAttach = taskIdList.Except(allAttachedTaskIdList).ToList();
 
                         if (newToAttach.Count > 0)
                         {
-                            allAttachedTaskIList.AddRange(newToAttach);
-                            _mailLinkedTaskIds[selectedPlan.PlanId] = allAttachedTaskIList;
+                            allAttachedTaskIdList.AddRange(newToAttach);
+                            _mailLinkedTaskIds[selectedPlan.PlanId] = allAttachedTaskIdList;
                             _mailToLink.SetString(ProductSetting.UserDefinedField_Id, Newtonsoft.Json.JsonConvert.SerializeObject(_mailLinkedTaskIds));
 
                         }
