@@ -39,7 +39,7 @@ namespace PlannerAddIn
 
         private void MailForm_FormRegionShowing(object sender, EventArgs e)
         {
-            this.view.Initilaize(this.OutlookItem);
+            this.view.Initialize(this.OutlookItem);
         }
 
         #endregion

@@ -476,7 +476,7 @@ private void btnEditTask_Click(object sender, RoutedEventArgs e)
                 metroWindow.Resources = _ucTask.Resources;
                 metroWindow.Content = _ucTask;
 
-                _ucTask.InitilaizeUsingTw(taskW);
+                _ucTask.InitializeUsingTw(taskW);
 
                 _ucTask.TWChanged += TaskWrapper_Changed;
 

@@ -390,7 +390,7 @@ namespace PlannerAddIn
                 MetroWindow w = Common.GetWindow(task.title, 500, 800, true, Brushes.LightGray, false, true);
                 w.Resources = u.Resources;
                 w.Content = u;
-                u.InitilaizeUsingTw(task);
+                u.InitializeUsingTw(task);
                 u.TWChanged += TaskWrapper_Changed;
                 w.Show();
             }
@@ -430,7 +430,7 @@ namespace PlannerAddIn
                     MetroWindow w = Common.GetWindow(subtask.title, 500, 800, true, Brushes.LightGray, false, true);
                     w.Resources = u.Resources;
                     w.Content = u;
-                    u.InitilaizeUsingTw(subtask);
+                    u.InitializeUsingTw(subtask);
                     u.TWChanged += TaskWrapper_Changed;
                     w.Show();
                 }

@@ -40,7 +40,7 @@ namespace PlannerAddIn
 
         private void TaskForm_FormRegionShowing(object sender, EventArgs e)
         {
-            this.view.Initilaize(this.OutlookItem);
+            this.view.Initialize(this.OutlookItem);
         }
 
         #endregion

@@ -46,7 +46,7 @@ namespace PlannerAddIn
         /// Reload the tab
         /// </summary>
         /// <param name="targetItem">selected item</param>
-        public void Initilaize(object targetItem)
+        public void Initialize(object targetItem)
         {
             try
             {
@@ -184,7 +184,7 @@ namespace PlannerAddIn
         /// <param name="e">The EventArgs instance containing the event data.</param>
         private void SelectLinkTasks_Closed(object sender, EventArgs e)
         {
-            Initilaize(_mailItem);
+            Initialize(_mailItem);
         }
 
         /// <summary>
@@ -282,7 +282,7 @@ namespace PlannerAddIn
             var ucTask = controlContainer.Content as UcTask;
             if (!ucTask.IsInitialized)
             {
-                ucTask.InitilaizeUsingTw(plannerTask);
+                ucTask.InitializeUsingTw(plannerTask);
                 ucTask.IsInitialized = true;
                 ucTask.LinkedTWDeleted += LinkedTW_Deleted;
             }
@@ -309,7 +309,7 @@ namespace PlannerAddIn
                 _mailItem.MessageClass = "IPM.Note";
                 _mailItem.SetString(ProductSetting.UserDefinedField_Id, "");
                 _mailItem.Save();
-                Initilaize(_mailItem);
+                Initialize(_mailItem);
                 MessageBox.Show("All tasks was unlinked", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
             }
         }

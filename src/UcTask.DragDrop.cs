@@ -47,7 +47,7 @@ namespace PlannerAddIn
                     var win = Common.GetWindow(tw.title, 500, 800, true, Brushes.White, false, false);
                     win.Resources = uc.Resources;
                     win.Content = uc;
-                    uc.InitilaizeUsingTw(tw);
+                    uc.InitializeUsingTw(tw);
                     win.Show();
                 }
                 else

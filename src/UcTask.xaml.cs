@@ -152,7 +152,7 @@ namespace PlannerAddIn
         private bool IsCloseConfirmed;
 
         #region Initialize
-        public void Initilaize(object targetItem)
+        public void Initialize(object targetItem)
         {
             try
             {
@@ -170,7 +170,7 @@ namespace PlannerAddIn
                 if (!string.IsNullOrEmpty(userStoryId))
                 {
                     var tw = Newtonsoft.Json.JsonConvert.DeserializeObject<TaskWrapper>(userStoryId);
-                    InitilaizeUsingTw(tw);
+                    InitializeUsingTw(tw);
                 }
                 else if (!(targetItem is Outlook.MailItem))
                 {
@@ -185,7 +185,7 @@ namespace PlannerAddIn
             }
         }
 
-        public void InitilaizeUsingTw(TaskWrapper tw)
+        public void InitializeUsingTw(TaskWrapper tw)
         {
             if (tw == null) throw new ArgumentNullException(nameof(tw));
 
@@ -291,7 +291,7 @@ namespace PlannerAddIn
 
         private void UcTask_PlannerTaskAdded()
         {
-            Initilaize(CurrentTask);
+            Initialize(CurrentTask);
         }
 
         #endregion
