@@ -222,7 +222,7 @@ namespace PlannerAddIn
 
                     #region Attaching to Tasks
 
-                    UpdateCurrentT(await System.Threading.Tasks.Task.Run(() => TaskApi.UpdateTaskDetails(CurrentTdw, new TaskDetails { Id = CurrentTdw.Id, Notes = (string)lbComments.Tag + Environment.NewLine + AttachmentForAll }, CurrentTw)));
+                    ApplyTaskResult(await System.Threading.Tasks.Task.Run(() => TaskApi.UpdateTaskDetails(CurrentTdw, new TaskDetails { Id = CurrentTdw.Id, Notes = (string)lbComments.Tag + Environment.NewLine + AttachmentForAll }, CurrentTw)));
 
                     #endregion
 

@@ -371,7 +371,7 @@ namespace PlannerAddIn
                         Name = ld.DisplayText,
                         Address = ld.Address
                     });
-                    UpdateCurrentT(result);
+                    ApplyTaskResult(result);
                 }
                 else
                 {
@@ -427,7 +427,7 @@ namespace PlannerAddIn
                 {
                     att.Name = ld.DisplayText;
                     att.Address = ld.Address;
-                    UpdateCurrentT(result);
+                    ApplyTaskResult(result);
                 }
                 else
                 {
@@ -463,7 +463,7 @@ namespace PlannerAddIn
                     {
                         var att = _allAttachments.FirstOrDefault(i => i.Address == address);
                         _allAttachments.Remove(att);
-                        UpdateCurrentT(result);
+                        ApplyTaskResult(result);
                     }
                     else
                     {
@@ -637,7 +637,7 @@ namespace PlannerAddIn
                         AddTaskResult resultAfterMovingTaskToAnotherPlan = TaskApi.AddTask(moveTaskToNewPlanWrapper);
                         if (resultAfterMovingTaskToAnotherPlan != null)
                         {
-                            UpdateCurrentT(resultAfterMovingTaskToAnotherPlan);
+                            ApplyTaskResult(resultAfterMovingTaskToAnotherPlan);
 
                             _isCkListChanged = true; //Hack not to avoid deleting already moved to new plan
                             if (CurrentTask != null)
@@ -662,7 +662,7 @@ namespace PlannerAddIn
                     if (currentItemVersion != changeListVersion)
                     {
                         PostMailForUpdates(newValue);
-                        UpdateCurrentT(result);
+                        ApplyTaskResult(result);
 
                         if (CurrentTask != null)
                         {
@@ -681,7 +681,7 @@ namespace PlannerAddIn
                         Id = CurrentTdw.Id
                     };
                     AddTaskResult updateDescResult = TaskApi.UpdateTaskDetails(CurrentTdw, tdw, CurrentTw);
-                    UpdateCurrentT(updateDescResult);
+                    ApplyTaskResult(updateDescResult);
                 }
 
                 var ckList = GetChecklistUiValue();
@@ -694,7 +694,7 @@ namespace PlannerAddIn
                         Checklist = ckList
                     };
                     AddTaskResult updateChecklistResult = TaskApi.UpdateTaskDetails(CurrentTdw, tdw, CurrentTw);
-                    UpdateCurrentT(updateChecklistResult);
+                    ApplyTaskResult(updateChecklistResult);
                 }
 
 

@@ -93,13 +93,13 @@ namespace PlannerAddIn
 
                 if (obj != null)
                 {
-                    UpdateCurrentT(JsonConvert.DeserializeObject<AddTaskResult>(obj.ToString()));
+                    ApplyTaskResult(JsonConvert.DeserializeObject<AddTaskResult>(obj.ToString()));
                 }
             }
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void UpdateCurrentT(AddTaskResult taskResult)
+        private void ApplyTaskResult(AddTaskResult taskResult)
         {
             if (taskResult == null)
             {
@@ -219,7 +219,7 @@ namespace PlannerAddIn
                         Address = selectedFile.Url
                     });
 
-                    UpdateCurrentT(taskResult);
+                    ApplyTaskResult(taskResult);
                 }
                 else
                 {

@@ -221,7 +221,7 @@ namespace PlannerAddIn
                     var data = await System.Threading.Tasks.Task.Run(() => TaskApi.PostComment(newComment));
                     if (data != null)
                     {
-                        UpdateCurrentT(JsonConvert.DeserializeObject<AddTaskResult>(data.ToString()));
+                        ApplyTaskResult(JsonConvert.DeserializeObject<AddTaskResult>(data.ToString()));
                     }
                     _allPosts.Add(new TaskPost() { Name = name, LastModifiedTime = DateTime.Now, Comment = tbComments.Text });
                     tbComments.Clear();
