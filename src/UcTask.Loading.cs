@@ -71,7 +71,7 @@ namespace PlannerAddIn
             }
         }
 
-        private async void TasksUC_Loaded(object sender, RoutedEventArgs e)
+        private async void UcTask_Loaded(object sender, RoutedEventArgs e)
         {
             try
             {
@@ -145,7 +145,7 @@ namespace PlannerAddIn
             }
         }
       
-        private async void AssignTo_User(string assignedBy, string createdBy, string assignedTo)
+        private async void LoadAssignedOrCreatedBy(string assignedBy, string createdBy, string assignedTo)
         {
             try
             {

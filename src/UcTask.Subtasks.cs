@@ -291,7 +291,7 @@ namespace PlannerAddIn
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
-        private void btnAttachment_Click_1(object sender, RoutedEventArgs e)
+        private void btnAttachmentMenu_Click(object sender, RoutedEventArgs e)
         {
             ContextMenu contextMenu = FindResource(Base64Decode("YnRuQ29udGV4dE1lbnU=")) as ContextMenu;
             if (contextMenu == null)
