@@ -69,22 +69,22 @@ namespace PlannerAddIn
                 {
                     var plan = (ddbtnPlans.SelectedItem as Plan);
 
-                    var AllMailItemToConvert = new List<MailItem>();
+                    var mailItemsToConvert = new List<MailItem>();
                     foreach (var selObj in ThisAddIn.AddIn.Application.ActiveExplorer().Selection)
                     {
                         if (selObj is MailItem)
                         {
                             var objMailItem = selObj as MailItem;
-                            AllMailItemToConvert.Add(objMailItem);
+                            mailItemsToConvert.Add(objMailItem);
                         }
                     }
 
-                    if (AllMailItemToConvert.Count == 0) return;
+                    if (mailItemsToConvert.Count == 0) return;
 
                     ShowProgressBar(true);
 
                     lbMessageAttachments.Visibility = Visibility.Visible;
-                    AttachMailAsAttachmentInTask(AllMailItemToConvert, CurrentTw?.id, plan.GroupId);
+                    AttachMailAsAttachmentInTask(mailItemsToConvert, CurrentTw?.id, plan.GroupId);
                 }
             }
             catch (Exception ex)
@@ -93,12 +93,12 @@ namespace PlannerAddIn
             }
         }
 
-        private async void AttachMailAsAttachmentInTask(List<MailItem> AllMailItemToConvert, string taskId,
+        private async void AttachMailAsAttachmentInTask(List<MailItem> mailItemsToConvert, string taskId,
             string groupId)
         {
             try
             {
-                foreach (var mailItem in AllMailItemToConvert)
+                foreach (var mailItem in mailItemsToConvert)
                 {
                     if (mailItem.DownloadState == OlDownloadState.olHeaderOnly) mailItem.MarkForDownload = OlRemoteStatus.olMarkedForDownload;
 
@@ -116,12 +116,12 @@ namespace PlannerAddIn
 
                     var msgFilename = string.Format("{0}.{1}", Validators.GetFileNameValid(mailItem.Subject, false), "msg");
 
-                    var MsgFileName = Path.Combine(AttachedEmailFolderPath, msgFilename);
+                    var msgFilePath = Path.Combine(AttachedEmailFolderPath, msgFilename);
 
-                    if (File.Exists(MsgFileName)) File.Delete(MsgFileName);
+                    if (File.Exists(msgFilePath)) File.Delete(msgFilePath);
 
                     //Save mail item as .msg file
-                    mailItem.SaveAs(MsgFileName);
+                    mailItem.SaveAs(msgFilePath);
 
                     var internetMessageId = string.Empty;
                     var From = string.Empty;
@@ -155,18 +155,18 @@ namespace PlannerAddIn
                             Id = IdentifyEmailFolder,
                             TaskId = taskId,
                             GroupId = groupId,
-                            FlatFilePath = MsgFileName,
+                            FlatFilePath = msgFilePath,
                             Subject = mailItem.Subject,
                             DateReceived = mailItem.ReceivedTime.ToString("dd MMMM yyyy hh:mm tt")
                         };
 
-                        mailItem.SaveAs(MsgFileName, OlSaveAsType.olMSG);
+                        mailItem.SaveAs(msgFilePath, OlSaveAsType.olMSG);
 
                         var XmlFilename = string.Format("{0}.{1}", "upm", "txt");
 
-                        var XmlFileName = Path.Combine(UpmFolderFullPath, XmlFilename);
+                        var xmlFilePath = Path.Combine(UpmFolderFullPath, XmlFilename);
 
-                        var emailSerialzed = string.Empty;
+                        var emailSerialized = string.Empty;
 
                         using (var writer = new StringWriter())
                         {
@@ -174,19 +174,19 @@ namespace PlannerAddIn
 
                             serializer.Serialize(writer, upmInfo);
 
-                            emailSerialzed = writer.ToString();
+                            emailSerialized = writer.ToString();
                         }
 
-                        File.WriteAllText(XmlFileName, emailSerialzed);
+                        File.WriteAllText(xmlFilePath, emailSerialized);
 
-                        File.Copy(MsgFileName, Path.Combine(UpmFolderFullPath, msgFilename), true);
+                        File.Copy(msgFilePath, Path.Combine(UpmFolderFullPath, msgFilename), true);
 
                         webLink = Omnihelper.GenerateOutlookContentWebLink(mailItem);
                     }
 
                     #region Attachment Properties
 
-                    var attchments = new List<TaskAttachment>()
+                    var attachments = new List<TaskAttachment>()
                     {
                         new TaskAttachment
                         {
@@ -196,7 +196,7 @@ namespace PlannerAddIn
                             InternetMessageId = internetMessageId,
                             FileName = Validators.GetFileNameValid(mailItem.Subject, false),
                             FileType = "msg",
-                            FileSize = IOHelper.GetFileSize(MsgFileName),
+                            FileSize = IOHelper.GetFileSize(msgFilePath),
                             OdataId = odataId,
                             WebLink = string.IsNullOrEmpty(UpmFolderFullPath)
                                 ? string.Format(@"{0}\{1}", Addin.UserSetting.AppFolder, msgFilename)
@@ -207,16 +207,16 @@ namespace PlannerAddIn
                         }
                     };
 
-                    string AttachmentForAll = IOHelper.CreateAttachmentJson(attchments);
+                    string AttachmentForAll = IOHelper.CreateAttachmentJson(attachments);
 
                     #endregion
 
                     #region Pushing Mail to OneDrive
 
-                    await System.Threading.Tasks.Task.Run(() => TaskApi.UploadTaskAttachment(MsgFileName, taskId, groupId))
+                    await System.Threading.Tasks.Task.Run(() => TaskApi.UploadTaskAttachment(msgFilePath, taskId, groupId))
                         .ConfigureAwait(true);
 
-                    File.Delete(MsgFileName);
+                    File.Delete(msgFilePath);
 
                     #endregion
 

@@ -66,7 +66,7 @@ namespace PlannerAddIn
         }
 
         #region Paste Event From Outlook, paste EmailSelection and mail Attachment
-        private async void Task_PasteFromOutlook(string taskId, string groupId, List<MailItem> AllMailItemToConvert)
+        private async void Task_PasteFromOutlook(string taskId, string groupId, List<MailItem> mailItemsToConvert)
         {
             try
             {
@@ -78,7 +78,7 @@ namespace PlannerAddIn
 
                 #region Paste Email Selections
                 //for each mail, save it beside the add-in and upload it to the task
-                foreach (MailItem item in AllMailItemToConvert)
+                foreach (MailItem item in mailItemsToConvert)
                 {
                     try
                     {
