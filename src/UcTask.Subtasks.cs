@@ -140,10 +140,10 @@ namespace PlannerAddIn
                 return;
             }
 
-            popBrowseOnDrive.IsOpen = true;
-            popBrowseOnDrive.PlacementTarget = ddbtnPlans;
-            popBrowseOnDrive.Height = ActualHeight - 100;
-            popBrowseOnDrive.Width = ActualWidth - 100;
+            popBrowseOneDrive.IsOpen = true;
+            popBrowseOneDrive.PlacementTarget = ddbtnPlans;
+            popBrowseOneDrive.Height = ActualHeight - 100;
+            popBrowseOneDrive.Width = ActualWidth - 100;
             tileOneDrivePlan.Content = selectedPlan.DisplayName;
             tbOneDriveContentHeader.Text = Base64Decode("RG9jdW1lbnRz");
             _allOneDriveFiles.Clear();
@@ -232,13 +232,13 @@ namespace PlannerAddIn
                 MessageBox.Show(Base64Decode("RmFpbGVkIHRvIGFkZCBhdHRhY2htZW50IQ=="), Base64Decode("V2FybmluZw=="), MessageBoxButton.OK, MessageBoxImage.Exclamation);
             }
 
-            popBrowseOnDrive.IsOpen = false;
+            popBrowseOneDrive.IsOpen = false;
         }
 
         [MethodImpl(MethodImplOptions.NoInlining)]
         private void btnBrowseOneDriveCancel_Click(object sender, RoutedEventArgs e)
         {
-            popBrowseOnDrive.IsOpen = false;
+            popBrowseOneDrive.IsOpen = false;
             _allOneDriveHeaders.Clear();
             _allOneDriveFiles.Clear();
         }
