@@ -157,7 +157,7 @@ namespace PlannerAddIn
                 if (controlContainer == null)
                     return;
                 var ucTask = controlContainer.Content as UcTask;
-                if (ucTask.IsInitialized)
+                if (ucTask.IsTaskInitialized)
                 {
                     ucTask.Save();
                     MessageBox.Show("The task '" + selectTabItem.Header + "' was saved", "Info", MessageBoxButton.OK, MessageBoxImage.Information);
@@ -280,10 +280,10 @@ namespace PlannerAddIn
             if (controlContainer == null)
                 return;
             var ucTask = controlContainer.Content as UcTask;
-            if (!ucTask.IsInitialized)
+            if (!ucTask.IsTaskInitialized)
             {
                 ucTask.InitializeUsingTw(plannerTask);
-                ucTask.IsInitialized = true;
+                ucTask.IsTaskInitialized = true;
                 ucTask.LinkedTWDeleted += LinkedTW_Deleted;
             }
         }

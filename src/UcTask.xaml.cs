@@ -147,7 +147,7 @@ namespace PlannerAddIn
         private readonly ObservableCollection<Consent.Attachment> _allOneDriveHeaders = new ObservableCollection<Consent.Attachment>();
         public ObservableCollection<SubTaskDetails> _allSubTaskDetails = new ObservableCollection<SubTaskDetails>();
 
-        public bool IsInitialized;
+        public bool IsTaskInitialized;
         private TreeLinkSetting _treeLinkSetting;
         private bool IsCloseConfirmed;
 
