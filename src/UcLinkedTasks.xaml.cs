@@ -172,9 +172,9 @@ namespace PlannerAddIn
         /// <param name="e">The EventArgs instance containing the event data.</param>
         private void btnLink_Click(object sender, RoutedEventArgs e)
         {
-            var selectionPannel = new ManagePlannerHub(_mailItem);
-            selectionPannel.Show();
-            selectionPannel.Closed += SelectLinkTasks_Closed;
+            var selectionPanel = new ManagePlannerHub(_mailItem);
+            selectionPanel.Show();
+            selectionPanel.Closed += SelectLinkTasks_Closed;
         }
 
         /// <summary>
