@@ -96,7 +96,7 @@ namespace PlannerAddIn
 
                         fileName = string.Join(" ", fileName.Split(' ').Take(10).ToArray()) + "_" + DateTime.Now.ToString("ddMMyyyy HHmmss");
 
-                        ((Microsoft.Office.Interop.Outlook._MailItem)item).SaveAs(folderPath + fileName + ".msg", Microsoft.Office.Interop.Outlook.OlSaveAsType.olMSG);
+                        item.SaveAs(folderPath + fileName + ".msg", Microsoft.Office.Interop.Outlook.OlSaveAsType.olMSG);
 
                         //ADD MSG To File Attachment
                         if (System.IO.File.Exists(folderPath + fileName + ".msg"))
