@@ -528,8 +528,7 @@ namespace PlannerAddIn
 
         private TaskWrapper GetUiValue()
         {
-            TaskWrapper tw = new TaskWrapper();
-            tw = CurrentTw.CloneTaskWrapper();
+            TaskWrapper tw = CurrentTw.CloneTaskWrapper();
             // planId & id are unchanged here due to lack of GUI
             var bucketWrapper = ddbtnBuckets.SelectedItem as BucketWrapper;
             if (bucketWrapper != null)
@@ -561,28 +560,24 @@ namespace PlannerAddIn
             }
             if (dtpStartDate.SelectedDate != null)
             {
-                DateTime sD = dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime();
-                tw.startDateTime = sD;
+                tw.startDateTime = dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime();
                 if (dtpDueDate.SelectedDate != null)
                 {
                     if (dtpStartDate.SelectedDate > dtpDueDate.SelectedDate)
                     {
-                        DateTime dD = dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime();
-                        tw.dueDateTime = dD;
+                        tw.dueDateTime = dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime();
                     }
                 }
             }
             var selectedDate = dtpDueDate.SelectedDate;
             if (selectedDate != null)
             {
-                DateTime dD = selectedDate.Value.GetUtcDateWithOutTime();
-                tw.dueDateTime = dD;
+                tw.dueDateTime = selectedDate.Value.GetUtcDateWithOutTime();
                 if (dtpStartDate.SelectedDate != null)
                 {
                     if (dtpDueDate.SelectedDate < dtpStartDate.SelectedDate)
                     {
-                        DateTime st = dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime();
-                        tw.startDateTime = st;
+                        tw.startDateTime = dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime();
                     }
                 }
             }

@@ -39,8 +39,7 @@ namespace PlannerAddIn
                            UIConstants.NotSavedTaskMessage, MessageDialogStyle.AffirmativeAndNegative);
                     if (result == MessageDialogResult.Affirmative)
                     {
-                        var progressDialog = await DialogManager.ShowProgressAsync(window, UIConstants.PleaseWaitButton, UIConstants.SavingTaskLoader);
-                        ProgressDialogController _controller = progressDialog;
+                        ProgressDialogController _controller = await DialogManager.ShowProgressAsync(window, UIConstants.PleaseWaitButton, UIConstants.SavingTaskLoader);
                         try
                         {
                             _controller.SetIndeterminate();
