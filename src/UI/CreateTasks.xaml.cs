@@ -72,7 +72,7 @@ namespace PlannerAddIn.UI
         /// Collection of tasks
         /// </summary>
         List<TaskItem> AllTaskItems = new List<TaskItem>();
-        private readonly Account zz;
+        private readonly Account outlookAccount;
         #endregion
         #region [ PROPERTIES ]
         /// <summary>
@@ -96,7 +96,7 @@ namespace PlannerAddIn.UI
         {
             get
             {
-                return this.zz;
+                return this.outlookAccount;
             }
         }
 
@@ -112,7 +112,7 @@ namespace PlannerAddIn.UI
             InitializeComponent();
 
             AllMailItems = mailItems;
-            this.zz = account;
+            this.outlookAccount = account;
 
             lvTaskTitle.Items.Clear();
             lvTaskTitle.ItemsSource = PlannerTasks;
