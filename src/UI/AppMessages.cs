@@ -2,10 +2,10 @@ namespace PlannerAddIn.UI
 {
     public static class AppMessages
     {
-        public const string TaskMails = "Emails";
-        public const string TaskMail = "Tasks";
-        public const string CreateTasksTitle = "Create Planner tasks from emails";
-        public const string CreateTasksTitle2 = "Create Planner tasks from Outlook tasks";
+        public const string EmailsLabel = "Emails";
+        public const string TasksLabel = "Tasks";
+        public const string CreateTasksFromEmailsTitle = "Create Planner tasks from emails";
+        public const string CreateTasksFromTasksTitle = "Create Planner tasks from Outlook tasks";
         public const string CreateTasks = "Creating tasks...";
         public const string UploadingCompleted = "Uploading completed.";
         public const string UploadedTask = "Uploaded task: {0}";

@@ -117,8 +117,8 @@ namespace PlannerAddIn.UI
             lvTaskTitle.Items.Clear();
             lvTaskTitle.ItemsSource = PlannerTasks;
             cmbAllProgress.ItemsSource = Enum.GetValues(typeof(Status));
-            lbTaskTitle.Content = AppMessages.TaskMails;
-            Title = AppMessages.CreateTasksTitle;
+            lbTaskTitle.Content = AppMessages.EmailsLabel;
+            Title = AppMessages.CreateTasksFromEmailsTitle;
             if (app is not null && this is not null)
             {
                 var helper = new System.Windows.Interop.WindowInteropHelper(this);
@@ -139,8 +139,8 @@ namespace PlannerAddIn.UI
             lvTaskTitle.Items.Clear();
             lvTaskTitle.ItemsSource = PlannerTasks;
             cmbAllProgress.ItemsSource = Enum.GetValues(typeof(Status));
-            lbTaskTitle.Content = AppMessages.TaskMail;
-            Title = AppMessages.CreateTasksTitle2;
+            lbTaskTitle.Content = AppMessages.TasksLabel;
+            Title = AppMessages.CreateTasksFromTasksTitle;
             if (app is not null && this is not null)
             {
                 var helper = new System.Windows.Interop.WindowInteropHelper(this);
