@@ -37,7 +37,7 @@ namespace PlannerAddIn.UI
         List<int> _categories;
         bool _isDelete;
         List<Dictionary<string, object>> actionResults;
-        int noOFGridColumns;
+        int noOfGridColumns;
 
         DataView dgvReportData;
         public ActionUpdateDelegate callback { get; set; }
@@ -191,10 +191,10 @@ namespace PlannerAddIn.UI
                     lbMessage.Text = "Updated for : " + _taskwrapper.Count.ToString() + " Tasks.";
                 }
             }
-            StopProcessandUpdateResults();
+            StopProcessAndUpdateResults();
         }
 
-        private void StopProcessandUpdateResults()
+        private void StopProcessAndUpdateResults()
         {
             btCancel.Content = "Close";
             pbProgress.Visibility = Visibility.Collapsed;
@@ -220,27 +220,27 @@ namespace PlannerAddIn.UI
                 {
 
                     //Loop dictionary
-                    foreach (var colum in dict)
+                    foreach (var column in dict)
                     {
-                        if (!dgvReports.Columns.Any(a => a.Header.ToString() == colum.Key.ToString()))
+                        if (!dgvReports.Columns.Any(a => a.Header.ToString() == column.Key.ToString()))
                         {
-                            DataGridTextColumn dnGridColumn = GetColumnForSelectedName(colum.Key.ToString());
+                            DataGridTextColumn dnGridColumn = GetColumnForSelectedName(column.Key.ToString());
                             dgvReports.Columns.Add(dnGridColumn);
                         }
                     }
                 }
-                noOFGridColumns = dgvReports.Columns.Count;
+                noOfGridColumns = dgvReports.Columns.Count;
                 SetGridColumnsWidth();
             }
         }
 
         private void SetGridColumnsWidth()
         {
-            if(noOFGridColumns != 0 && this.ActualWidth > 0)
+            if(noOfGridColumns != 0 && this.ActualWidth > 0)
             {
                 for (var i = 0; i < dgvReports.Columns.Count; i++)
                 {
-                    dgvReports.Columns[i].Width = (this.ActualWidth - 20) / noOFGridColumns;
+                    dgvReports.Columns[i].Width = (this.ActualWidth - 20) / noOfGridColumns;
                 }
             }
         }
@@ -283,7 +283,7 @@ namespace PlannerAddIn.UI
             {
                 if (results.Count > 0)
                 {
-                    bool consitentColumns = false;
+                    bool consistentColumns = false;
                     foreach (var item in results)
                     {
                         foreach (KeyValuePair<string, object> entry1 in item)
@@ -294,7 +294,7 @@ namespace PlannerAddIn.UI
                             }
                             else
                             {
-                                consitentColumns = true;
+                                consistentColumns = true;
                             }
                         }
 
@@ -303,7 +303,7 @@ namespace PlannerAddIn.UI
                     dt.Columns["SubjectForThread"].SetOrdinal(dt.Columns.Count - 1);
 
 
-                    var dictionaries = consitentColumns == true ? results.OrderBy(x => !x.ContainsKey("SubjectForThread") || x["SubjectForThread"].ToString().StartsWith("<prefix>") ? (object)string.Empty : x["SubjectForThread"]).ToList() : results;
+                    var dictionaries = consistentColumns == true ? results.OrderBy(x => !x.ContainsKey("SubjectForThread") || x["SubjectForThread"].ToString().StartsWith("<prefix>") ? (object)string.Empty : x["SubjectForThread"]).ToList() : results;
                     foreach (var item1 in dictionaries)
                     {
                         DataRow newDataRow = dt.NewRow();
@@ -332,7 +332,7 @@ namespace PlannerAddIn.UI
             {
                 backgroundWorker1.CancelAsync();
                 lbMessage.Text = "Cancelling Action, Please wait.";
-                StopProcessandUpdateResults();
+                StopProcessAndUpdateResults();
                 ActionManager.ActionThreadCancelled = true;
             }
             else

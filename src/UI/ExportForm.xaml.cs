@@ -214,13 +214,13 @@ namespace PlannerAddIn.UI
 
         private DataRow GetParentTaskRow(string id, List<ResolvedTaskWrapper> tasks, DataTable reportData)
         {
-            var parenTaskID = string.Empty;
+            var parentTaskId = string.Empty;
 
             foreach (var item in tasks)
             {
                 if (item.childTasks.Any(a => a.id == id))
                 {
-                    parenTaskID = item.id;
+                    parentTaskId = item.id;
                     break;
                 }
                 var parentTaskRow = GetParentTaskRow(id, item.childTasks.ToList(), reportData);
@@ -231,9 +231,9 @@ namespace PlannerAddIn.UI
                 }
             }
 
-            if (!string.IsNullOrEmpty(parenTaskID))
+            if (!string.IsNullOrEmpty(parentTaskId))
             {
-                return reportData.AsEnumerable().FirstOrDefault(r => r["ID"].ToString() == parenTaskID);
+                return reportData.AsEnumerable().FirstOrDefault(r => r["ID"].ToString() == parentTaskId);
             }
             else
                 return null;
