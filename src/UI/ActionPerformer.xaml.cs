@@ -28,7 +28,7 @@ namespace PlannerAddIn.UI
         private static Random rng = new Random();
         List<Dictionary<string, string>> objects;
         List<Object> targetObjects;
-        List<TaskWrapper> _taskwrapper;
+        List<TaskWrapper> _tasks;
         string _bucket;
         List<UserDetails> _assignees;
         int _progress;
@@ -54,55 +54,55 @@ namespace PlannerAddIn.UI
         {
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
-            _taskwrapper = actionObjects;
+            _tasks = actionObjects;
             _isDelete = isDelete;
-            lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
+            lbMessage.Text = "Processing : " + _tasks.Count.ToString() + " Tasks.";
         }
 
         public ActionPerformer(List<TaskWrapper> actionObjects, string bucketId)
         {
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
-            _taskwrapper = actionObjects;
+            _tasks = actionObjects;
             _bucket = bucketId;
-            lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
+            lbMessage.Text = "Processing : " + _tasks.Count.ToString() + " Tasks.";
         }
 
         public ActionPerformer(List<TaskWrapper> actionObjects, List<Consent.UserDetails> assignee)
         {
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
-            _taskwrapper = actionObjects;
+            _tasks = actionObjects;
             _assignees = assignee;
-            lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
+            lbMessage.Text = "Processing : " + _tasks.Count.ToString() + " Tasks.";
         }
 
         public ActionPerformer(List<TaskWrapper> actionObjects, int progress)
         {
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
-            _taskwrapper = actionObjects;
+            _tasks = actionObjects;
             _progress = progress;
-            lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
+            lbMessage.Text = "Processing : " + _tasks.Count.ToString() + " Tasks.";
         }
 
         public ActionPerformer(List<TaskWrapper> actionObjects, DateTime? startDate, DateTime? dueDate)
         {
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
-            _taskwrapper = actionObjects;
+            _tasks = actionObjects;
             _startDate = startDate;
             _dueDate = dueDate;
-            lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
+            lbMessage.Text = "Processing : " + _tasks.Count.ToString() + " Tasks.";
         }
 
         public ActionPerformer(List<TaskWrapper> actionObjects, List<int> categories)
         {
             backgroundWorker1 = new BackgroundWorker();
             InitializeComponent();
-            _taskwrapper = actionObjects;
+            _tasks = actionObjects;
             _categories = categories;
-            lbMessage.Text = "Processing : " + _taskwrapper.Count.ToString() + " Tasks.";
+            lbMessage.Text = "Processing : " + _tasks.Count.ToString() + " Tasks.";
         }
 
         private void ActionPerformer_Load(object sender, RoutedEventArgs e)
@@ -125,31 +125,31 @@ namespace PlannerAddIn.UI
                 {
                     actionResults = ActionManager.ImportTasks(objects, callback);
                 }
-                else if (_taskwrapper != null && _taskwrapper.Count > 0)
+                else if (_tasks != null && _tasks.Count > 0)
                 {
                     if (_assignees != null && _assignees.Count > 0)
                     {
-                        actionResults = ActionManager.UpdateAssignee(_taskwrapper, _assignees, callback);
+                        actionResults = ActionManager.UpdateAssignee(_tasks, _assignees, callback);
                     }
                     else if (!string.IsNullOrEmpty(_bucket))
                     {
-                        actionResults = ActionManager.UpdateBucket(_taskwrapper, _bucket, callback);
+                        actionResults = ActionManager.UpdateBucket(_tasks, _bucket, callback);
                     }
                     else if (_progress != 0)
                     {
-                        actionResults = ActionManager.UpdateProgress(_taskwrapper, _progress, callback);
+                        actionResults = ActionManager.UpdateProgress(_tasks, _progress, callback);
                     }
                     else if (_startDate != null || _dueDate != null)
                     {
-                        actionResults = ActionManager.UpdateStartDueDateTime(_taskwrapper, _startDate, _dueDate, callback);
+                        actionResults = ActionManager.UpdateStartDueDateTime(_tasks, _startDate, _dueDate, callback);
                     }
                     else if (_categories != null && _categories.Count >= 0)
                     {
-                        actionResults = ActionManager.UpdateCategories(_taskwrapper, _categories, callback);
+                        actionResults = ActionManager.UpdateCategories(_tasks, _categories, callback);
                     }
                     else if (_isDelete == true)
                     {
-                        actionResults = ActionManager.DeleteTasks(_taskwrapper, callback);
+                        actionResults = ActionManager.DeleteTasks(_tasks, callback);
                     }
                 }
             }
@@ -172,23 +172,23 @@ namespace PlannerAddIn.UI
             {
                 lbMessage.Text = "Processed : " + objects.Count.ToString() + " Tasks.";
             }
-            else if (_taskwrapper != null && _taskwrapper.Count > 0)
+            else if (_tasks != null && _tasks.Count > 0)
             {
                 if (_assignees != null && _assignees.Count > 0)
                 {
-                    lbMessage.Text = "Updated Assignee for : " + _taskwrapper.Count.ToString() + " Tasks.";
+                    lbMessage.Text = "Updated Assignee for : " + _tasks.Count.ToString() + " Tasks.";
                 }
                 else if (_bucket != null)
                 {
-                    lbMessage.Text = "Moved : " + _taskwrapper.Count.ToString() + " Tasks.";
+                    lbMessage.Text = "Moved : " + _tasks.Count.ToString() + " Tasks.";
                 }
                 else if (_progress != 0)
                 {
-                    lbMessage.Text = "Updated Progress of : " + _taskwrapper.Count.ToString() + " Tasks.";
+                    lbMessage.Text = "Updated Progress of : " + _tasks.Count.ToString() + " Tasks.";
                 }
                 else
                 {
-                    lbMessage.Text = "Updated for : " + _taskwrapper.Count.ToString() + " Tasks.";
+                    lbMessage.Text = "Updated for : " + _tasks.Count.ToString() + " Tasks.";
                 }
             }
             StopProcessAndUpdateResults();

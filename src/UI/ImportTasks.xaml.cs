@@ -204,8 +204,8 @@ namespace PlannerAddIn.UI
         }
         private void SetGridColumnWidth()
         {
-            int index = dgvReports.Columns.Count;
-            var width = 910 / index;
+            int columnCount = dgvReports.Columns.Count;
+            var width = 910 / columnCount;
             foreach (DataGridColumn col in dgvReports.Columns)
             {
                 col.Width = width;
