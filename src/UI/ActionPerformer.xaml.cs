@@ -222,9 +222,9 @@ namespace PlannerAddIn.UI
                     //Loop dictionary
                     foreach (var column in dict)
                     {
-                        if (!dgvReports.Columns.Any(a => a.Header.ToString() == column.Key.ToString()))
+                        if (!dgvReports.Columns.Any(a => a.Header.ToString() == column.Key))
                         {
-                            DataGridTextColumn dnGridColumn = GetColumnForSelectedName(column.Key.ToString());
+                            DataGridTextColumn dnGridColumn = GetColumnForSelectedName(column.Key);
                             dgvReports.Columns.Add(dnGridColumn);
                         }
                     }
@@ -303,7 +303,7 @@ namespace PlannerAddIn.UI
                     dt.Columns["SubjectForThread"].SetOrdinal(dt.Columns.Count - 1);
 
 
-                    var dictionaries = consistentColumns == true ? results.OrderBy(x => !x.ContainsKey("SubjectForThread") || x["SubjectForThread"].ToString().StartsWith("<prefix>") ? (object)string.Empty : x["SubjectForThread"]).ToList() : results;
+                    var dictionaries = consistentColumns == true ? results.OrderBy(x => !x.ContainsKey("SubjectForThread") || x["SubjectForThread"].ToString().StartsWith("<prefix>") ? string.Empty : x["SubjectForThread"]).ToList() : results;
                     foreach (var item1 in dictionaries)
                     {
                         DataRow newDataRow = dt.NewRow();

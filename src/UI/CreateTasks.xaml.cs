@@ -82,10 +82,9 @@ namespace PlannerAddIn.UI
         {
             get
             {
-                List<int> plannerCategories = _allCategories
+                return _allCategories
                     .Where(a => a.Status == true)
                     .Select(item => Convert.ToInt32(item.Id)).ToList();
-                return plannerCategories;
             }
         }
 

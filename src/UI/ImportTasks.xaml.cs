@@ -398,8 +398,7 @@ namespace PlannerAddIn.UI
                     grid.ScrollIntoView(row, grid.Columns[column]);
                     presenter = GetVisualChild<DataGridCellsPresenter>(row);
                 }
-                var cell = (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(column);
-                return cell;
+                return (DataGridCell)presenter.ItemContainerGenerator.ContainerFromIndex(column);
             }
             return null;
         }

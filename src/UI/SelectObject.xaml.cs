@@ -162,12 +162,12 @@ namespace PlannerAddIn.UI
                     SelectedObject = _allMembers.Where(a => a.ExternalId == selectedItem.Id).FirstOrDefault();
                 else if (Enum.GetValues(typeof(Status)).Cast<Status>().ToList().Any(a => a.ToString() == selectedItem.Name))
                     SelectedObject = selectedItem;
-                DialogResult = new bool?(true);
+                DialogResult = true;
             }
             else if (_allCategories != null && _allCategories.Count > 0)
             {
                 Categories = _allCategories.Where(a => a.Status == true).Select(b => _allCategories.IndexOf(b)).ToList();
-                DialogResult = new bool?(true);
+                DialogResult = true;
             }
             else if (lvObjects.HasItems)
             {
@@ -181,10 +181,10 @@ namespace PlannerAddIn.UI
                     return;
                 }
                 if (dtpStartDate.SelectedDate.HasValue)
-                    StartDate = new DateTime?(dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime());
+                    StartDate = dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime();
                 if (dtpDueDate.SelectedDate.HasValue)
-                    DueDate = new DateTime?(dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime());
-                DialogResult = new bool?(true);
+                    DueDate = dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime();
+                DialogResult = true;
             }
         }
     }
