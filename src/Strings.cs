@@ -23,10 +23,10 @@ namespace PlannerAddIn
         public const string NotSavedTaskMessage = "Do you want to save your changes?";
         public const string PleaseWaitButton = "Please wait";
         public const string SavingTaskLoader = "Saving the task...";
-        public const string SaveSucccessful = "Saved successfully.";
+        public const string SaveSuccessful = "Saved successfully.";
         public const string Error = "Error";
         public const string DisplayName = "DisplayName";
-        public const string DoesNotImgratedToPlanner = "This task is not linked to Planner.";
+        public const string NotMigratedToPlanner = "This task is not linked to Planner.";
     }
 
     public static class Resource

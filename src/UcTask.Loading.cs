@@ -46,7 +46,7 @@ namespace PlannerAddIn
                             await Task.Delay(1000);
                             await Dispatcher.InvokeAsync(Save);
                             _controller.SetTitle("");
-                            _controller.SetMessage(UIConstants.SaveSucccessful);
+                            _controller.SetMessage(UIConstants.SaveSuccessful);
                             await Task.Delay(500);
                             await _controller.CloseAsync();
                             IsCloseConfirmed = true;
@@ -101,7 +101,7 @@ namespace PlannerAddIn
                         else
                         {
                             SetControlVisibility(false);
-                            lbMessage.Content = UIConstants.DoesNotImgratedToPlanner;
+                            lbMessage.Content = UIConstants.NotMigratedToPlanner;
                             lbMessage.Visibility = Visibility.Visible;
                         }
 
@@ -110,7 +110,7 @@ namespace PlannerAddIn
                 else
                 {
                     SetControlVisibility(false);
-                    lbMessage.Content = UIConstants.DoesNotImgratedToPlanner;
+                    lbMessage.Content = UIConstants.NotMigratedToPlanner;
                     lbMessage.Visibility = Visibility.Visible;
                 }
             }
