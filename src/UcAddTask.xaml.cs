@@ -139,7 +139,7 @@ public partial class UcAddTask : UserControl
     this.TargetPlanId = selectedPlanId;
   }
 
-  public UcAddTask(string title, string decription, Microsoft.Office.Interop.Outlook.Account account, object targetItem)
+  public UcAddTask(string title, string description, Microsoft.Office.Interop.Outlook.Account account, object targetItem)
   {
     this._allPlans = new ObservableCollection<Plan>();
     this._allBuckets = new List<BucketWrapper>();
@@ -148,7 +148,7 @@ public partial class UcAddTask : UserControl
     this._ckList = new ObservableCollection<TaskChecklist>();
     this.InitializeComponent();
     this.tbNewTaskName.Text = title;
-    this.tbDescription.Text = decription;
+    this.tbDescription.Text = description;
     this._outlookAccount = account;
     if (targetItem == null || !(targetItem is MailItem))
       return;
