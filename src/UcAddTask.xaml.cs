@@ -236,12 +236,11 @@ public partial class UcAddTask : UserControl
           packIconMaterial.Width = 15.0;
           packIconMaterial.HorizontalAlignment = HorizontalAlignment.Center;
           packIconMaterial.VerticalAlignment = VerticalAlignment.Center;
-          PackIconMaterial content = packIconMaterial;
           MenuItem newItem = new MenuItem()
           {
             Header = allMember.DisplayName,
             Tag = allMember.ExternalId,
-            Icon = content
+            Icon = packIconMaterial
           };
           newItem.Click += new RoutedEventHandler(this.MiAssignee_Click);
           resource.Items.Add(newItem);
