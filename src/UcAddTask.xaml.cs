@@ -116,9 +116,9 @@ public partial class UcAddTask : UserControl
     {
       this.tbNewTaskName.Text = taskItemToConvert.Subject;
       if (OutlookItemExtension.IsValidOutlookDate(taskItemToConvert.StartDate))
-        this.dtpStartDate.SelectedDate = new DateTime?(taskItemToConvert.StartDate);
+        this.dtpStartDate.SelectedDate = taskItemToConvert.StartDate;
       if (OutlookItemExtension.IsValidOutlookDate(taskItemToConvert.DueDate))
-        this.dtpDueDate.SelectedDate = new DateTime?(taskItemToConvert.DueDate);
+        this.dtpDueDate.SelectedDate = taskItemToConvert.DueDate;
       this.tbDescription.Text = taskItemToConvert.Body;
       this.TaskItemToConvert = taskItemToConvert;
     }
@@ -434,30 +434,30 @@ public partial class UcAddTask : UserControl
       switch (this.cmbAllProgress.SelectedItem.ToString())
       {
         case "NotStarted":
-          taskWrapper.percentComplete = new int?(1);
+          taskWrapper.percentComplete = 1;
           break;
         case "InProgress":
-          taskWrapper.percentComplete = new int?(2);
+          taskWrapper.percentComplete = 2;
           break;
         case "Completed":
-          taskWrapper.percentComplete = new int?(3);
+          taskWrapper.percentComplete = 3;
           break;
         default:
-          taskWrapper.percentComplete = new int?(1);
+          taskWrapper.percentComplete = 1;
           break;
       }
       if (this.dtpStartDate.SelectedDate.HasValue)
-        taskWrapper.startDateTime = new DateTime?(this.dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime());
+        taskWrapper.startDateTime = this.dtpStartDate.SelectedDate.Value.GetUtcDateWithOutTime();
       if (this.dtpDueDate.SelectedDate.HasValue)
-        taskWrapper.dueDateTime = new DateTime?(this.dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime());
+        taskWrapper.dueDateTime = this.dtpDueDate.SelectedDate.Value.GetUtcDateWithOutTime();
       if (this.TaskItemToConvert != null)
       {
         if (this.TaskItemToConvert.PercentComplete >= 0 && this.TaskItemToConvert.Status == OlTaskStatus.olTaskInProgress)
-          taskWrapper.percentComplete = new int?(2);
+          taskWrapper.percentComplete = 2;
         else if (this.TaskItemToConvert.PercentComplete == 100 && this.TaskItemToConvert.Status == OlTaskStatus.olTaskComplete)
-          taskWrapper.percentComplete = new int?(3);
+          taskWrapper.percentComplete = 3;
         else
-          taskWrapper.percentComplete = new int?(1);
+          taskWrapper.percentComplete = 1;
       }
       AddTaskResult addTaskResult = TaskApi.AddTask(taskWrapper);
       if (addTaskResult != null)
@@ -622,7 +622,7 @@ public partial class UcAddTask : UserControl
             Name = TaskApi.WebSetting.DisplayName
           }
         },
-        LastModifiedDateTime = new DateTime?(DateTime.Now),
+        LastModifiedDateTime = DateTime.Now,
         Body = new MailBody()
         {
           Content = content,
