@@ -223,8 +223,8 @@ public partial class UcAddTask : UserControl
       this.lbAssign.Content = null;
       this.lbAssign.Tag = null;
       this.iconAssign.Kind = PackIconMaterialKind.AccountPlus;
-      IEnumerable<UserDetails> userDetailses = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectUsers(selectedPlan.PlanId));
-      this._allMembers = userDetailses.ToList();
+      IEnumerable<UserDetails> projectUsers = await System.Threading.Tasks.Task.Run(() => TaskApi.GetProjectUsers(selectedPlan.PlanId));
+      this._allMembers = projectUsers.ToList();
       if (this.FindResource(Properties.Resources.btnAssign_Tag) is ContextMenu resource)
       {
         resource.Items.Clear();
@@ -557,15 +557,15 @@ public partial class UcAddTask : UserControl
         string assemblyFileName = executingAssembly.GetName().Name + ".dll";
         string folderPath = executingAssembly.Location.TrimEnd(assemblyFileName.ToArray());
         string fileName = this.MailItemToConvert.Subject;
-        string str = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
-        for (int index = 0; index < str.Length; ++index)
+        string invalidChars = new string(Path.GetInvalidFileNameChars()) + new string(Path.GetInvalidPathChars());
+        for (int index = 0; index < invalidChars.Length; ++index)
         {
-          char ch = str[index];
+          char ch = invalidChars[index];
           fileName = fileName.Replace(ch.ToString(), "");
         }
         fileName = Regex.Replace(fileName, "\\s+", "");
-        string str1 = string.Join(" ", fileName.Split(' ').Take(10).ToArray());
-        fileName = str1 + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
+        string firstWords = string.Join(" ", fileName.Split(' ').Take(10).ToArray());
+        fileName = firstWords + "_" + DateTime.Now.ToString("yyyyMMddHHmmss");
         this.MailItemToConvert.SaveAs(folderPath + fileName + ".msg", OlSaveAsType.olMSG);
         if (File.Exists(folderPath + fileName + ".msg"))
         {
@@ -653,23 +653,23 @@ public partial class UcAddTask : UserControl
 
   private bool CheckForPrerequisites()
   {
-    bool flag = true;
+    bool isValid = true;
     if (string.IsNullOrEmpty(this.tbNewTaskName.Text))
     {
-      flag = false;
+      isValid = false;
       MessageBox.Show(Properties.Resources.task_Add_warning_content, Properties.Resources.task_warning_box_title, MessageBoxButton.OK, MessageBoxImage.Asterisk);
     }
     else if (this.ddbtnAllPlans.SelectedItem == null)
     {
-      flag = false;
+      isValid = false;
       MessageBox.Show(Properties.Resources.task_add_plan_warning_content, Properties.Resources.task_warning_box_title, MessageBoxButton.OK, MessageBoxImage.Asterisk);
     }
     else if (this.ddbtnAllBuckets.SelectedItem == null)
     {
-      flag = false;
+      isValid = false;
       MessageBox.Show(Properties.Resources.task_add_bucket_warning_context, Properties.Resources.task_warning_box_title, MessageBoxButton.OK, MessageBoxImage.Asterisk);
     }
-    return flag;
+    return isValid;
   }
 
   private void UserControl_Loaded(object sender, RoutedEventArgs e)
@@ -878,21 +878,21 @@ public partial class UcAddTask : UserControl
   private Dictionary<string, Checklist> GetChecklistUiValue(string taskId)
   {
     Dictionary<string, Checklist> checklistUiValue = new Dictionary<string, Checklist>();
-    int num = 122;
+    int orderHintChar = 122;
     foreach (TaskChecklist ck in this._ckList)
     {
       ck.Id = string.IsNullOrEmpty(ck.Id) ? Guid.NewGuid().ToString() : ck.Id;
-      string str = Properties.Resources.cklist_order_hint + ((char) num).ToString();
+      string defaultOrderHint = Properties.Resources.cklist_order_hint + ((char) orderHintChar).ToString();
       Checklist checklist = new Checklist()
       {
         Title = ck.Name,
         Completed = ck.Status,
         Id = ck.Id,
         TaskId = taskId,
-        OrderHint = !string.IsNullOrEmpty(ck.OrderHint) ? ck.OrderHint : str
+        OrderHint = !string.IsNullOrEmpty(ck.OrderHint) ? ck.OrderHint : defaultOrderHint
       };
       checklistUiValue.Add(ck.Id, checklist);
-      --num;
+      --orderHintChar;
     }
     return checklistUiValue;
   }
