@@ -231,7 +231,7 @@ namespace PlannerAddIn
             {
 
                 Inspector inspector = null;
-                object taskItem = null;
+                object item = null;
                 if (control.Context is Explorer)
                 {
                     var explorer = control.Context as Explorer;
@@ -240,28 +240,28 @@ namespace PlannerAddIn
                         return;
                     }
 
-                    taskItem = explorer.Selection[1];
+                    item = explorer.Selection[1];
                 }
                 else
                 {
                     dynamic context = control.Context;
                     if (context?.CurrentItem != null)
                     {
-                        taskItem = context?.CurrentItem;
+                        item = context?.CurrentItem;
                     }
                 }
 
-                if (taskItem is MailItem)
+                if (item is MailItem)
                 {
-                    inspector = (taskItem as MailItem).GetInspector;
+                    inspector = (item as MailItem).GetInspector;
                 }
-                else if (taskItem is TaskItem)
+                else if (item is TaskItem)
                 {
-                    inspector = (taskItem as TaskItem).GetInspector;
+                    inspector = (item as TaskItem).GetInspector;
                 }
-                else if (taskItem is AppointmentItem)
+                else if (item is AppointmentItem)
                 {
-                    inspector = (taskItem as AppointmentItem).GetInspector;
+                    inspector = (item as AppointmentItem).GetInspector;
                 }
 
                 if (inspector != null)
@@ -286,7 +286,7 @@ namespace PlannerAddIn
                             htmlString = htmlString.Substring(0, 256);
                         }
 
-                        var task = new UcAddTask(htmlString, description, _addIn.MappedOutlookAccount, taskItem);
+                        var task = new UcAddTask(htmlString, description, _addIn.MappedOutlookAccount, item);
                         var frm = Common.GetWindow("Add task", 450, 600, true, System.Windows.Media.Brushes.White, false, false, _addIn.Application);
                         frm.Content = task;
                         frm.Resources = task.Resources;
@@ -385,8 +385,8 @@ namespace PlannerAddIn
 
         public void ManagePlans(IRibbonControl control)
         {
-            var collab = new ManagePlannerHub();
-            collab.Show();
+            var frm = new ManagePlannerHub();
+            frm.Show();
         }
 
         public bool IsSyncToAppointment(IRibbonControl control)
