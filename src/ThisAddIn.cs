@@ -123,12 +123,12 @@ namespace PlannerAddIn
         {
             try
             {
-                var color = Application.Session.Categories;
+                var categories = Application.Session.Categories;
                 foreach (var pair in PlannerCategories)
                 {
                     if (Application.Session.Categories[pair.Key] == null)
                     {
-                        color.Add(pair.Key, (Outlook.OlCategoryColor)pair.Value[0]);
+                        categories.Add(pair.Key, (Outlook.OlCategoryColor)pair.Value[0]);
                     }
                 }
             }
