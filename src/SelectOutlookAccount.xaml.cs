@@ -25,9 +25,9 @@ namespace PlannerAddIn
             InitializeComponent();
         }
 
-        public void Initialize(Microsoft.Office.Interop.Outlook.Application _application)
+        public void Initialize(Microsoft.Office.Interop.Outlook.Application application)
         {
-            foreach (Account acc in _application.Session.Accounts)
+            foreach (Account acc in application.Session.Accounts)
             {
                 RadioButton rbAccount = new RadioButton();
                 rbAccount.Content = acc.SmtpAddress;
