@@ -315,7 +315,7 @@ namespace PlannerAddIn
             e.Handled = true;
         }
 
-        private void btnDelete_DeletedTask_Click(object sender, RoutedEventArgs e)
+        private void btnRemoveSubTask_Click(object sender, RoutedEventArgs e)
         {
             var btn = sender as Button;
             if (btn == null || btn.DataContext == null) return;
